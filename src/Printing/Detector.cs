@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.Linq;
 using System.Management;
+using VentaFacil.Data;
 
 namespace VentaFacil.Printing
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using VentaFacil.Core;
+using VentaFacil.Data;
 
 namespace VentaFacil.Printing {
     public static class Impresora {

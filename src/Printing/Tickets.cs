@@ -55,7 +55,7 @@ namespace VentaFacil.Printing {
         static string Recortar(string s, int n) { return s.Length > n ? s.Substring(0, n) : s; }
         public static string NombrePago(string forma) { switch (forma) { case "EFECTIVO": return "Efectivo"; case "TARJETA": return "Tarjeta"; case "TRANSFERENCIA": return "Transferencia"; case "VALES": return "Vales"; default: return forma; } }
 
-        public static Ticket Corte(ResumenCorte r, Config c, decimal? declarado) {
+        public static Ticket Corte(ResumenCorte r, Config c, decimal? declarado = null) {
             var t = Encabezado(c);
             t.Separador('=');
             t.Centro(r.Titulo, Ticket.Estilo.Negrita);

@@ -112,7 +112,7 @@ namespace VentaFacil.UI
     {
         private readonly string _titulo, _dato, _nota;
 
-        public Tarjeta(string titulo, string dato, string nota, int x, int y, int ancho, int alto = 112)
+        public Tarjeta(string titulo, string dato, string nota, int x = 0, int y = 0, int ancho = 200, int alto = 112)
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(ControlStyles.Selectable, false);

@@ -56,7 +56,7 @@ namespace VentaFacil.Forms.Admin
         {
             var menu = new ContextMenuStrip
             {
-                Font = Tema.Normal, ShowImageMargin = false, BackColor = Color.White
+                Font = Tema.Normal, ShowImageMargin = false, BackColor = Color.White, Renderer = new MenuRenderer()
             };
             foreach (var o in opciones)
             {

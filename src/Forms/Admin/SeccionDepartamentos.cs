@@ -26,7 +26,7 @@ namespace VentaFacil.Forms.Admin
             Controls.Add(_grid);
 
             var bar = AdminUtil.Barra();
-            bar.Controls.Add(AdminUtil.BotonBarra("Nuevo", delegate { Nuevo(); }, m: true));
+            bar.Controls.Add(AdminUtil.BotonBarra("Nuevo", delegate { Nuevo(); }, principal: true));
             bar.Controls.Add(AdminUtil.BotonBarra("Renombrar", delegate { Renombrar(); }));
             bar.Controls.Add(AdminUtil.BotonBarra("Eliminar", delegate { Eliminar(); }));
             Controls.Add(bar);

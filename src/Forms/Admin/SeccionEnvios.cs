@@ -48,12 +48,12 @@ namespace VentaFacil.Forms.Admin
             // --- Historial ---
             var t2 = new TabPage("Historial") { BackColor = Tema.Crema };
             _hist = AdminUtil.Grid();
-            _hist.Columns.Add(Ui.Columna("n", "Envío", 7, readOnly: true));
-            _hist.Columns.Add(Ui.Columna("f", "Creado", 16, readOnly: false));
-            _hist.Columns.Add(Ui.Columna("u", "Por", 13, readOnly: false));
-            _hist.Columns.Add(Ui.Columna("r", "Qué lleva", 40, readOnly: false));
-            _hist.Columns.Add(Ui.Columna("e", "En la tienda", 24, readOnly: false));
-            _hist.Columns.Add(Ui.Columna("p", "Problemas", 9, readOnly: true));
+            _hist.Columns.Add(Ui.Columna("n", "Envío", 7, derecha: true));
+            _hist.Columns.Add(Ui.Columna("f", "Creado", 16, derecha: false));
+            _hist.Columns.Add(Ui.Columna("u", "Por", 13, derecha: false));
+            _hist.Columns.Add(Ui.Columna("r", "Qué lleva", 40, derecha: false));
+            _hist.Columns.Add(Ui.Columna("e", "En la tienda", 24, derecha: false));
+            _hist.Columns.Add(Ui.Columna("p", "Problemas", 9, derecha: true));
             _hist.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) VerProblemas(); };
             t2.Controls.Add(_hist);
             var barh = AdminUtil.Barra();
@@ -69,7 +69,7 @@ namespace VentaFacil.Forms.Admin
             // The label is chosen once, when the control is built. A later change to Buzon.Activo
             // shows up only when the section is rebuilt, but the click always goes through Crear,
             // which checks Buzon.Activo again.
-            bar.Controls.Add(AdminUtil.BotonBarra(Buzon.Activo ? "Mandar envío" : "Crear envío…", (s, e) => Crear(), 140, acento: true));
+            bar.Controls.Add(AdminUtil.BotonBarra(Buzon.Activo ? "Mandar envío" : "Crear envío…", (s, e) => Crear(), 140, principal: true));
             bar.Controls.Add(AdminUtil.BotonBarra("Leer acuse…", (s, e) => LeerAcuse(), 130));
             bar.Controls.Add(AdminUtil.BotonBarra("Actualizar", (s, e) => { TraerReporte(true); Cargar(); }, 110));
             Controls.Add(bar);
@@ -311,7 +311,7 @@ namespace VentaFacil.Forms.Admin
                     "Lleva una copia del catálogo; queda protegido con la contraseña que usted ponga.", 16, y, null, Tema.Humo));
                 y += 52;
                 panel.Controls.Add(Ui.Boton("1. Crear archivo de enlace…", 16, y, 280, 42,
-                    (s, e) => CrearEnlace(), acento: true));
+                    (s, e) => CrearEnlace(), principal: true));
                 y += 56;
                 var chk = new CheckBox { Text = "Pedir la clave de un administrador para aplicar cada envío", Left = 16, Top = y, AutoSize = true, Font = Tema.Normal, Checked = Config.Actual.EnviosPedirClave };
                 // A copy of the configuration is edited and saved instead of Config.Actual itself.
@@ -327,7 +327,7 @@ namespace VentaFacil.Forms.Admin
                     "EN LA COMPUTADORA DE LA OFICINA (instalación nueva, sin ventas): abra el archivo de enlace de la tienda.", 16, y, null, Tema.Humo));
                 y += 30;
                 panel.Controls.Add(Ui.Boton("2. Convertir este equipo en la oficina…", 16, y, 320, 42,
-                    (s, e) => { if (Convertir(this.FindForm())) Repintar(); }, acento: false));
+                    (s, e) => { if (Convertir(this.FindForm())) Repintar(); }, principal: false));
                 y += 70;
             }
 
@@ -377,12 +377,12 @@ namespace VentaFacil.Forms.Admin
                         this.Cursor = Cursors.WaitCursor; bool ok = Buzon.Probar(); this.Cursor = Cursors.Default; pintar();
                         if (ok) Ui.Listo("Conexión con el buzón: correcta");
                         else Ui.Aviso("No hay conexión con el buzón:\n" + Buzon.UltimoError + "\n\nRevise el internet de esta computadora. Mientras tanto, use la USB.", "VentaFácil");
-                    }, acento: false));
+                    }, principal: false));
                 panel.Controls.Add(Ui.Etiqueta("Lo que viaja va cifrado: el buzón no puede leerlo.", 232, y + 11, null, Tema.Humo));
                 y += 66;
 
                 var quitar = Ui.Boton("Quitar el enlace", 16, y, 200, 42,
-                    (s, e) => Quitar(), acento: false);
+                    (s, e) => Quitar(), principal: false);
                 Tema.BotonPeligro(quitar);
                 panel.Controls.Add(quitar);
             }

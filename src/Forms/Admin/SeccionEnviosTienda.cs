@@ -170,7 +170,7 @@ namespace VentaFacil.Forms.Admin
             };
             Controls.Add(_alertas);
 
-            _aplicar = Ui.Boton("Aplicar", 680, 582, 180, 44, delegate { Aplicar(); }, primario: true);
+            _aplicar = Ui.Boton("Aplicar", 680, 582, 180, 44, delegate { Aplicar(); }, principal: true);
             _aplicar.Enabled = false;
             Controls.Add(_aplicar);
             Button cerrar = Ui.Boton("Cerrar (Esc)", 868, 582, 116, 44, delegate { DialogResult = DialogResult.Cancel; });
@@ -380,8 +380,8 @@ namespace VentaFacil.Forms.Admin
             {
                 using (var f = new FormRecibirEnvio(null)) f.ShowDialog(FindForm());
                 Cargar();
-            }, w: 140, m: true));
-            Button deshacer = AdminUtil.BotonBarra("Deshacer el último", delegate { Deshacer(); }, w: 165);
+            }, ancho: 140, principal: true));
+            Button deshacer = AdminUtil.BotonBarra("Deshacer el último", delegate { Deshacer(); }, ancho: 165);
             Tema.BotonPeligro(deshacer);
             bar.Controls.Add(deshacer);
             // Internet primero: el camino bueno es que el reporte le llegue solo a la oficina. Sin internet, se guarda en USB.
@@ -391,8 +391,8 @@ namespace VentaFacil.Forms.Admin
                     if (Envios.Dato("oficina_id") == "") { Ui.Aviso("Todavía no se ha aplicado ningún envío.", "VentaFácil"); return; }
                     if (!MandarPorInternet())
                         Ui.Aviso("No hubo conexión con el buzón:\n" + Data.Buzon.UltimoError + "\n\nUse «Guardar reporte…» y llévelo en la USB.", "VentaFácil");
-                }, w: 150));
-            bar.Controls.Add(AdminUtil.BotonBarra("Guardar reporte…", delegate { Acuse(); }, w: 150));
+                }, ancho: 150));
+            bar.Controls.Add(AdminUtil.BotonBarra("Guardar reporte…", delegate { Acuse(); }, ancho: 150));
             Controls.Add(bar);
 
             Load += delegate { Cargar(); };

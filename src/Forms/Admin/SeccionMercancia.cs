@@ -37,9 +37,9 @@ namespace VentaFacil.Forms.Admin
             _grid = AdminUtil.Grid();
             _grid.Columns.Add(Ui.Columna("codigo", "Código", 18));
             _grid.Columns.Add(Ui.Columna("descripcion", "Producto", 40));
-            _grid.Columns.Add(Ui.Columna("hay", "Había en tienda", 14, right: true));
-            _grid.Columns.Add(Ui.Columna("cantidad", "Cantidad", 14, right: true));
-            _grid.Columns.Add(Ui.Columna("costo", "Costo nuevo", 14, right: true));
+            _grid.Columns.Add(Ui.Columna("hay", "Había en tienda", 14, derecha: true));
+            _grid.Columns.Add(Ui.Columna("cantidad", "Cantidad", 14, derecha: true));
+            _grid.Columns.Add(Ui.Columna("costo", "Costo nuevo", 14, derecha: true));
             _grid.KeyDown += (s, e) => { if (e.KeyCode == Keys.Delete) { Quitar(); e.Handled = true; } };
             Controls.Add(_grid);
 

@@ -40,7 +40,7 @@ namespace VentaFacil.Forms.Licenciamiento
             Controls.Add(new Banda(
                 info.Estado == EstadoLicencia.Activa ? Tono.Bien
                     : info.Estado == EstadoLicencia.Prueba
-                        ? (info.DiasRestantes <= 7 ? Tono.Atencion : Tono.Info)
+                        ? (info.DiasRestantes <= 7 ? Tono.Cuidado : Tono.Info)
                         : Tono.Error,
                 linea, 16, 64, 688));
 

@@ -21,7 +21,7 @@ namespace VentaFacil.Forms.Pos
         /// Returns null when the dialog is cancelled. In consult mode Esc also returns null, which
         /// means the item was only looked up.
         /// </summary>
-        public static Producto Elegir(IWin32Window dueno, string texto, bool consulta)
+        public static Producto Elegir(IWin32Window dueno, string texto, bool consulta = false)
         {
             using (FormBuscar f = new FormBuscar(texto, consulta))
             {

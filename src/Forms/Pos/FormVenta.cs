@@ -458,7 +458,7 @@ namespace VentaFacil.Forms.Pos
         {
             Version v = typeof(FormVenta).Assembly.GetName().Version;
             InfoLicencia info = Licencia.Evaluar();
-            string lic = info.Estado == EstadoLicencia.Activada ? "Activada"
+            string lic = info.Estado == EstadoLicencia.Activa ? "Activada"
                 : info.Estado == EstadoLicencia.Prueba ? ("Prueba: " + info.DiasRestantes + " días") : "Vencida";
             Ui.Nota("VentaFácil  " + v.Major + "." + v.Minor + "\nPunto de venta para tiendas.\n\nLicencia: " + lic +
                     "\nDatos: " + Db.Carpeta, "Acerca de VentaFácil");
@@ -835,7 +835,7 @@ namespace VentaFacil.Forms.Pos
             _lblMensaje.Text = t;
             // en otro módulo no hay caja de mensajes: el aviso chico se va solo
             if (_modActivo != 0 && t != "")
-                Tostada.Mostrar(t, mal ? Tono.Mal : Tono.Info);
+                Tostada.Mostrar(t, mal ? Tono.Error : Tono.Info);
         }
 
         private LineaVenta LineaSeleccionada()
