@@ -17,7 +17,7 @@ namespace VentaFacil.Printing {
                 // Accepts a decimal number only when more characters follow it, so a value still
                 // arriving is not read half-finished.
                 while ((DateTime.Now - ini).TotalMilliseconds < 1500) {
-                    buf += sp.ReadExisting();
+                    if (sp.BytesToRead > 0) buf += sp.ReadExisting();
                     var m2 = Regex.Match(buf, @"(\d+[\.,]\d+)");
                     if (m2.Success && buf.Length > m2.Index + m2.Length) return Fmt.ParseDec(m2.Groups[1].Value);
                     System.Threading.Thread.Sleep(100);
