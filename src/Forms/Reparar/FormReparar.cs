@@ -129,7 +129,8 @@ namespace VentaFacil.Forms.Reparar
 
             Seccion("2. Motor de base de datos", delegate
             {
-                Db.Scalar("SELECT 1");
+                // En memoria: probar el motor no debe crear (vacío) ni abrir el archivo de datos.
+                using (var cn = new System.Data.SQLite.SQLiteConnection("Data Source=:memory:")) { cn.Open(); }
                 Agregar("   [OK] Funciona correctamente.");
             });
 
