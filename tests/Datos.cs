@@ -10,11 +10,38 @@ namespace VentaFacil.Tests
     /// <summary>Una carpeta de datos nueva (datos/ junto a las pruebas), como la primera vez que arranca el programa.</summary>
     static class Datos
     {
+        static string _maquina;
+
         public static void Nueva()
         {
             Db.PrepararRutas();
             System.Data.SQLite.SQLiteConnection.ClearAllPools();
             if (Directory.Exists(Db.Carpeta)) Directory.Delete(Db.Carpeta, true);
+            if (Directory.Exists(Maquinas)) Directory.Delete(Maquinas, true);
+            _maquina = null;
+            Abrir();
+        }
+
+        static string Maquinas { get { return Path.Combine(Path.GetDirectoryName(Db.Carpeta), "maquinas"); } }
+
+        /// <summary>
+        /// Otra computadora (la oficina, la tienda): su propia carpeta de datos. La de la que se
+        /// viene se guarda aparte y vuelve intacta cuando se le pide otra vez.
+        /// </summary>
+        public static void Maquina(string nombre)
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            Directory.CreateDirectory(Maquinas);
+            if (_maquina != null) Directory.Move(Db.Carpeta, Path.Combine(Maquinas, _maquina));
+            else Directory.Delete(Db.Carpeta, true);
+            string suya = Path.Combine(Maquinas, nombre);
+            if (Directory.Exists(suya)) Directory.Move(suya, Db.Carpeta);
+            _maquina = nombre;
+            Abrir();
+        }
+
+        static void Abrir()
+        {
             Db.Inicializar();
             Config.Cargar();
             Sesion.Usuario = UsuarioRepo.Validar("admin", "admin");

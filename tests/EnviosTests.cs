@@ -1,0 +1,120 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using VentaFacil.Core;
+using VentaFacil.Data;
+using Xunit;
+
+namespace VentaFacil.Tests
+{
+    /// <summary>Oficina → tienda: el enlace, el envío, su aplicación y el acuse de vuelta, en USB
+    /// (una carpeta) y por el buzón (stubs/buzon, que tests/correr arranca).</summary>
+    public class EnviosTests
+    {
+        static string Carpeta(string nombre)
+        {
+            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
+            if (Directory.Exists(r)) Directory.Delete(r, true);
+            Directory.CreateDirectory(r);
+            return r;
+        }
+
+        /// <summary>La tienda crea el enlace; la oficina, recién instalada, lo toma y cambia el catálogo.</summary>
+        static void Enlazar(string usb)
+        {
+            Datos.Nueva();
+            Datos.Maquina("tienda");
+            Datos.Producto("A1", "ARROZ 1KG", 20m);
+            Datos.Producto("A2", "AZÚCAR 1KG", 30m);
+            string enlace = Path.Combine(usb, "enlace.vfenlace");
+            Assert.Equal(2, Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU"));
+            Assert.True(Envios.EsTienda);
+
+            Datos.Maquina("oficina");
+            Assert.Equal(2, Envios.ConvertirEnOficina(enlace, "secreto123"));
+            Assert.True(Envios.EsOficina);
+            Datos.Producto("B1", "CAFÉ 250 G · MOLIDO", 55.5m, existencia: 10);
+            Producto a1 = ProductoRepo.PorCodigo("A1");
+            a1.Precio = 22.5m;
+            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
+        }
+
+        static void Recibido()
+        {
+            Assert.Equal(22.5m, ProductoRepo.PorCodigo("A1").Precio);
+            Producto b1 = ProductoRepo.PorCodigo("B1");
+            Assert.Equal("CAFÉ 250 G · MOLIDO", b1.Descripcion);
+            Assert.Equal(10m, b1.Existencia);
+        }
+
+        [Fact]
+        public void EnvioYAcuseEnUnaUsb()
+        {
+            string usb = Carpeta("usb");
+            Enlazar(usb);
+            string envio = Envios.Crear(usb, "Administrador");
+
+            Datos.Maquina("tienda");
+            NovedadEnvio n = Envios.Novedad(envio);
+            Assert.Equal(1, n.Num);
+            ResultadoEnvio r = Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
+            Assert.Equal(0, r.Problemas);
+            Recibido();
+            string acuse = Envios.EscribirAcuse(usb);
+
+            Datos.Maquina("oficina");
+            Assert.True(Envios.AcuseNuevo(acuse));
+            Envios.LeerAcuse(acuse);
+            Assert.Equal("APLICADO", Envios.Hechos().Single().Estado);
+        }
+
+        [Fact]
+        public void EnvioPorElBuzonYSuAcuseConLasVentasDeLaTienda()
+        {
+            Enlazar(Carpeta("enlace"));
+            Assert.True(Buzon.Activo);
+            Assert.True(Buzon.Probar());
+            bool enviado;
+            Buzon.MandarEnvio("Administrador", out enviado);
+            Assert.True(enviado);
+
+            Datos.Maquina("tienda");
+            string envio = Buzon.Bajar().Single(x => Envios.Novedad(x) != null);
+            Assert.True(Buzon.EsDelBuzon(envio));
+            Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
+            Recibido();
+            Turno t = TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0);
+            Producto b1 = ProductoRepo.PorCodigo("B1");
+            VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = Config.Actual.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
+                Lineas = new List<LineaVenta> { Datos.Linea(b1, 2) }, Articulos = 2, Subtotal = 111m, Total = 111m, PagoCon = 111m }, Sesion.Usuario.Id);
+            Buzon.Pedir();
+            Buzon.MandarSiHaceFalta();
+
+            Datos.Maquina("oficina");
+            string acuse = Buzon.Bajar().First(Envios.AcuseNuevo);
+            Envios.LeerAcuse(acuse);
+            Assert.Equal("APLICADO", Envios.Hechos().Single().Estado);
+            Assert.Equal(8m, ReporteTienda.Existencia(ProductoRepo.PorCodigo("B1").Id));
+            Assert.Equal(111m, Db.Dec(ReporteTienda.VentasPorDia(System.DateTime.Today, System.DateTime.Today).Rows[0]["total"]));
+        }
+
+        [Fact]
+        public void PerfilDeImportacionGuardadoYLeidoDeNuevo()
+        {
+            string carpeta = Carpeta("perfiles");
+            var mapeo = new Dictionary<CampoZ, string> { { CampoZ.Codigo, "Clave «art»" }, { CampoZ.Descripcion, "Descripción\nlarga" } };
+            PerfilImportacion p = PerfilImportacion.DesdeMapeo("Mi sistema · 2", mapeo, false);
+            File.WriteAllText(Path.Combine(carpeta, PerfilImportacion.ArchivoPara(p.Nombre)), p.ComoJson());
+            File.WriteAllText(Path.Combine(carpeta, "roto.json"), "{\n  \"nombre\": \"x\",\n  \"columnas\": {\n  \"Codigo\" [\"a\"]\n}\n}");
+
+            List<string> problemas;
+            List<PerfilImportacion> perfiles = PerfilImportacion.Cargar(carpeta, out problemas);
+            PerfilImportacion leido = perfiles.Single(x => x.Nombre == "Mi sistema · 2");
+            Assert.Equal(new[] { "Clave «art»" }, leido.Columnas[CampoZ.Codigo]);
+            Assert.Equal(new[] { "Descripción\nlarga" }, leido.Columnas[CampoZ.Descripcion]);
+            Assert.False(leido.SumarAlmacenes);
+            Assert.StartsWith("roto.json: ", problemas.Single());
+            Assert.Contains("línea 4", problemas.Single());
+        }
+    }
+}
