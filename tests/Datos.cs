@@ -15,11 +15,27 @@ namespace VentaFacil.Tests
         public static void Nueva()
         {
             Db.PrepararRutas();
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
-            if (Directory.Exists(Db.Carpeta)) Directory.Delete(Db.Carpeta, true);
-            if (Directory.Exists(Maquinas)) Directory.Delete(Maquinas, true);
+            Quieto(delegate
+            {
+                if (Directory.Exists(Db.Carpeta)) Directory.Delete(Db.Carpeta, true);
+                if (Directory.Exists(Maquinas)) Directory.Delete(Maquinas, true);
+            });
             _maquina = null;
             Abrir();
+        }
+
+        /// <summary>
+        /// Con el respaldo continuo en marcha (lo arranca el inicio del programa), la carpeta de
+        /// datos solo se cambia mientras no está copiando: se toma el mismo candado que él usa.
+        /// </summary>
+        static void Quieto(System.Action cambio)
+        {
+            object candado = typeof(Respaldo).GetField("_cerrojo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            lock (candado)
+            {
+                System.Data.SQLite.SQLiteConnection.ClearAllPools();
+                cambio();
+            }
         }
 
         static string Maquinas { get { return Path.Combine(Path.GetDirectoryName(Db.Carpeta), "maquinas"); } }
@@ -30,12 +46,14 @@ namespace VentaFacil.Tests
         /// </summary>
         public static void Maquina(string nombre)
         {
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
-            Directory.CreateDirectory(Maquinas);
-            if (_maquina != null) Directory.Move(Db.Carpeta, Path.Combine(Maquinas, _maquina));
-            else Directory.Delete(Db.Carpeta, true);
-            string suya = Path.Combine(Maquinas, nombre);
-            if (Directory.Exists(suya)) Directory.Move(suya, Db.Carpeta);
+            Quieto(delegate
+            {
+                Directory.CreateDirectory(Maquinas);
+                if (_maquina != null) Directory.Move(Db.Carpeta, Path.Combine(Maquinas, _maquina));
+                else Directory.Delete(Db.Carpeta, true);
+                string suya = Path.Combine(Maquinas, nombre);
+                if (Directory.Exists(suya)) Directory.Move(suya, Db.Carpeta);
+            });
             _maquina = nombre;
             Abrir();
         }

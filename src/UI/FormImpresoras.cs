@@ -156,8 +156,10 @@ namespace VentaFacil.UI
             if (Elegida() == null) { Ui.Aviso("Elija una impresora de la lista.", "VentaFácil"); return; }
             try
             {
-                _c.ImpresoraRevisada = true;
-                _c.Guardar();
+                // A copy is saved: Guardar makes it Config.Actual, and this form's _c still changes
+                // while it closes (the grid's selection events).
+                var c = _c.Copia(); c.ImpresoraRevisada = true;
+                c.Guardar();
                 DialogResult = DialogResult.OK;
             }
             catch (Exception ex) { Ui.Error(ex, "No se pudo guardar la impresora"); }

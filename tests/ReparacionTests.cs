@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using VentaFacil.Core;
+using VentaFacil.Data;
+using VentaFacil.UI;
+using Xunit;
+
+namespace VentaFacil.Tests
+{
+    /// <summary>El arranque (Program.PrepararDatos) y la herramienta "Reparar VentaFácil".</summary>
+    public class ReparacionTests
+    {
+        [Fact]
+        public void ElArranqueCreaLaBaseCargaLaConfiguracionYRespaldaUnaVezAlDia()
+        {
+            Datos.Nueva();
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            Directory.Delete(Db.Carpeta, true);
+
+            Assert.True(Program.PrepararDatos());
+            Assert.True(File.Exists(Db.Archivo));
+            Assert.Equal("MI NEGOCIO", Config.Actual.NegocioNombre);
+            Assert.NotNull(UsuarioRepo.Validar("admin", "admin"));
+            string hoy = "ventafacil_" + DateTime.Now.ToString("yyyyMMdd") + "_*.db";
+            Assert.Single(Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), hoy));
+
+            Assert.True(Program.PrepararDatos());
+            Assert.Single(Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), hoy));
+        }
+
+        [Fact]
+        public void UnaBaseDanadaAlArrancarSeCambiaPorElUltimoRespaldoBueno()
+        {
+            Datos.Nueva();
+            Datos.Producto("1", "ANTES DEL RESPALDO", 10m);
+            Db.Respaldar();
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            foreach (string f in Directory.GetFiles(Db.Carpeta, "ventafacil.db*")) File.Delete(f);
+            File.WriteAllBytes(Db.Archivo, Enumerable.Range(0, 8192).Select(i => (byte)(i * 7)).ToArray());
+
+            var preguntas = new List<string>();
+            FormMensaje.Interceptar = (texto, titulo) => { preguntas.Add(texto); return true; };
+            try { Assert.True(Program.PrepararDatos()); }
+            finally { FormMensaje.Interceptar = null; }
+
+            Assert.StartsWith("La base de datos no se puede leer.", preguntas.Single());
+            Assert.Equal("ok", Salud.Revisar(Db.Archivo));
+            Assert.NotNull(ProductoRepo.PorCodigo("1"));
+            Assert.Single(Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), "danada_*.db"));
+        }
+
+        [Fact]
+        public void ReinstalarRegistraLosArchivosDeEnvioYRevisaElPrograma()
+        {
+            Assert.Equal("[OK] Archivos completos. Los archivos .vfenvio y .vfacuse abren con VentaFácil.", Instalacion.Reinstalar());
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.vfenvio"))
+                Assert.Equal("VentaFacil.Envio", k.GetValue(""));
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\VentaFacil.Acuse\shell\open\command"))
+                Assert.Equal("\"" + typeof(Instalacion).Assembly.Location + "\" \"%1\"", k.GetValue(""));
+
+            Instalacion.CrearAccesos();
+            string escritorio = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            Assert.Contains("/reparar", File.ReadAllText(Path.Combine(escritorio, "Reparar VentaFácil.lnk")));
+        }
+    }
+}
