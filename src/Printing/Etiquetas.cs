@@ -44,10 +44,12 @@ namespace VentaFacil.Printing
             using (var medidor = new Bitmap(1, 1))
             using (var gm = Graphics.FromImage(medidor))
             {
-                // Twice the line height so the description can wrap onto two lines.
-                int hDesc = (int)Math.Ceiling(fDesc.GetHeight(gm) * 2);
-                int hPrec = (int)Math.Ceiling(fPrec.GetHeight(gm));
-                int hCod = (int)Math.Ceiling(fCod.GetHeight(gm));
+                // Two lines high so the description can wrap. Measured as DrawString lays the text
+                // out: with LineLimit a line taller than its box is dropped (under Mono, the font
+                // height alone leaves the price and the code out).
+                int hDesc = (int)Math.Ceiling(gm.MeasureString("A\nA", fDesc).Height);
+                int hPrec = (int)Math.Ceiling(gm.MeasureString("A", fPrec).Height);
+                int hCod = (int)Math.Ceiling(gm.MeasureString("A", fCod).Height);
                 int altoBarras = 96;
                 // The vertical spacing here must match the y increments below, or the code text is
                 // cut off at the bottom.
