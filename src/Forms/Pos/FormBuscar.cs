@@ -134,10 +134,11 @@ namespace VentaFacil.Forms.Pos
                 return;
             }
 
-            // Código que no existe, o un nombre: lo manda el filtro de escritura.
-            Llenar();
-            // In sell mode Enter on a name takes the first matching row. In consult mode it only
-            // marks the text, so a second Enter accepts.
+            // Código que no existe, o un nombre: lo manda el filtro de escritura. Si la lista ya
+            // es la de este texto no se vuelve a llenar, para no perder la fila elegida con ↑↓.
+            if (txt != _filtrado) Llenar();
+            // In sell mode Enter on a name takes the highlighted row (the first one of a fresh
+            // list). In consult mode it only marks the text, so a second Enter accepts.
             if (_consulta)
             {
                 _ultimoConsultado = txt;
@@ -150,6 +151,7 @@ namespace VentaFacil.Forms.Pos
         }
 
         private List<Producto> _datos = new List<Producto>();
+        private string _filtrado;   // el texto con el que se llenó la lista
 
         private readonly Timer _demora = new Timer { Interval = 250 };
 
@@ -157,6 +159,7 @@ namespace VentaFacil.Forms.Pos
         {
             try
             {
+                _filtrado = _txt.Text.Trim();
                 // An empty filter lists at most 200 products, and a text filter at most 500.
                 _datos = _txt.Text.Trim() == ""
                     ? ProductoRepo.Buscar("", false, 200)
