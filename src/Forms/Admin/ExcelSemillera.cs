@@ -86,6 +86,14 @@ namespace VentaFacil.Forms.Admin
                                 @"SELECT id FROM productos WHERE descripcion=@p0 COLLATE NOCASE
                                    AND (proveedor=@p1 COLLATE NOCASE OR proveedor='') ORDER BY proveedor DESC LIMIT 1",
                                 d.Producto, grupo);
+                            // NOCASE de SQLite solo iguala letras ASCII: un nombre con acento o ñ
+                            // ("CAFÉ" y "Café") se compara aquí, con la misma preferencia.
+                            if (encon == null)
+                                encon = Db.Lista(conn, tx, "SELECT id, descripcion, proveedor FROM productos WHERE LENGTH(descripcion)=LENGTH(@p0) ORDER BY proveedor DESC",
+                                        r => new { Id = Db.L(r, "id"), Nombre = Db.S(r, "descripcion"), Proveedor = Db.S(r, "proveedor") }, d.Producto)
+                                    .Where(x => string.Equals(x.Nombre, d.Producto, StringComparison.OrdinalIgnoreCase)
+                                             && (x.Proveedor == "" || string.Equals(x.Proveedor, grupo, StringComparison.OrdinalIgnoreCase)))
+                                    .Select(x => (object)x.Id).FirstOrDefault();
 
                             Producto p;
                             if (encon != null)
