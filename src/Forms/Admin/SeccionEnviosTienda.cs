@@ -367,6 +367,8 @@ namespace VentaFacil.Forms.Admin
             _grid.Height = 220;
             _grid.SelectionChanged += delegate
             {
+                // Mono clears the selection while it disposes the grids (the detail goes first).
+                if (Disposing || IsDisposed) return;
                 EnvioRecibido e = Elegido();
                 // Shows the detail of the shipment selected in the upper grid.
                 if (e != null) EnvioUtil.Llenar(_det, Envios.Detalle(e.Orden));

@@ -1,0 +1,382 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using VentaFacil.Core;
+using VentaFacil.Data;
+using VentaFacil.Forms.Pos;
+using VentaFacil.Printing;
+using VentaFacil.UI;
+using Xunit;
+
+namespace VentaFacil.Tests
+{
+    /// <summary>
+    /// La tienda y la oficina desde sus pantallas: FormVenta a la vista (F2 Turno, F4 Almacén,
+    /// F6 Ajustes, el aviso de arriba y el buzón que revisa solo), con la carpeta de cada
+    /// computadora (Datos.Maquina), el buzón de stubs/buzon, la cola POS80 y la báscula del pty.
+    /// </summary>
+    public class TiendaTests
+    {
+        static readonly string Salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
+        static List<string> _avisos;
+
+        // ------------------------------------------------------------ las dos computadoras
+
+        static string Carpeta(string nombre)
+        {
+            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
+            if (Directory.Exists(r)) Directory.Delete(r, true);
+            Directory.CreateDirectory(r);
+            return r;
+        }
+
+        /// <summary>La tienda crea el enlace; la oficina, recién instalada, lo toma y cambia el catálogo.</summary>
+        static void Enlazar(string usb)
+        {
+            Datos.Nueva();
+            Datos.Maquina("tienda");
+            Datos.Producto("A1", "ARROZ 1KG", 20m);
+            Datos.Producto("A2", "AZÚCAR 1KG", 30m);
+            string enlace = Path.Combine(usb, "enlace.vfenlace");
+            Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU");
+
+            Datos.Maquina("oficina");
+            Envios.ConvertirEnOficina(enlace, "secreto123");
+            Datos.Producto("B1", "CAFÉ 250 G · MOLIDO", 55.5m, existencia: 10);
+            Producto a1 = ProductoRepo.PorCodigo("A1");
+            a1.Precio = 22.5m;
+            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
+        }
+
+        static void Recibido()
+        {
+            Assert.Equal(22.5m, ProductoRepo.PorCodigo("A1").Precio);
+            Assert.Equal(10m, ProductoRepo.PorCodigo("B1").Existencia);
+        }
+
+        // ------------------------------------------------------------ la caja y sus teclas
+
+        /// <summary>La caja de esta computadora, con la ticketera POS80; cada aviso queda anotado (y se contesta que sí).</summary>
+        static Config Caja(bool internet = true)
+        {
+            Config c = Config.Actual.Copia();
+            c.Impresora = "POS80"; c.ModoImpresion = "ESCPOS"; c.PedirFondoAlAbrir = false; c.EnviosInternet = internet;
+            c.Guardar();
+            _avisos = new List<string>();
+            FormMensaje.Interceptar = (texto, titulo) => { _avisos.Add(texto); return true; };
+            return c;
+        }
+
+        /// <summary>Abre la caja, hace la prueba y la cierra.</summary>
+        static void EnLaCaja(Action<FormVenta> prueba)
+        {
+            var f = new FormVenta();
+            try
+            {
+                f.Show(); Activar(f); Esperar();
+                prueba(f);
+            }
+            finally
+            {
+                FormMensaje.Interceptar = null;
+                // La vigilancia de la USB que arrancó al mostrarse no debe quedar mirando los datos.
+                Hasta(() => Buscando == 0);
+                if (!f.IsDisposed) { Campo(f, "_forzarSalida", true); f.Close(); }
+            }
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr nombre);
+        [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr d);
+        [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr d, string nombre, bool soloSiExiste);
+        [DllImport("libX11.so.6")] static extern int XChangeProperty(IntPtr d, IntPtr w, IntPtr prop, IntPtr tipo, int formato, int modo, ref IntPtr datos, int n);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr d);
+
+        /// <summary>
+        /// Lo que haría el gestor de ventanas (xvfb-run no trae uno): marca la ventana como la
+        /// activa en _NET_ACTIVE_WINDOW. FormVenta solo atiende sus atajos siendo Form.ActiveForm.
+        /// </summary>
+        static void Activar(Form f)
+        {
+            IntPtr d = XOpenDisplay(IntPtr.Zero), w = f.Handle;
+            XChangeProperty(d, XDefaultRootWindow(d), XInternAtom(d, "_NET_ACTIVE_WINDOW", false), (IntPtr)33 /* XA_WINDOW */, 32, 0, ref w, 1);
+            XCloseDisplay(d);
+            for (int i = 0; i < 200 && Form.ActiveForm != f; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.Same(f, Form.ActiveForm);
+        }
+
+        static void Esperar() { for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); } }
+
+        /// <summary>Atiende la pantalla hasta que <paramref name="listo"/> se cumpla (o pasen diez segundos).</summary>
+        static bool Hasta(Func<bool> listo)
+        {
+            for (int i = 0; i < 500 && !listo(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+            return listo();
+        }
+
+        static object Llamar(Control c, string metodo, params object[] args)
+        {
+            return c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+                .First(m => m.Name == metodo && m.GetParameters().Length == args.Length).Invoke(c, args);
+        }
+
+        static Control Enfocado(Form f) { return Pantalla.Todos(f).FirstOrDefault(c => c.Focused) ?? f; }
+
+        /// <summary>Una tecla como la reparte WinForms: primero los atajos (ProcessCmdKey), luego el KeyDown.</summary>
+        static void Tecla(Form f, Keys k)
+        {
+            Control c = Enfocado(f);
+            Message m = Message.Create(c.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero);
+            if ((bool)Llamar(c, "ProcessCmdKey", m, k)) return;
+            if (!(bool)Llamar(c, "IsInputKey", k) && (bool)Llamar(c, "ProcessDialogKey", k)) return;
+            var e = new KeyEventArgs(k);
+            if (f.KeyPreview) Llamar(f, "OnKeyDown", e);
+            if (!e.Handled) Llamar(c, "OnKeyDown", e);
+        }
+
+        static T Campo<T>(object o, string nombre)
+        {
+            return (T)o.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        static void Campo(object o, string nombre, object valor)
+        {
+            o.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, valor);
+        }
+
+        /// <summary>El aviso de arriba de la caja (el de la USB y el del buzón): su texto, o null si no se ve.</summary>
+        static string Aviso(FormVenta f)
+        {
+            return Campo<Panel>(f, "_avisoUsb").Visible ? Campo<Label>(f, "_avisoTexto").Text : null;
+        }
+
+        /// <summary>El diálogo de elegir carpeta (el de Mono): se va a la carpeta en su árbol y acepta.</summary>
+        static Action<Form> ACarpeta(string ruta)
+        {
+            return d =>
+            {
+                TreeView arbol = Pantalla.Todos(d).OfType<TreeView>().Single();
+                arbol.GetType().GetProperty("SelectedPath").SetValue(arbol, ruta);
+                ((Button)d.AcceptButton).PerformClick();
+            };
+        }
+
+        static byte[] Trabajo(Action imprimir)
+        {
+            var antes = new HashSet<string>(Directory.GetFiles(Salida));
+            imprimir();
+            for (int i = 0; i < 100; i++)
+            {
+                string nuevo = Directory.GetFiles(Salida).FirstOrDefault(x => !antes.Contains(x) && x.EndsWith(".prn"));
+                if (nuevo != null) return File.ReadAllBytes(nuevo);
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("La impresora no recibió el trabajo.");
+        }
+
+        // ------------------------------------------------------------ F2 Turno
+
+        [Fact]
+        public void F2RecibirEnvioConOtroArchivoLoAplicaYDejaElAcuseEnLaUsb()
+        {
+            string usb = Carpeta("tienda-usb");
+            Enlazar(usb);
+            string envio = Envios.Crear(usb, "Administrador");
+
+            Datos.Maquina("tienda");
+            Caja(internet: false);
+            EnLaCaja(f =>
+            {
+                Tecla(f, Keys.F2);
+                Pantalla.Responder(() => Tecla(f, Keys.Control | Keys.F6), d =>
+                {
+                    Assert.Equal("Recibir envío de la oficina", d.Text);
+                    Label resumen = Campo<Label>(d, "_resumen");
+                    Assert.True(Hasta(() => resumen.Text != ""));
+                    Assert.Equal("No encontré envíos en ninguna USB. Conéctela y presione «Buscar en USB», o elija «Otro archivo».", resumen.Text);
+                    Pantalla.Responder(() => Pantalla.Oprimir(d, "Otro archivo"), Pantalla.Archivo(envio));
+                    Assert.StartsWith("Envío 1  ·  ", Campo<Label>(d, "_datos").Text);
+                    Assert.Contains(Campo<DataGridView>(d, "_grid").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["c"].Value == "B1");
+                    Pantalla.Oprimir(d, "Aplicar");
+                });
+                Assert.StartsWith("Es el primer envío de la oficina", _avisos[0]);
+                Assert.StartsWith("Envío 1 aplicado:", _avisos[1]);
+                Assert.EndsWith("Se dejó el acuse en la USB, con las ventas y existencias. Regrésela a la oficina.", _avisos[1]);
+                Recibido();
+            });
+            string acuse = Directory.GetFiles(usb, "*.vfacuse").Single();
+
+            Datos.Maquina("oficina");
+            Assert.True(Envios.AcuseNuevo(acuse));
+        }
+
+        // ------------------------------------------------------------ F4 Almacén (tienda)
+
+        [Fact]
+        public void ElReporteALaOficinaSeGuardaEnLaCarpetaQueSeElige()
+        {
+            string usb = Carpeta("tienda-reporte");
+            Enlazar(usb);
+            string envio = Envios.Crear(usb, "Administrador");
+
+            Datos.Maquina("tienda");
+            Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
+            Config c = Caja(internet: false);
+            Turno t = TurnoRepo.Abrir(c.Caja, Sesion.Usuario.Id, 0);
+            VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = c.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
+                Lineas = new List<LineaVenta> { Datos.Linea(ProductoRepo.PorCodigo("B1"), 2) }, Articulos = 2, Subtotal = 111m, Total = 111m, PagoCon = 111m }, Sesion.Usuario.Id);
+            // El árbol del diálogo de Mono parte del escritorio: la carpeta va dentro de la personal.
+            string destino = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "USB");
+            if (Directory.Exists(destino)) Directory.Delete(destino, true);
+            Directory.CreateDirectory(destino);
+            EnLaCaja(f =>
+            {
+                Tecla(f, Keys.F4);
+                Tecla(f, Keys.Control | Keys.F7);
+                Assert.IsType<Forms.Admin.SeccionEnviosTienda>(Campo<ModuloVista>(f, "_modulo").Actual);
+                Pantalla.Responder(() => Pantalla.Oprimir(f, "Guardar reporte"), ACarpeta(destino));
+                Tecla(f, Keys.F1); // y de vuelta a la caja
+            });
+            string acuse = Directory.GetFiles(destino, "*.vfacuse").Single();
+            Assert.Equal("Reporte guardado:\n" + acuse + "\n\nLleve la USB a la oficina.", _avisos.Single());
+
+            Datos.Maquina("oficina");
+            Envios.LeerAcuse(acuse);
+            Assert.Equal("APLICADO", Envios.Hechos().Single().Estado);
+            Assert.Equal(8m, ReporteTienda.Existencia(ProductoRepo.PorCodigo("B1").Id));
+            Assert.Equal(111m, Db.Dec(ReporteTienda.VentasPorDia(DateTime.Today, DateTime.Today).Rows[0]["total"]));
+        }
+
+        // ------------------------------------------------------------ F6 Ajustes
+
+        [Fact]
+        public void EquiposImprimeLaPruebaAbreElCajonYLeeLaBascula()
+        {
+            Datos.Nueva();
+            Config c = Caja();
+            File.WriteAllText(Environment.GetEnvironmentVariable("VF_BASCULA_PESO"), "1.250");
+            EnLaCaja(f =>
+            {
+                Tecla(f, Keys.F6);
+                Tecla(f, Keys.Control | Keys.F2);
+                Control equipos = Campo<ModuloVista>(f, "_modulo").Actual;
+                Assert.IsType<Forms.Admin.SeccionConfig>(equipos);
+
+                string prueba = System.Text.Encoding.GetEncoding(850).GetString(Trabajo(() => Pantalla.Oprimir(f, "Imprimir prueba")));
+                Assert.StartsWith("\x1B@", prueba);
+                Assert.Contains("TICKET DE PRUEBA", prueba);
+                Assert.Contains("Impresora: POS80", prueba);
+                Assert.Equal(Cajon.Pulso(c), Trabajo(() => Pantalla.Oprimir(f, "Probar cajón")));
+
+                TabControl pestanas = Pantalla.Todos(equipos).OfType<TabControl>().Single();
+                pestanas.SelectedTab = pestanas.TabPages.Cast<TabPage>().Single(p => p.Text == "Báscula");
+                Pantalla.Todos(pestanas.SelectedTab).OfType<ComboBox>().First().Text = Environment.GetEnvironmentVariable("VF_BASCULA_PUERTO");
+                Pantalla.Oprimir(f, "Leer peso");
+                Assert.Contains(Pantalla.Todos(pestanas.SelectedTab).OfType<Label>(), l => l.Text == "1.250 kg");
+                Assert.Empty(_avisos);
+            });
+        }
+
+        // ------------------------------------------------------------ fuera de los menús
+
+        static int Buscando { get { return (int)typeof(VigiaUsb).GetField("_buscando", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); } }
+
+        /// <summary>El aviso de Windows de que se conectó (0x8000) o se sacó (0x8004) una unidad (DEV_BROADCAST_HDR de tipo volumen).</summary>
+        static void Unidad(FormVenta f, int evento)
+        {
+            IntPtr hdr = Marshal.AllocHGlobal(12);
+            try
+            {
+                Marshal.WriteInt32(hdr, 0, 12); Marshal.WriteInt32(hdr, 4, 2); Marshal.WriteInt32(hdr, 8, 0);
+                object[] m = { Message.Create(f.Handle, 0x0219 /* WM_DEVICECHANGE */, (IntPtr)evento, hdr) };
+                typeof(FormVenta).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, m);
+            }
+            finally { Marshal.FreeHGlobal(hdr); }
+        }
+
+        /// <summary>
+        /// En Mono DriveInfo nunca da una unidad Removable: la búsqueda que arranca el aviso de
+        /// Windows no encuentra USB. Corre lo demás: el aviso lanza la búsqueda, el hallazgo que
+        /// ella entregaría abre el envío con «Ver envío», y sacar la USB quita el aviso.
+        /// </summary>
+        [Fact]
+        public void ElAvisoDeLaUsbAbreSuEnvioYSeVaAlSacarla()
+        {
+            string usb = Carpeta("tienda-vigia");
+            Enlazar(usb);
+            string envio = Envios.Crear(usb, "Administrador");
+
+            Datos.Maquina("tienda");
+            Caja(internet: false);
+            EnLaCaja(f =>
+            {
+                Assert.True(Hasta(() => Buscando == 0)); // la del arranque
+                Unidad(f, 0x8000);
+                Assert.Equal(1, Buscando);
+                Assert.True(Hasta(() => Buscando == 0));
+                Assert.Null(Aviso(f));
+
+                Llamar(f, "AvisarUsb", new HallazgoUsb { Ruta = envio, Texto = "La USB trae el envío 1 de la oficina (3 cambios)" });
+                Assert.Equal("La USB trae el envío 1 de la oficina (3 cambios)", Aviso(f));
+                Pantalla.Responder(() => Pantalla.Oprimir(f, "Ver envío"), d =>
+                {
+                    Assert.Equal("Recibir envío de la oficina", d.Text);
+                    Assert.True(Hasta(() => Campo<Label>(d, "_datos").Text != ""));
+                    Assert.StartsWith("Envío 1  ·  ", Campo<Label>(d, "_datos").Text);
+                    Pantalla.Oprimir(d, "Cerrar");
+                });
+                Assert.Null(Aviso(f));
+
+                Llamar(f, "AvisarUsb", new HallazgoUsb { Ruta = envio, Texto = "La USB trae el envío 1 de la oficina (3 cambios)" });
+                Unidad(f, 0x8004);
+                Assert.NotNull(Aviso(f)); // sigue ahí: el archivo también
+                File.Delete(envio);
+                Unidad(f, 0x8004);
+                Assert.Null(Aviso(f));
+            });
+        }
+
+        /// <summary>El reloj del buzón (IniciarBuzon) llega a su hora y revisa; se espera lo que pone en pantalla.</summary>
+        static void RevisaElBuzon(FormVenta f, Func<bool> hasta)
+        {
+            Campo<System.Windows.Forms.Timer>(f, "_buzonReloj").Interval = 10;
+            Assert.True(Hasta(hasta));
+        }
+
+        [Fact]
+        public void ElBuzonTraeElEnvioALaTiendaYElAcuseALaOficina()
+        {
+            Enlazar(Carpeta("tienda-buzon"));
+            bool enviado;
+            Buzon.MandarEnvio("Administrador", out enviado);
+            Assert.True(enviado);
+
+            Datos.Maquina("tienda");
+            Caja();
+            EnLaCaja(f =>
+            {
+                RevisaElBuzon(f, () => Aviso(f) != null);
+                Assert.StartsWith("Llegó por internet el envío 1 de la oficina (", Aviso(f));
+                Pantalla.Responder(() => Pantalla.Oprimir(f, "Ver envío"), d =>
+                {
+                    Assert.True(Hasta(() => Campo<Button>(d, "_aplicar").Enabled));
+                    Pantalla.Oprimir(d, "Aplicar");
+                });
+                Assert.EndsWith("La oficina ya tiene el aviso por internet, con las ventas y existencias.", _avisos.Last());
+                Recibido();
+            });
+
+            Datos.Maquina("oficina");
+            Caja();
+            EnLaCaja(f =>
+            {
+                RevisaElBuzon(f, () => _avisos.Contains("La tienda mandó su reporte por internet"));
+                Assert.Equal("APLICADO", Envios.Hechos().Single().Estado);
+            });
+        }
+    }
+}
