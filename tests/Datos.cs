@@ -17,16 +17,17 @@ namespace VentaFacil.Tests
             Db.PrepararRutas();
             Quieto(delegate
             {
-                if (Directory.Exists(Db.Carpeta)) Directory.Delete(Db.Carpeta, true);
-                if (Directory.Exists(Maquinas)) Directory.Delete(Maquinas, true);
+                Borrar(Db.Carpeta);
+                Borrar(Maquinas);
             });
             _maquina = null;
-            Abrir();
         }
 
         /// <summary>
         /// Con el respaldo continuo en marcha (lo arranca el inicio del programa), la carpeta de
-        /// datos solo se cambia mientras no está copiando: se toma el mismo candado que él usa.
+        /// datos solo se cambia mientras no está copiando: se toma el mismo candado que él usa, y
+        /// la base queda creada antes de soltarlo (una copia pendiente que abriera la base antes
+        /// la dejaría vacía, sin los datos iniciales).
         /// </summary>
         static void Quieto(System.Action cambio)
         {
@@ -35,6 +36,20 @@ namespace VentaFacil.Tests
             {
                 System.Data.SQLite.SQLiteConnection.ClearAllPools();
                 cambio();
+                Db.Inicializar();
+            }
+            Config.Cargar();
+            Sesion.Usuario = UsuarioRepo.Validar("admin", "admin");
+        }
+
+        /// <summary>Un hilo de fondo de la prueba anterior (la bitácora, el buzón) puede estar
+        /// escribiendo todavía ahí: se reintenta.</summary>
+        static void Borrar(string carpeta)
+        {
+            for (int i = 0; Directory.Exists(carpeta); i++)
+            {
+                try { Directory.Delete(carpeta, true); }
+                catch (IOException) when (i < 50) { System.Threading.Thread.Sleep(100); }
             }
         }
 
@@ -50,19 +65,11 @@ namespace VentaFacil.Tests
             {
                 Directory.CreateDirectory(Maquinas);
                 if (_maquina != null) Directory.Move(Db.Carpeta, Path.Combine(Maquinas, _maquina));
-                else Directory.Delete(Db.Carpeta, true);
+                else Borrar(Db.Carpeta);
                 string suya = Path.Combine(Maquinas, nombre);
                 if (Directory.Exists(suya)) Directory.Move(suya, Db.Carpeta);
+                _maquina = nombre;
             });
-            _maquina = nombre;
-            Abrir();
-        }
-
-        static void Abrir()
-        {
-            Db.Inicializar();
-            Config.Cargar();
-            Sesion.Usuario = UsuarioRepo.Validar("admin", "admin");
         }
 
         public static Producto Producto(string codigo, string nombre, decimal precio, bool granel = false, decimal existencia = 10)

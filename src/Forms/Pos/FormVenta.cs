@@ -497,7 +497,8 @@ namespace VentaFacil.Forms.Pos
         {
             // Si este formulario no es el que está en primer plano (pasa cuando se usan M+ / M- / M*
             // en la calculadora de Windows), descarta el comando para que no disparen la operación de caja.
-            if (Form.ActiveForm != this)
+            // Sin gestor de ventanas (Mono bajo Xvfb) ActiveForm queda en null: vale tener el foco.
+            if (Form.ActiveForm != this && !ContainsFocus)
                 return base.ProcessCmdKey(ref msg, keyData);
 
             // Bit 29 en WM_SYSKEYDOWN = ALT físico: la calculadora simula el ALT+M con un evento

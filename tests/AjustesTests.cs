@@ -1,0 +1,672 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using VentaFacil.Core;
+using VentaFacil.Data;
+using VentaFacil.Forms.Admin;
+using VentaFacil.Forms.Pos;
+using VentaFacil.UI;
+using Xunit;
+
+namespace VentaFacil.Tests
+{
+    /// <summary>F5 Resultados, F6 Ajustes, el almacén de la oficina y el arranque (asistente, aviso de
+    /// versión): cada sección en una ventana, como la pone FormVenta, manejada con sus botones.</summary>
+    public class AjustesTests
+    {
+        static readonly string Salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
+
+        static string Carpeta(string nombre)
+        {
+            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", "ajustes", nombre);
+            if (Directory.Exists(r)) Directory.Delete(r, true);
+            Directory.CreateDirectory(r);
+            return r;
+        }
+
+        /// <summary>Cada aviso y pregunta, contestada que sí.</summary>
+        static List<string> Avisos()
+        {
+            var avisos = new List<string>();
+            FormMensaje.Interceptar = (texto, titulo) => { avisos.Add(texto); return true; };
+            return avisos;
+        }
+
+        /// <summary>La sección en una ventana propia mientras corre <paramref name="accion"/>.</summary>
+        static void Hospedar(Control seccion, Action<Form> accion)
+        {
+            using (var f = new Form { Width = 1200, Height = 760 })
+            {
+                seccion.Dock = DockStyle.Fill;
+                f.Controls.Add(seccion);
+                Pantalla.Responder(() => f.ShowDialog(), d => { Application.DoEvents(); accion(d); d.Close(); });
+            }
+        }
+
+        /// <summary>Un módulo con sus vistas, como FormVenta.IrAModulo lo arma; muestra la vista <paramref name="vista"/> (Ctrl+F1 = 1).</summary>
+        static void Modulo(ModuloVista m, int vista, Action<Form> accion)
+        {
+            Hospedar(m, f => { m.Construir(); m.Atajo(vista); Application.DoEvents(); accion(f); });
+        }
+
+        /// <summary>La tabla que muestra la sección.</summary>
+        static DataTable Ver(Control seccion)
+        {
+            DataTable t = null;
+            Hospedar(seccion, f => t = (DataTable)Pantalla.Todos(f).OfType<DataGridView>().First().DataSource);
+            return t;
+        }
+
+        static bool Se(Form f, string etiqueta) { return Pantalla.Todos(f).OfType<Label>().Any(l => l.Text == etiqueta); }
+
+        static CheckBox Casilla(Form f, string texto) { return Pantalla.Todos(f).OfType<CheckBox>().First(c => c.Text.StartsWith(texto)); }
+
+        static Action<Form> Escribir(string texto)
+        {
+            return d => { Pantalla.Caja(d, 0).Text = texto; Pantalla.Oprimir(d, "Aceptar"); };
+        }
+
+        /// <summary>El diálogo de elegir carpeta de Mono (un árbol, sin caja de texto): la deja elegida y acepta.</summary>
+        static Action<Form> ElegirCarpeta(string ruta)
+        {
+            return f =>
+            {
+                TreeView arbol = Pantalla.Todos(f).OfType<TreeView>().Single();
+                object dialogo = arbol.GetType().GetField("parentDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(arbol);
+                typeof(FolderBrowserDialog).GetField("selectedPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dialogo, ruta);
+                ((Button)f.AcceptButton).PerformClick();
+            };
+        }
+
+        static void DobleClic(DataGridView g, int fila)
+        {
+            g.CurrentCell = g.Rows[fila].Cells[0];
+            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(g, new object[] { new DataGridViewCellEventArgs(0, fila) });
+        }
+
+        /// <summary>Lo que imprime <paramref name="imprimir"/> en la cola POS80 (stubs/impresora).</summary>
+        static string Trabajo(Action imprimir)
+        {
+            var antes = new HashSet<string>(Directory.GetFiles(Salida));
+            imprimir();
+            for (int i = 0; i < 100; i++)
+            {
+                string nuevo = Directory.GetFiles(Salida).FirstOrDefault(f => !antes.Contains(f) && f.EndsWith(".prn"));
+                if (nuevo != null) return Encoding.GetEncoding(850).GetString(File.ReadAllBytes(nuevo));
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("La impresora no recibió el trabajo.");
+        }
+
+        static long Vender(Turno t, Producto p, decimal cantidad)
+        {
+            decimal total = cantidad * p.Precio;
+            return VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = t.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
+                Lineas = new List<LineaVenta> { Datos.Linea(p, cantidad) }, Articulos = cantidad, Subtotal = total, Total = total, PagoCon = total }, Sesion.Usuario.Id);
+        }
+
+        /// <summary>La tienda (A1, A2) crea el enlace, la oficina lo toma y cambia el precio de A1.</summary>
+        static void Enlazar(string usb)
+        {
+            Datos.Nueva();
+            Datos.Maquina("tienda");
+            Datos.Producto("A1", "ARROZ 1KG", 20m);
+            Datos.Producto("A2", "AZÚCAR 1KG", 30m);
+            string enlace = Path.Combine(usb, "enlace.vfenlace");
+            Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU");
+            Datos.Maquina("oficina");
+            Envios.ConvertirEnOficina(enlace, "secreto123");
+            SeccionMercancia.Olvidar();
+            Producto a1 = ProductoRepo.PorCodigo("A1");
+            a1.Precio = 22.5m;
+            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
+        }
+
+        // ------------------------------------------------------------------ arranque
+
+        /// <summary>Como Program.Main después de entrar, cuando PrimeraVez.HayQuePreguntar: el aviso,
+        /// el asistente si se pide configurar, y la versión queda vista.</summary>
+        static void Avisar(string version, params Action<Form>[] respuestas)
+        {
+            Pantalla.Responder(() =>
+            {
+                using (var f = new FormActualizado(version))
+                    if (f.ShowDialog() == DialogResult.Yes)
+                        using (var a = new FormAsistente(false)) a.ShowDialog();
+            }, respuestas);
+            PrimeraVez.MarcarVista(version);
+        }
+
+        [Fact]
+        public void ElAvisoDeActualizadoSaleUnaVezPorVersionYSoloAlAdministrador()
+        {
+            Datos.Nueva();
+            Datos.Producto("1", "ARROZ", 20m);
+            var avisos = Avisos();
+            try
+            {
+                Assert.False(PrimeraVez.EsInstalacionNueva());
+                Assert.True(PrimeraVez.HayQuePreguntar("2.5", Sesion.Usuario));
+                Avisar("2.5", f =>
+                {
+                    Assert.Contains(Pantalla.Todos(f).OfType<FilaRevision>(), r => r.Text == "Falta crear el usuario de la cajera");
+                    Pantalla.Oprimir(f, "No configurar, entrar");
+                });
+                Assert.False(PrimeraVez.HayQuePreguntar("2.5", Sesion.Usuario));
+
+                UsuarioRepo.Guardar(new Usuario { Login = "ana", Nombre = "Ana", Rol = "CAJERO", Activo = true }, "1234");
+                Assert.False(PrimeraVez.HayQuePreguntar("2.6", UsuarioRepo.Validar("ana", "1234")));
+                Assert.True(PrimeraVez.HayQuePreguntar("2.6", Sesion.Usuario));
+                // «Configurar» abre el asistente; cerrarlo pregunta si se deja para después.
+                Avisar("2.6", f => Pantalla.Oprimir(f, "Configurar"), f => Pantalla.Oprimir(f, "Cerrar, seguir después"));
+                Assert.StartsWith("¿Dejar la configuración para después?", avisos.Single());
+                Assert.False(PrimeraVez.HayQuePreguntar("2.6", Sesion.Usuario));
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        [Fact]
+        public void ElAsistenteDeLaPrimeraVezGuardaCuentaNegocioCajeraYRespaldos()
+        {
+            Datos.Nueva();
+            var avisos = Avisos();
+            string respaldos = Carpeta("respaldos-asistente");
+            try
+            {
+                Assert.True(PrimeraVez.EsInstalacionNueva());
+                using (var asistente = new FormAsistente(true))
+                {
+                    Pantalla.Responder(() => asistente.ShowDialog(), f =>
+                    {
+                        Application.DoEvents();
+                        Pantalla.Oprimir(f, "Siguiente");
+                        Pantalla.Caja(f, 0).Text = "dueña";
+                        Pantalla.Caja(f, 1).Text = "Rosa Pérez";
+                        Pantalla.Caja(f, 2).Text = Pantalla.Caja(f, 3).Text = "Rosa.2026";
+                        Pantalla.Oprimir(f, "Siguiente");
+                        Pantalla.Caja(f, 0).Text = "ABARROTES ÑU";
+                        Pantalla.Oprimir(f, "Siguiente");
+                        Pantalla.Responder(() => Pantalla.Oprimir(f, "Nuevo"), u =>
+                        {
+                            Pantalla.Caja(u, 0).Text = "ana";
+                            Pantalla.Caja(u, 1).Text = "Ana López";
+                            Pantalla.Caja(u, 2).Text = Pantalla.Caja(u, 3).Text = "1234";
+                            Pantalla.Oprimir(u, "Guardar");
+                        });
+                        Pantalla.Oprimir(f, "Siguiente");
+                        Pantalla.Responder(() => Pantalla.Oprimir(f, "Cambiar"), ElegirCarpeta(respaldos));
+                        // Lo demás se puede dejar como está, hasta «Terminar».
+                        for (int i = 0; i < 10 && asistente.Visible; i++)
+                            Pantalla.Todos(f).OfType<Button>().First(b => b.Text == "Siguiente" || b.Text == "Terminar").PerformClick();
+                    });
+                    Assert.True(asistente.Terminado);
+                }
+                Assert.Empty(avisos);
+                Assert.Equal("ABARROTES ÑU", Config.Actual.NegocioNombre);
+                Assert.Equal(respaldos, Config.Actual.CarpetaRespaldo);
+                Assert.Null(UsuarioRepo.Validar("admin", "admin"));
+                Assert.True(UsuarioRepo.Validar("dueña", "Rosa.2026").EsAdmin);
+                Usuario ana = UsuarioRepo.Validar("ana", "1234");
+                Assert.Equal("Cajero", Permisos.PerfilDe(ana, Config.Actual.CajeroPuedeCancelar));
+                Assert.False(PrimeraVez.EsInstalacionNueva());
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        [Fact]
+        public void LaImpresoraPOS80SeDetectaYQuedaGuardadaAlAceptar()
+        {
+            Datos.Nueva();
+            bool aceptada = Pantalla.Responder(() => FormImpresoras.Configurar(null, false), f =>
+            {
+                Application.DoEvents();
+                DataGridView lista = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                Assert.Equal("POS80", lista.CurrentRow.Cells[0].Value);
+                Pantalla.Oprimir(f, "Aceptar");
+            });
+            Assert.True(aceptada);
+            Config.Cargar();
+            Assert.Equal("POS80", Config.Actual.Impresora);
+            Assert.True(Config.Actual.ImpresoraRevisada);
+            Assert.Equal(80, Config.Actual.AnchoTicket);
+        }
+
+        // ------------------------------------------------------------------ F4 Almacén de la oficina
+
+        [Fact]
+        public void LaMercanciaQueLlegaSeCapturaSeCargaDeUnCsvYQuedaParaElEnvio()
+        {
+            Enlazar(Carpeta("enlace-mercancia"));
+            string csv = Path.Combine(Carpeta("mercancia"), "factura.csv");
+            File.WriteAllText(csv, "CÓDIGO,CANTIDAD,COSTO\nA2,12,14.50\nZZ9,3,\n");
+            var avisos = Avisos();
+            try
+            {
+                Hospedar(new SeccionMercancia(), f =>
+                {
+                    // Cajas: factura, código, cantidad, costo.
+                    Pantalla.Caja(f, 1).Text = "A1";
+                    Pantalla.Caja(f, 2).Text = "5";
+                    Pantalla.Oprimir(f, "Agregar");
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Cargar Excel"), Pantalla.Archivo(csv));
+                    DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                    Assert.Equal(new[] { "+5", "+12" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["cantidad"].Value));
+                    Pantalla.Caja(f, 0).Text = "FACTURA 881";
+                    Pantalla.Oprimir(f, "Guardar para el envío");
+                    Assert.Equal(0, g.Rows.Count);
+                });
+                Assert.Equal("1 renglones cargados. Revíselos y presione «Guardar para el envío».\n\nNo se cargaron 1:\nZZ9 (no existe)", avisos[0]);
+                List<LineaEnvio> entradas = Envios.VistaPendientes().Lineas.Where(l => l.Tipo == "Entrada").ToList();
+                Assert.Equal(new[] { "A1", "A2" }, entradas.Select(l => l.Codigo).OrderBy(c => c));
+                Assert.Equal(17m, entradas.Sum(l => l.Cantidad));
+                Assert.All(entradas, l => Assert.Contains("FACTURA 881", l.Nota));
+                Assert.Equal(14.5m, ProductoRepo.PorCodigo("A2").Costo);
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        [Fact]
+        public void ElHistorialDeEnviosVuelveAEnviarYGuardaEnUsb()
+        {
+            Enlazar(Carpeta("enlace-historial"));
+            bool enviado;
+            string archivo = Buzon.MandarEnvio("Administrador", out enviado);
+            Assert.True(enviado);
+            Datos.Maquina("tienda");
+            Envios.Aplicar(Buzon.Bajar().Single(x => Envios.Novedad(x) != null), Sesion.Usuario.Id, "Administrador");
+            Assert.True(Buzon.MandarAcuse());
+            Datos.Maquina("oficina");
+            Envios.LeerAcuse(Buzon.Bajar().First(Envios.AcuseNuevo));
+
+            string usb = Carpeta("usb-historial");
+            var avisos = Avisos();
+            try
+            {
+                Hospedar(new SeccionEnviosOficina(), f =>
+                {
+                    Assert.True(Se(f, "No hay nada por enviar."));
+                    Pantalla.Todos(f).OfType<TabControl>().Single().SelectedIndex = 1;
+                    DataGridView historial = Pantalla.Todos(f).OfType<DataGridView>().Last();
+                    Assert.StartsWith("Aplicado ", (string)historial.Rows[0].Cells["e"].Value);
+                    historial.CurrentCell = historial.Rows[0].Cells[0];
+                    Pantalla.Oprimir(f, "Volver a enviar desde este");
+                    Assert.False(Se(f, "No hay nada por enviar."));
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Guardar en USB"), ElegirCarpeta(usb));
+                });
+                Assert.StartsWith("Se volverá a incluir en el próximo envío todo desde el envío 1.", avisos[0]);
+                Assert.Equal("Envío 1 guardado en la USB", avisos[1]);
+                Assert.Equal(File.ReadAllBytes(archivo), File.ReadAllBytes(Path.Combine(usb, Path.GetFileName(archivo))));
+                long pendientes, yaEnviados;
+                Envios.ContarPendientes(out pendientes, out yaEnviados);
+                Assert.Equal(1, pendientes);
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        // ------------------------------------------------------------------ F5 Resultados
+
+        /// <summary>Dos ventas en el turno abierto; los tickets salen por la cola POS80.</summary>
+        static Turno Vendido()
+        {
+            Datos.Nueva();
+            Config c = Config.Actual.Copia();
+            c.Impresora = "POS80"; c.ModoImpresion = "ESCPOS";
+            c.Guardar();
+            Turno t = TurnoRepo.Abrir(c.Caja, Sesion.Usuario.Id, 100m);
+            Vender(t, Datos.Producto("77", "JABÓN ZOTE", 15.5m), 2);
+            Vender(t, Datos.Producto("A1", "ARROZ 1KG", 22m), 1);
+            return t;
+        }
+
+        static ModuloVista Resultados()
+        {
+            var m = new ModuloVista("Resultados", "ventas y reportes");
+            SeccionReportes.AgregarVistas(m);
+            return m;
+        }
+
+        [Fact]
+        public void ElReporteDeVentasPorDiaMuestraElDiaYSeImprime()
+        {
+            Vendido();
+            Modulo(Resultados(), 1, f =>
+            {
+                DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                Assert.Equal(2L, g.Rows[0].Cells["Tickets"].Value);
+                Assert.Equal(53m, Db.Dec(g.Rows[0].Cells["Total"].Value));
+                Assert.True(Se(f, "1 renglones   ·   Total: $53.00   ·   Costo: $26.50   ·   Ganancia: $26.50"));
+                string ticket = Trabajo(() => Pantalla.Oprimir(f, "Imprimir"));
+                Assert.Contains("VENTAS POR DÍA", ticket);
+                Assert.Matches(@"Total Total:\s+\$53\.00", ticket);
+            });
+        }
+
+        [Fact]
+        public void ElDetalleDeUnTicketLoReimprimeYLoCancela()
+        {
+            Vendido();
+            var avisos = Avisos();
+            try
+            {
+                Modulo(Resultados(), 2, f =>
+                {
+                    DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                    int fila = g.Rows.Cast<DataGridViewRow>().Single(r => Db.Dec(r.Cells["Total"].Value) == 31m).Index;
+                    string reimpreso = null, comprobante = null;
+                    Pantalla.Responder(() => DobleClic(g, fila), d =>
+                    {
+                        Assert.Contains("JABÓN ZOTE", Pantalla.Caja(d, 0).Text);
+                        reimpreso = Trabajo(() => Pantalla.Oprimir(d, "Reimprimir"));
+                        comprobante = Trabajo(() => Pantalla.Oprimir(d, "Cancelar ticket"));
+                    });
+                    Assert.Contains("*** REIMPRESION ***", reimpreso);
+                    Assert.Contains("JABÓN ZOTE", reimpreso);
+                    Assert.Contains("CANCELACION DE TICKET", comprobante);
+                    Assert.Equal("CANCELADA", g.Rows.Cast<DataGridViewRow>().Single(r => Db.Dec(r.Cells["Total"].Value) == 31m).Cells["Estado"].Value);
+                });
+                Assert.StartsWith("¿Cancelar el ticket ", avisos[0]);
+                Assert.Equal(10m, ProductoRepo.PorCodigo("77").Existencia);
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        [Fact]
+        public void ElDetalleDeUnCorteZSeReimprimeIgualQueEnPantalla()
+        {
+            Turno t = Vendido();
+            TurnoRepo.Cerrar(t.Id, Sesion.Usuario.Id, 153m);
+            Modulo(Resultados(), 7, f =>
+            {
+                DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                Assert.Equal(t.Id, Convert.ToInt64(g.Rows[0].Cells["Turno"].Value));
+                Pantalla.Responder(() => DobleClic(g, 0), d =>
+                {
+                    string pantalla = Pantalla.Caja(d, 0).Text;
+                    Assert.Contains("CORTE DE CAJA (Z)", pantalla);
+                    Assert.Matches(@"VENTAS NETAS:\s+\$53\.00", pantalla);
+                    string impreso = Trabajo(() => Pantalla.Oprimir(d, "Reimprimir"));
+                    Assert.Contains("CORTE DE CAJA (Z)", impreso);
+                    Assert.Matches(@"VENTAS NETAS:\s+\$53\.00", impreso);
+                    Pantalla.Oprimir(d, "Cerrar");
+                });
+            });
+        }
+
+        // ------------------------------------------------------------------ F5 Resultados de la oficina
+
+        /// <summary>La tienda recibe el envío, vende 3 de A2, hace su corte Z, sube el precio de A2 por su
+        /// cuenta y manda el acuse con su reporte, que la oficina lee.</summary>
+        static void TiendaReporto()
+        {
+            string usb = Carpeta("usb-reporte");
+            Enlazar(usb);
+            string envio = Envios.Crear(usb, "Administrador");
+            Datos.Maquina("tienda");
+            Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
+            Turno t = TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0);
+            Producto a2 = ProductoRepo.PorCodigo("A2");
+            Vender(t, a2, 3);
+            TurnoRepo.Cerrar(t.Id, Sesion.Usuario.Id, 90m);
+            a2.Precio = 32m;
+            ProductoRepo.Guardar(a2, Sesion.Usuario.Id);
+            string acuse = Envios.EscribirAcuse(usb);
+            Datos.Maquina("oficina");
+            Envios.LeerAcuse(acuse);
+        }
+
+        [Fact]
+        public void LaOficinaVeLasVentasLoMasVendidoYLosCortesDeLaTienda()
+        {
+            TiendaReporto();
+            // Las vistas como FormVenta las pone en F5 en la oficina.
+            DataTable dias = Ver(new SeccionTiendaRango("Ventas de la tienda por día", "tienda_ventas", ReporteTienda.VentasPorDia, "Total", "Total", "Costo", "Ganancia", "Efectivo", "Descuentos"));
+            Assert.Equal(1L, dias.Rows[0]["Tickets"]);
+            Assert.Equal(90m, Db.Dec(dias.Rows[0]["Total"]));
+            DataTable vendidos = Ver(new SeccionTiendaRango("Productos vendidos en la tienda", "tienda_vendidos", ReporteTienda.ProductosVendidos, "Importe", "Importe", "Ganancia"));
+            Assert.Equal("A2", vendidos.Rows.Cast<DataRow>().Single()["Codigo"]);
+            Assert.Equal(3m, Db.Dec(vendidos.Rows[0]["Cantidad"]));
+            DataTable cortes = Ver(new SeccionTiendaRango("Cortes de la tienda", "tienda_cortes", ReporteTienda.Cortes, "Ventas", "Ventas", "Esperado", "Declarado", "Diferencia"));
+            Assert.Equal(90m, Db.Dec(cortes.Rows.Cast<DataRow>().Single()["Ventas"]));
+            Assert.Equal(0m, Db.Dec(cortes.Rows[0]["Diferencia"]));
+        }
+
+        [Fact]
+        public void LaOficinaVeLasExistenciasDeLaTienda()
+        {
+            TiendaReporto();
+            DataTable existencias = Ver(new SeccionTiendaExistencias());
+            var porCodigo = existencias.Rows.Cast<DataRow>().ToDictionary(r => (string)r["Codigo"], r => Db.Dec(r["Existencia"]));
+            Assert.Equal(10m, porCodigo["A1"]);
+            Assert.Equal(7m, porCodigo["A2"]);
+        }
+
+        [Fact]
+        public void UnPrecioDistintoEnLaTiendaSeCorrigeConLoDeLaTienda()
+        {
+            TiendaReporto();
+            var avisos = Avisos();
+            try
+            {
+                Hospedar(new SeccionTiendaDiferencias(), f =>
+                {
+                    DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                    Func<DataGridViewRow> precioA2 = () => g.Rows.Cast<DataGridViewRow>()
+                        .SingleOrDefault(r => ((DiferenciaTienda)r.Tag).Codigo == "A2" && ((DiferenciaTienda)r.Tag).Campo == "precio");
+                    DataGridViewRow fila = precioA2();
+                    Assert.Equal(new object[] { "$30.00", "$32.00" }, new[] { fila.Cells["o"].Value, fila.Cells["s"].Value });
+                    g.ClearSelection();
+                    fila.Selected = true;
+                    Pantalla.Oprimir(f, "Usar lo de la tienda");
+                    Assert.Null(precioA2());
+                });
+                Assert.StartsWith("La oficina se quedará con lo de la tienda", avisos.Single());
+                Assert.Equal(32m, ProductoRepo.PorCodigo("A2").Precio);
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        // ------------------------------------------------------------------ F6 Ajustes
+
+        [Fact]
+        public void LosDatosDelNegocioYLaFormaDeTrabajarSeGuardan()
+        {
+            Datos.Nueva();
+            var avisos = Avisos();
+            try
+            {
+                Hospedar(new SeccionConfig(false), f =>
+                {
+                    Pantalla.Caja(f, 0).Text = "  ";
+                    Pantalla.Oprimir(f, "Guardar cambios");
+                    Assert.Equal("Escriba el nombre del negocio (pestaña Negocio).", avisos.Single());
+                    // Cajas de la pestaña Negocio: nombre, dirección, teléfono, RFC, encabezado, pie.
+                    Pantalla.Caja(f, 0).Text = "ABARROTES ÑU ";
+                    Pantalla.Caja(f, 2).Text = "555-0101";
+                    Pantalla.Caja(f, 5).Text = "¡Gracias por su compra!";
+                    Casilla(f, "Pedir fondo de caja").Checked = false;
+                    Casilla(f, "Los cajeros pueden cancelar").Checked = true;
+                    Pantalla.Oprimir(f, "Guardar cambios");
+                });
+                Assert.Equal("Configuración guardada", avisos.Last());
+                Config.Cargar();
+                Assert.Equal("ABARROTES ÑU", Config.Actual.NegocioNombre);
+                Assert.Equal("555-0101", Config.Actual.NegocioTelefono);
+                Assert.Equal("¡Gracias por su compra!", Config.Actual.TicketPie);
+                Assert.False(Config.Actual.PedirFondoAlAbrir);
+                Assert.True(Config.Actual.CajeroPuedeCancelar);
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        static bool PuedeEntrar(int modulo)
+        {
+            return (bool)typeof(FormVenta).GetMethod("PuedeEntrar", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { modulo });
+        }
+
+        [Fact]
+        public void UnaCajeraNuevaNoEntraAAjustesYElAdministradorCambiaSuContrasena()
+        {
+            Datos.Nueva();
+            var avisos = Avisos();
+            try
+            {
+                Hospedar(new SeccionUsuarios(), f =>
+                {
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Nuevo"), u =>
+                    {
+                        Assert.Equal("Cajero", Pantalla.Todos(u).OfType<ComboBox>().Single().SelectedItem);
+                        Pantalla.Caja(u, 0).Text = "ana";
+                        Pantalla.Caja(u, 1).Text = "Ana López";
+                        Pantalla.Caja(u, 2).Text = Pantalla.Caja(u, 3).Text = "1234";
+                        Pantalla.Oprimir(u, "Guardar");
+                    });
+                    DataGridViewRow fila = Pantalla.Todos(f).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["usuario"].Value == "ana");
+                    Assert.Equal("Cajero", fila.Cells["rol"].Value);
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Mi contraseña"), Escribir("admin"), Escribir("Nueva.2026"), Escribir("Nueva.2026"));
+                });
+                Assert.Equal("Contraseña cambiada", avisos.Single());
+                Assert.Null(UsuarioRepo.Validar("admin", "admin"));
+                Assert.NotNull(UsuarioRepo.Validar("admin", "Nueva.2026"));
+
+                Sesion.Usuario = UsuarioRepo.Validar("ana", "1234");
+                Assert.True(PuedeEntrar(1));
+                Assert.False(PuedeEntrar(5));
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        static string Producto(string archivo)
+        {
+            using (var cn = new System.Data.SQLite.SQLiteConnection("Data Source=" + archivo + ";Version=3;"))
+            {
+                cn.Open();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand("SELECT group_concat(descripcion, ',') FROM productos", cn))
+                    return Convert.ToString(cmd.ExecuteScalar());
+            }
+        }
+
+        [Fact]
+        public void RespaldarAhoraYAUnaUsbDejaCopiasBuenas()
+        {
+            Datos.Nueva();
+            Datos.Producto("1", "ARROZ", 20m);
+            string usb = Carpeta("usb-respaldo");
+            var avisos = Avisos();
+            try
+            {
+                Hospedar(new SeccionRespaldos(), f =>
+                {
+                    Pantalla.Oprimir(f, "Respaldar ahora");
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Respaldar a USB"), ElegirCarpeta(usb));
+                    // El Explorador (stubs/escritorio, en el PATH de tests/correr) anota la carpeta que abrió.
+                    Pantalla.Oprimir(f, "Carpeta de datos");
+                });
+                string escritorio = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "escritorio.log");
+                for (int i = 0; i < 50 && !File.Exists(escritorio); i++) System.Threading.Thread.Sleep(100);
+                Assert.StartsWith("abrir " + Db.Carpeta + ": ", File.ReadAllLines(escritorio).Last());
+                Assert.Equal(2, avisos.Count);
+                Assert.All(avisos, a => Assert.StartsWith("Respaldo creado:\n", a));
+                string[] copias = avisos.Select(a => a.Substring("Respaldo creado:\n".Length)).ToArray();
+                Assert.Equal(Path.Combine(Db.Carpeta, "respaldos"), Path.GetDirectoryName(copias[0]));
+                Assert.Equal(usb, Path.GetDirectoryName(copias[1]));
+                Assert.All(copias, c => Assert.Equal("ok", Salud.Revisar(c)));
+                Assert.All(copias, c => Assert.Equal("ARROZ", Producto(c)));
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        [Fact]
+        public void RestaurarUnRespaldoDevuelveSusDatosYPideCerrarElPrograma()
+        {
+            Datos.Nueva();
+            Datos.Producto("1", "ANTES", 10m);
+            string respaldo = Db.Respaldar(Carpeta("respaldo-restaurar"));
+            Datos.Producto("2", "DESPUÉS", 10m);
+            var avisos = Avisos();
+            var salidas = new List<CloseReason>();
+            try
+            {
+                Hospedar(new SeccionRespaldos(), f =>
+                {
+                    // Application.Exit pregunta primero a cada ventana: ésta lo anota y no deja salir.
+                    f.FormClosing += (s, e) => { if (e.CloseReason == CloseReason.ApplicationExitCall) { salidas.Add(e.CloseReason); e.Cancel = true; } };
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Restaurar respaldo"), Pantalla.Archivo(respaldo), Escribir("RESTAURAR"));
+                });
+                Assert.Single(salidas);
+                Assert.Equal("Respaldo restaurado.\n\nEl programa se cerrará. Vuelva a abrirlo.", avisos.Last());
+                Assert.NotNull(ProductoRepo.PorCodigo("1"));
+                Assert.Null(ProductoRepo.PorCodigo("2"));
+                // Lo de antes de restaurar quedó en la carpeta de respaldos.
+                string copia = Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), "ventafacil_*.db").OrderBy(x => x).Last();
+                Assert.Equal("ANTES,DESPUÉS", Producto(copia));
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+
+        /// <summary>F6 Ajustes → Envíos, como FormVenta la pone para un administrador.</summary>
+        static void Enlace(Action<Form> accion)
+        {
+            var m = new ModuloVista("Ajustes", "configuración del sistema");
+            m.AgregarVista("Envíos", () => new SeccionEnlace());
+            Modulo(m, 1, accion);
+        }
+
+        [Fact]
+        public void ElEnlaceSeCreaEnLaCajaLaOficinaLoTomaPruebaElBuzonYLoQuita()
+        {
+            Datos.Nueva();
+            Datos.Maquina("tienda");
+            Datos.Producto("A1", "ARROZ 1KG", 20m);
+            Config c = Config.Actual.Copia();
+            c.NegocioNombre = "ABARROTES ÑU";
+            c.Guardar();
+            string usb = Carpeta("usb-enlace");
+            var avisos = Avisos();
+            try
+            {
+                Enlace(f =>
+                {
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "1. Crear archivo de enlace"), Escribir("secreto123"), Escribir("secreto123"), ElegirCarpeta(usb));
+                    Application.DoEvents();
+                    Assert.True(Se(f, "Esta caja ya sacó su archivo de enlace. Falta recibir el primer envío."));
+                });
+                Assert.True(Envios.EsTienda);
+                string enlace = Directory.GetFiles(usb, "*.vfenlace").Single();
+                Assert.StartsWith("Archivo de enlace guardado con 1 productos:\n" + enlace, avisos.Last());
+
+                Datos.Maquina("oficina");
+                Enlace(f =>
+                {
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "2. Convertir este equipo en la oficina"), Pantalla.Archivo(enlace), Escribir("secreto123"));
+                    Application.DoEvents();
+                    Assert.True(Se(f, "Este equipo es la OFICINA de: ABARROTES ÑU"));
+                    Assert.Equal("ABARROTES ÑU", Config.Actual.NegocioNombre);
+
+                    Casilla(f, "Mandar y recibir también por internet").Checked = false;
+                    Assert.True(Se(f, "Apagado: los envíos van solo en la USB."));
+                    Pantalla.Oprimir(f, "Probar conexión");
+                    Assert.Equal("Primero active «Mandar y recibir también por internet».", avisos.Last());
+                    Casilla(f, "Mandar y recibir también por internet").Checked = true;
+                    Pantalla.Oprimir(f, "Probar conexión");
+                    Assert.Equal("Conexión con el buzón: correcta", avisos.Last());
+                    Assert.Contains(Pantalla.Todos(f).OfType<Label>(), l => l.Text.StartsWith("Conectado. Última revisión: "));
+
+                    Pantalla.Oprimir(f, "Quitar el enlace");
+                    Application.DoEvents();
+                    Assert.True(Se(f, "Este equipo es una caja normal (sin enlazar)."));
+                });
+                Assert.False(Envios.EsOficina);
+                Assert.True(Config.Actual.EnviosInternet);
+                Assert.Equal("ARROZ 1KG", ProductoRepo.PorCodigo("A1").Descripcion);
+            }
+            finally { FormMensaje.Interceptar = null; }
+        }
+    }
+}
