@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using VentaFacil.Core;
 using VentaFacil.Data;
@@ -20,24 +19,6 @@ namespace VentaFacil.Tests
     /// versión): cada sección en una ventana, como la pone FormVenta, manejada con sus botones.</summary>
     public class AjustesTests
     {
-        static readonly string Salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
-
-        static string Carpeta(string nombre)
-        {
-            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", "ajustes", nombre);
-            if (Directory.Exists(r)) Directory.Delete(r, true);
-            Directory.CreateDirectory(r);
-            return r;
-        }
-
-        /// <summary>Cada aviso y pregunta, contestada que sí.</summary>
-        static List<string> Avisos()
-        {
-            var avisos = new List<string>();
-            FormMensaje.Interceptar = (texto, titulo) => { avisos.Add(texto); return true; };
-            return avisos;
-        }
-
         /// <summary>La sección en una ventana propia mientras corre <paramref name="accion"/>.</summary>
         static void Hospedar(Control seccion, Action<Form> accion)
         {
@@ -91,19 +72,8 @@ namespace VentaFacil.Tests
                 .Invoke(g, new object[] { new DataGridViewCellEventArgs(0, fila) });
         }
 
-        /// <summary>Lo que imprime <paramref name="imprimir"/> en la cola POS80 (stubs/impresora).</summary>
-        static string Trabajo(Action imprimir)
-        {
-            var antes = new HashSet<string>(Directory.GetFiles(Salida));
-            imprimir();
-            for (int i = 0; i < 100; i++)
-            {
-                string nuevo = Directory.GetFiles(Salida).FirstOrDefault(f => !antes.Contains(f) && f.EndsWith(".prn"));
-                if (nuevo != null) return Encoding.GetEncoding(850).GetString(File.ReadAllBytes(nuevo));
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("La impresora no recibió el trabajo.");
-        }
+        /// <summary>Lo que imprime <paramref name="imprimir"/> en la cola POS80 (stubs/impresora), como texto.</summary>
+        static string Impreso(Action imprimir) { return Encoding.GetEncoding(850).GetString(Datos.Trabajo(imprimir)); }
 
         static long Vender(Turno t, Producto p, decimal cantidad)
         {
@@ -149,7 +119,7 @@ namespace VentaFacil.Tests
         {
             Datos.Nueva();
             Datos.Producto("1", "ARROZ", 20m);
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Assert.False(PrimeraVez.EsInstalacionNueva());
@@ -176,8 +146,8 @@ namespace VentaFacil.Tests
         public void ElAsistenteDeLaPrimeraVezGuardaCuentaNegocioCajeraYRespaldos()
         {
             Datos.Nueva();
-            var avisos = Avisos();
-            string respaldos = Carpeta("respaldos-asistente");
+            var avisos = Pantalla.Avisos(true);
+            string respaldos = Datos.Carpeta("ajustes-respaldos-asistente");
             try
             {
                 Assert.True(PrimeraVez.EsInstalacionNueva());
@@ -243,10 +213,10 @@ namespace VentaFacil.Tests
         [Fact]
         public void LaMercanciaQueLlegaSeCapturaSeCargaDeUnCsvYQuedaParaElEnvio()
         {
-            Enlazar(Carpeta("enlace-mercancia"));
-            string csv = Path.Combine(Carpeta("mercancia"), "factura.csv");
+            Enlazar(Datos.Carpeta("ajustes-enlace-mercancia"));
+            string csv = Path.Combine(Datos.Carpeta("ajustes-mercancia"), "factura.csv");
             File.WriteAllText(csv, "CÓDIGO,CANTIDAD,COSTO\nA2,12,14.50\nZZ9,3,\n");
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Hospedar(new SeccionMercancia(), f =>
@@ -275,7 +245,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void ElHistorialDeEnviosVuelveAEnviarYGuardaEnUsb()
         {
-            Enlazar(Carpeta("enlace-historial"));
+            Enlazar(Datos.Carpeta("ajustes-enlace-historial"));
             bool enviado;
             string archivo = Buzon.MandarEnvio("Administrador", out enviado);
             Assert.True(enviado);
@@ -285,8 +255,8 @@ namespace VentaFacil.Tests
             Datos.Maquina("oficina");
             Envios.LeerAcuse(Buzon.Bajar().First(Envios.AcuseNuevo));
 
-            string usb = Carpeta("usb-historial");
-            var avisos = Avisos();
+            string usb = Datos.Carpeta("ajustes-usb-historial");
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Hospedar(new SeccionEnviosOficina(), f =>
@@ -342,7 +312,7 @@ namespace VentaFacil.Tests
                 Assert.Equal(2L, g.Rows[0].Cells["Tickets"].Value);
                 Assert.Equal(53m, Db.Dec(g.Rows[0].Cells["Total"].Value));
                 Assert.True(Se(f, "1 renglones   ·   Total: $53.00   ·   Costo: $26.50   ·   Ganancia: $26.50"));
-                string ticket = Trabajo(() => Pantalla.Oprimir(f, "Imprimir"));
+                string ticket = Impreso(() => Pantalla.Oprimir(f, "Imprimir"));
                 Assert.Contains("VENTAS POR DÍA", ticket);
                 Assert.Matches(@"Total Total:\s+\$53\.00", ticket);
             });
@@ -352,7 +322,7 @@ namespace VentaFacil.Tests
         public void ElDetalleDeUnTicketLoReimprimeYLoCancela()
         {
             Vendido();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Modulo(Resultados(), 2, f =>
@@ -363,8 +333,8 @@ namespace VentaFacil.Tests
                     Pantalla.Responder(() => DobleClic(g, fila), d =>
                     {
                         Assert.Contains("JABÓN ZOTE", Pantalla.Caja(d, 0).Text);
-                        reimpreso = Trabajo(() => Pantalla.Oprimir(d, "Reimprimir"));
-                        comprobante = Trabajo(() => Pantalla.Oprimir(d, "Cancelar ticket"));
+                        reimpreso = Impreso(() => Pantalla.Oprimir(d, "Reimprimir"));
+                        comprobante = Impreso(() => Pantalla.Oprimir(d, "Cancelar ticket"));
                     });
                     Assert.Contains("*** REIMPRESION ***", reimpreso);
                     Assert.Contains("JABÓN ZOTE", reimpreso);
@@ -391,7 +361,7 @@ namespace VentaFacil.Tests
                     string pantalla = Pantalla.Caja(d, 0).Text;
                     Assert.Contains("CORTE DE CAJA (Z)", pantalla);
                     Assert.Matches(@"VENTAS NETAS:\s+\$53\.00", pantalla);
-                    string impreso = Trabajo(() => Pantalla.Oprimir(d, "Reimprimir"));
+                    string impreso = Impreso(() => Pantalla.Oprimir(d, "Reimprimir"));
                     Assert.Contains("CORTE DE CAJA (Z)", impreso);
                     Assert.Matches(@"VENTAS NETAS:\s+\$53\.00", impreso);
                     Pantalla.Oprimir(d, "Cerrar");
@@ -405,7 +375,7 @@ namespace VentaFacil.Tests
         /// cuenta y manda el acuse con su reporte, que la oficina lee.</summary>
         static void TiendaReporto()
         {
-            string usb = Carpeta("usb-reporte");
+            string usb = Datos.Carpeta("ajustes-usb-reporte");
             Enlazar(usb);
             string envio = Envios.Crear(usb, "Administrador");
             Datos.Maquina("tienda");
@@ -451,7 +421,7 @@ namespace VentaFacil.Tests
         public void UnPrecioDistintoEnLaTiendaSeCorrigeConLoDeLaTienda()
         {
             TiendaReporto();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Hospedar(new SeccionTiendaDiferencias(), f =>
@@ -478,7 +448,7 @@ namespace VentaFacil.Tests
         public void LosDatosDelNegocioYLaFormaDeTrabajarSeGuardan()
         {
             Datos.Nueva();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Hospedar(new SeccionConfig(false), f =>
@@ -514,7 +484,7 @@ namespace VentaFacil.Tests
         public void UnaCajeraNuevaNoEntraAAjustesYElAdministradorCambiaSuContrasena()
         {
             Datos.Nueva();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Hospedar(new SeccionUsuarios(), f =>
@@ -557,8 +527,8 @@ namespace VentaFacil.Tests
         {
             Datos.Nueva();
             Datos.Producto("1", "ARROZ", 20m);
-            string usb = Carpeta("usb-respaldo");
-            var avisos = Avisos();
+            string usb = Datos.Carpeta("ajustes-usb-respaldo");
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Hospedar(new SeccionRespaldos(), f =>
@@ -587,9 +557,9 @@ namespace VentaFacil.Tests
         {
             Datos.Nueva();
             Datos.Producto("1", "ANTES", 10m);
-            string respaldo = Db.Respaldar(Carpeta("respaldo-restaurar"));
+            string respaldo = Db.Respaldar(Datos.Carpeta("ajustes-respaldo-restaurar"));
             Datos.Producto("2", "DESPUÉS", 10m);
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(true);
             var salidas = new List<CloseReason>();
             try
             {
@@ -627,8 +597,8 @@ namespace VentaFacil.Tests
             Config c = Config.Actual.Copia();
             c.NegocioNombre = "ABARROTES ÑU";
             c.Guardar();
-            string usb = Carpeta("usb-enlace");
-            var avisos = Avisos();
+            string usb = Datos.Carpeta("ajustes-usb-enlace");
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 Enlace(f =>

@@ -13,13 +13,6 @@ namespace VentaFacil.Tests
     /// <summary>Lo que los diálogos de la caja le dan a FormVenta, y lo que FormVenta hace con ello.</summary>
     public class CajaTests
     {
-        static List<string> Avisos()
-        {
-            var avisos = new List<string>();
-            FormMensaje.Interceptar = (texto, titulo) => { avisos.Add(texto); return false; };
-            return avisos;
-        }
-
         [Fact]
         public void LaVentaElegidaEnEsperaVuelveConSusLineas()
         {
@@ -67,7 +60,7 @@ namespace VentaFacil.Tests
         public void EntradasYSalidasDeEfectivoCuentanEnElCorte()
         {
             Datos.Nueva();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(false);
             try
             {
                 Turno t = TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 300m);
@@ -85,7 +78,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void DescuentoDeMasDeCienYArticuloSinPrecioSeRechazan()
         {
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(false);
             try
             {
                 var linea = new LineaVenta { Descripcion = "JABÓN", Cantidad = 2, Precio = 15.5m };
@@ -123,12 +116,10 @@ namespace VentaFacil.Tests
         public void AlSalirQuedaElRespaldoDeCierreAquiYEnLaCarpetaDeRespaldos()
         {
             Datos.Nueva();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(false);
             try
             {
-                string carpeta = Path.Combine(Path.GetTempPath(), "vf-pruebas", "respaldo-dueno");
-                if (Directory.Exists(carpeta)) Directory.Delete(carpeta, true);
-                Directory.CreateDirectory(carpeta);
+                string carpeta = Datos.Carpeta("respaldo-dueno");
                 Config c = Config.Actual.Copia();
                 c.CarpetaRespaldo = carpeta;
                 c.Guardar();

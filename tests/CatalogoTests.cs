@@ -19,14 +19,6 @@ namespace VentaFacil.Tests
     /// <summary>F3 Catálogo y F4 Almacén: cada vista como FormVenta la pone en su módulo, manejada con sus propios botones.</summary>
     public class CatalogoTests
     {
-        static string Ruta(string nombre)
-        {
-            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", "catalogo", nombre);
-            Directory.CreateDirectory(Path.GetDirectoryName(r));
-            File.Delete(r);
-            return r;
-        }
-
         /// <summary>Anota cada aviso; a las preguntas dice que sí, menos a abrir el Excel recién guardado.</summary>
         static List<string> Avisos()
         {
@@ -91,7 +83,7 @@ namespace VentaFacil.Tests
         /// <summary>«Exportar a Excel» de la vista: la hoja que deja, leída como tabla.</summary>
         static DataTable Exportado(Form f, string nombre)
         {
-            string ruta = Ruta(nombre);
+            string ruta = Datos.Ruta(nombre);
             Pantalla.Responder(() => Pantalla.Oprimir(f, "Exportar a Excel"), Pantalla.Archivo(ruta));
             return TablaArchivo.Leer(ruta);
         }
@@ -255,7 +247,7 @@ namespace VentaFacil.Tests
             {
                 Producto frijol = Datos.Producto("1", "FRIJOL NEGRO", 32m, granel: true, existencia: 10);
                 // Como lo guarda Excel de un sistema viejo: con punto y coma y en ANSI.
-                string csv = Ruta("productos.csv");
+                string csv = Datos.Ruta("productos.csv");
                 File.WriteAllText(csv, "Código;Nombre;Depto;Precio de venta;Costo;Stock;Granel\r\n" +
                                        "1;Frijol negro;SEMILLAS;34;17;7;si\r\n" +
                                        "77;CAFÉ 250G;ABARROTES;55.50;40;12;no\r\n" +
@@ -293,7 +285,7 @@ namespace VentaFacil.Tests
                 Con(Datos.Producto("1", "FRIJOL NEGRO", 32.5m, granel: true), p => p.Minimo = 2.5m);
                 Con(Datos.Producto("2", "GALLETAS MARÍAS, 170G", 18m, existencia: 24), p => p.Codigo2 = "7501000111");
                 Con(Datos.Producto("3", "JABÓN ZOTE", 18m), p => p.Activo = false);
-                string csv = Ruta("exportados.csv");
+                string csv = Datos.Ruta("exportados.csv");
                 using (Form f = Ventana(new SeccionProductos()))
                     Pantalla.Responder(() => Menu(f, "Exportar", "Archivo CSV…"), Pantalla.Archivo(csv));
 
@@ -327,7 +319,7 @@ namespace VentaFacil.Tests
                 hoja.Filas.Add(new object[] { 1, 12, "frijol  peruano", 750, 25, null, 34, "5KG", 36, "3KG", 38 }.Select(c).ToList());
                 hoja.Filas.Add(new object[] { 2, 9, "AZÚCAR MORENA", null, null, 14, null, null, null, null, 22 }.Select(c).ToList());
                 hoja.Filas.Add(new object[] { 3, null, "CHÍA 250GRS", null, null, 15.5, null, null, null, null, null }.Select(c).ToList());
-                string lista = Ruta("semillera.xlsx");
+                string lista = Datos.Ruta("semillera.xlsx");
                 Xlsx.Escribir(lista, new List<Xlsx.HojaSalida> { hoja });
 
                 using (Form f = Ventana(new SeccionProductos()))
@@ -381,7 +373,7 @@ namespace VentaFacil.Tests
                 hoja.Filas.Add(new[] { "Clave interna", "Texto", "Sección", "PVP", "Compra", "Hay" }.Select(c).ToList());
                 hoja.Filas.Add(new object[] { "A-100", "ACEITE 1L", "ABARROTES", 42.5, 35, 6 }.Select(c).ToList());
                 hoja.Filas.Add(new object[] { "A-101", "ATÚN EN AGUA", "ENLATADOS", 19, 14.2, 24 }.Select(c).ToList());
-                string lista = Ruta("otro sistema.xlsx");
+                string lista = Datos.Ruta("otro sistema.xlsx");
                 Xlsx.Escribir(lista, new List<Xlsx.HojaSalida> { hoja });
 
                 Pantalla.Responder(() => { using (var f = new FormImportarEldatro()) f.ShowDialog(); }, d =>
@@ -633,9 +625,7 @@ namespace VentaFacil.Tests
         public void EnviosRecibidosEnLaTiendaYDeshacerElUltimo()
         {
             // La tienda y su oficina enlazadas (como en EnviosTests); la oficina sube un precio y da de alta un producto.
-            string usb = Path.Combine(Path.GetTempPath(), "vf-pruebas", "catalogo", "envios");
-            if (Directory.Exists(usb)) Directory.Delete(usb, true);
-            Directory.CreateDirectory(usb);
+            string usb = Datos.Carpeta("catalogo-envios");
             Datos.Nueva();
             Datos.Maquina("tienda");
             Datos.Producto("A1", "ARROZ 1KG", 20m);

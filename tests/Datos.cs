@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using VentaFacil.Core;
 using VentaFacil.Data;
 using Xunit;
@@ -7,7 +10,7 @@ using Xunit;
 
 namespace VentaFacil.Tests
 {
-    /// <summary>Una carpeta de datos nueva (datos/ junto a las pruebas), como la primera vez que arranca el programa.</summary>
+    /// <summary>Una carpeta de datos nueva (datos/ junto a las pruebas), como la primera vez que arranca el programa; y los archivos de las pruebas (carpetas temporales, lo impreso).</summary>
     static class Datos
     {
         static string _maquina;
@@ -29,7 +32,7 @@ namespace VentaFacil.Tests
         /// la base queda creada antes de soltarlo (una copia pendiente que abriera la base antes
         /// la dejaría vacía, sin los datos iniciales).
         /// </summary>
-        static void Quieto(System.Action cambio)
+        static void Quieto(Action cambio)
         {
             object candado = typeof(Respaldo).GetField("_cerrojo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
             lock (candado)
@@ -83,6 +86,40 @@ namespace VentaFacil.Tests
         {
             return new LineaVenta { ProductoId = p.Id, Codigo = p.Codigo, Descripcion = p.Descripcion, Cantidad = cantidad,
                 PrecioLista = p.Precio, Precio = p.PrecioPara(cantidad), Costo = p.Costo, Granel = p.Granel };
+        }
+
+        /// <summary>Una carpeta vacía con ese nombre en vf-pruebas (en la temporal): la USB, la de respaldos.</summary>
+        public static string Carpeta(string nombre)
+        {
+            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
+            if (Directory.Exists(r)) Directory.Delete(r, true);
+            Directory.CreateDirectory(r);
+            return r;
+        }
+
+        /// <summary>Dónde guardar un archivo en vf-pruebas (en la temporal): la carpeta existe, el archivo todavía no.</summary>
+        public static string Ruta(string nombre)
+        {
+            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
+            Directory.CreateDirectory(Path.GetDirectoryName(r));
+            File.Delete(r);
+            return r;
+        }
+
+        static readonly string Salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
+
+        /// <summary>Lo que imprime <paramref name="imprimir"/>: el trabajo nuevo que deja la cola POS80 de stubs/impresora (en VF_IMPRESORA_SALIDA).</summary>
+        public static byte[] Trabajo(Action imprimir)
+        {
+            var antes = new HashSet<string>(Directory.GetFiles(Salida));
+            imprimir();
+            for (int i = 0; i < 100; i++)
+            {
+                string nuevo = Directory.GetFiles(Salida).FirstOrDefault(x => !antes.Contains(x) && x.EndsWith(".prn"));
+                if (nuevo != null) return File.ReadAllBytes(nuevo);
+                System.Threading.Thread.Sleep(100);
+            }
+            throw new TimeoutException("La impresora no recibió el trabajo.");
         }
     }
 }

@@ -11,14 +11,6 @@ namespace VentaFacil.Tests
     /// (una carpeta) y por el buzón (stubs/buzon, que tests/correr arranca).</summary>
     public class EnviosTests
     {
-        static string Carpeta(string nombre)
-        {
-            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
-            if (Directory.Exists(r)) Directory.Delete(r, true);
-            Directory.CreateDirectory(r);
-            return r;
-        }
-
         /// <summary>La tienda crea el enlace; la oficina, recién instalada, lo toma y cambia el catálogo.</summary>
         static void Enlazar(string usb)
         {
@@ -50,7 +42,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void EnvioYAcuseEnUnaUsb()
         {
-            string usb = Carpeta("usb");
+            string usb = Datos.Carpeta("usb");
             Enlazar(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
@@ -71,7 +63,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void EnvioPorElBuzonYSuAcuseConLasVentasDeLaTienda()
         {
-            Enlazar(Carpeta("enlace"));
+            Enlazar(Datos.Carpeta("enlace"));
             Assert.True(Buzon.Activo);
             Assert.True(Buzon.Probar());
             bool enviado;
@@ -101,7 +93,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void PerfilDeImportacionGuardadoYLeidoDeNuevo()
         {
-            string carpeta = Carpeta("perfiles");
+            string carpeta = Datos.Carpeta("perfiles");
             var mapeo = new Dictionary<CampoZ, string> { { CampoZ.Codigo, "Clave «art»" }, { CampoZ.Descripcion, "Descripción\nlarga" } };
             PerfilImportacion p = PerfilImportacion.DesdeMapeo("Mi sistema · 2", mapeo, false);
             File.WriteAllText(Path.Combine(carpeta, PerfilImportacion.ArchivoPara(p.Nombre)), p.ComoJson());

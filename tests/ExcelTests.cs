@@ -12,21 +12,6 @@ namespace VentaFacil.Tests
 {
     public class ExcelTests
     {
-        static string Ruta(string nombre)
-        {
-            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
-            Directory.CreateDirectory(Path.GetDirectoryName(r));
-            File.Delete(r);
-            return r;
-        }
-
-        static List<string> Avisos()
-        {
-            var avisos = new List<string>();
-            FormMensaje.Interceptar = (texto, titulo) => { avisos.Add(texto); return false; };
-            return avisos;
-        }
-
         static Producto Con(Producto p, System.Action<Producto> cambio)
         {
             cambio(p);
@@ -38,13 +23,13 @@ namespace VentaFacil.Tests
         public void ConteoFisicoConExcelAjustaFaltantesYSobrantes()
         {
             Datos.Nueva();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(false);
             try
             {
                 Con(Datos.Producto("0012", "MAÍZ POZOLERO", 30m, granel: true, existencia: 10.5m), p => p.Proveedor = "SEMILLAS DEL NORTE");
                 Con(Datos.Producto("7501234567890", "ARROZ 1KG", 25m, existencia: 4), p => p.Proveedor = "ABARROTES SUR");
                 Con(Datos.Producto("33", "LENTEJA", 28m, existencia: 7), p => p.Proveedor = "ABARROTES SUR");
-                string hoja = Ruta("conteo.xlsx");
+                string hoja = Datos.Ruta("conteo.xlsx");
                 Pantalla.Responder(() => ConteoFisico.Exportar(null, null), Pantalla.Archivo(hoja));
 
                 // La encargada llena CONTADO: menos maíz, más arroz, la lenteja sin contar.
@@ -68,13 +53,13 @@ namespace VentaFacil.Tests
         public void ListaDeCostosExportadaSeLeeConLosMismosCostos()
         {
             Datos.Nueva();
-            Avisos();
+            Pantalla.Avisos(false);
             try
             {
                 // Costo por bulto: la hoja lleva la fórmula BTO/CANT con su valor guardado.
                 Con(Datos.Producto("1", "FRIJOL PERUANO", 38m, granel: true), p => { p.Proveedor = "SEMILLERA"; p.CostoBulto = 750m; p.CantBulto = 25m; p.Costo = 30m; p.PrecioMayoreo = 34m; p.MayoreoDesde = 5m; });
                 Con(Datos.Producto("2", "CHÍA 250GRS", 22m), p => { p.Proveedor = "SEMILLERA"; p.Costo = 15.5m; });
-                string lista = Ruta("costos.xlsx");
+                string lista = Datos.Ruta("costos.xlsx");
                 Pantalla.Responder(() => ExcelSemillera.ExportarLista(null), Pantalla.Archivo(lista));
 
                 List<string> problemas;
@@ -92,14 +77,14 @@ namespace VentaFacil.Tests
         public void ReporteExportadoSeLeeComoTablaConSuTotal()
         {
             Datos.Nueva();
-            Avisos();
+            Pantalla.Avisos(false);
             try
             {
                 var dt = new DataTable();
                 dt.Columns.Add("Codigo", typeof(string)); dt.Columns.Add("Producto", typeof(string)); dt.Columns.Add("Total", typeof(decimal));
                 dt.Rows.Add("0012", "MAÍZ", 120.5m);
                 dt.Rows.Add("33", "LENTEJA", 80m);
-                string reporte = Ruta("reporte.xlsx");
+                string reporte = Datos.Ruta("reporte.xlsx");
                 Pantalla.Responder(() => ExcelSemillera.ExportarTabla(dt, "Ventas"), Pantalla.Archivo(reporte));
 
                 DataTable leida = TablaArchivo.Leer(reporte);
@@ -115,10 +100,10 @@ namespace VentaFacil.Tests
         public void UnArchivoQueNoEsExcelSeRechaza()
         {
             Datos.Nueva();
-            var avisos = Avisos();
+            var avisos = Pantalla.Avisos(false);
             try
             {
-                string falso = Ruta("no-es.xlsx");
+                string falso = Datos.Ruta("no-es.xlsx");
                 File.WriteAllText(falso, "CÓDIGO,CONTADO\n0012,5\n");
                 Pantalla.Responder(() => ConteoFisico.Importar(null), Pantalla.Archivo(falso));
                 Assert.Single(avisos);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using VentaFacil.Core;
 using VentaFacil.Data;
 using VentaFacil.Printing;
@@ -15,28 +14,12 @@ namespace VentaFacil.Tests
     /// POS80 de stubs/impresora (cada trabajo queda en VF_IMPRESORA_SALIDA) y el pty de stubs/bascula.</summary>
     public class ImpresionTests
     {
-        static readonly string Salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
-
         static Config Ticketera()
         {
             Config c = Config.Actual.Copia();
             c.Impresora = "POS80"; c.ModoImpresion = "ESCPOS";
             c.Guardar();
             return c;
-        }
-
-        /// <summary>Lo que imprime <paramref name="imprimir"/>: el trabajo nuevo que deja la cola.</summary>
-        static byte[] Trabajo(Action imprimir)
-        {
-            var antes = new HashSet<string>(Directory.GetFiles(Salida));
-            imprimir();
-            for (int i = 0; i < 100; i++)
-            {
-                string nuevo = Directory.GetFiles(Salida).FirstOrDefault(f => !antes.Contains(f) && f.EndsWith(".prn"));
-                if (nuevo != null) return File.ReadAllBytes(nuevo);
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("La impresora no recibió el trabajo.");
         }
 
         static int Buscar(byte[] datos, params byte[] que)
@@ -58,7 +41,7 @@ namespace VentaFacil.Tests
             VentaRepo.Guardar(v, Sesion.Usuario.Id);
 
             // Como FormVenta.Cobrar: el ticket lleva el cajón si se pagó en efectivo.
-            byte[] trabajo = Trabajo(() =>
+            byte[] trabajo = Datos.Trabajo(() =>
             {
                 Ticket ticket = Tickets.Venta(v, c);
                 ticket.AbrirCajon = c.AbrirCajon && v.FormaPago == "EFECTIVO";
@@ -72,7 +55,7 @@ namespace VentaFacil.Tests
             Assert.True(corte > 0);
             Assert.Equal(new byte[] { 0x1B, 0x70, 0x00 }, trabajo.Skip(corte + 4).Take(3));
 
-            byte[] copia = Trabajo(() => Impresora.Imprimir(Tickets.Venta(VentaRepo.Obtener(VentaRepo.UltimoTicket(c.Caja)), c, true)));
+            byte[] copia = Datos.Trabajo(() => Impresora.Imprimir(Tickets.Venta(VentaRepo.Obtener(VentaRepo.UltimoTicket(c.Caja)), c, true)));
             Assert.Contains("*** REIMPRESION ***", Encoding.GetEncoding(850).GetString(copia));
             Assert.Equal(-1, Buscar(copia, 0x1B, 0x70));
         }
@@ -86,7 +69,7 @@ namespace VentaFacil.Tests
             Datos.Nueva();
             Config c = Ticketera();
             Producto p = Datos.Producto("12345678", "AZÚCAR MORENA", 28m);
-            byte[] trabajo = Trabajo(() => Etiquetas.Imprimir(new List<Producto> { p }, 1, c));
+            byte[] trabajo = Datos.Trabajo(() => Etiquetas.Imprimir(new List<Producto> { p }, 1, c));
 
             // GS v 0: la imagen de la etiqueta en bandas, fila por fila, un bit por punto.
             string esperado = string.Concat(Simbolos12345678);

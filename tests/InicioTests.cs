@@ -79,8 +79,7 @@ namespace VentaFacil.Tests
         public void EntrarRechazaClaveMalaYAceptaAdminEnBaseNueva()
         {
             Datos.Nueva();
-            var avisos = new List<string>();
-            FormMensaje.Interceptar = (texto, titulo) => { avisos.Add(texto); return true; };
+            var avisos = Pantalla.Avisos(true);
             try
             {
                 using (var f = new FormLogin(false, null))

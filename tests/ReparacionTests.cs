@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -41,8 +40,7 @@ namespace VentaFacil.Tests
             foreach (string f in Directory.GetFiles(Db.Carpeta, "ventafacil.db*")) File.Delete(f);
             File.WriteAllBytes(Db.Archivo, Enumerable.Range(0, 8192).Select(i => (byte)(i * 7)).ToArray());
 
-            var preguntas = new List<string>();
-            FormMensaje.Interceptar = (texto, titulo) => { preguntas.Add(texto); return true; };
+            var preguntas = Pantalla.Avisos(true);
             try { Assert.True(Program.PrepararDatos()); }
             finally { FormMensaje.Interceptar = null; }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using VentaFacil.Core;
 using VentaFacil.Data;
@@ -22,18 +21,9 @@ namespace VentaFacil.Tests
     /// </summary>
     public class TiendaTests
     {
-        static readonly string Salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
         static List<string> _avisos;
 
         // ------------------------------------------------------------ las dos computadoras
-
-        static string Carpeta(string nombre)
-        {
-            string r = Path.Combine(Path.GetTempPath(), "vf-pruebas", nombre);
-            if (Directory.Exists(r)) Directory.Delete(r, true);
-            Directory.CreateDirectory(r);
-            return r;
-        }
 
         /// <summary>La tienda crea el enlace; la oficina, recién instalada, lo toma y cambia el catálogo.</summary>
         static void Enlazar(string usb)
@@ -67,91 +57,14 @@ namespace VentaFacil.Tests
             Config c = Config.Actual.Copia();
             c.Impresora = "POS80"; c.ModoImpresion = "ESCPOS"; c.PedirFondoAlAbrir = false; c.EnviosInternet = internet;
             c.Guardar();
-            _avisos = new List<string>();
-            FormMensaje.Interceptar = (texto, titulo) => { _avisos.Add(texto); return true; };
+            _avisos = Pantalla.Avisos(true);
             return c;
-        }
-
-        /// <summary>Abre la caja, hace la prueba y la cierra.</summary>
-        static void EnLaCaja(Action<FormVenta> prueba)
-        {
-            var f = new FormVenta();
-            try
-            {
-                f.Show(); Activar(f); Esperar();
-                prueba(f);
-            }
-            finally
-            {
-                FormMensaje.Interceptar = null;
-                // La vigilancia de la USB que arrancó al mostrarse no debe quedar mirando los datos.
-                Hasta(() => Buscando == 0);
-                if (!f.IsDisposed) { Campo(f, "_forzarSalida", true); f.Close(); }
-            }
-        }
-
-        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr nombre);
-        [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr d);
-        [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr d, string nombre, bool soloSiExiste);
-        [DllImport("libX11.so.6")] static extern int XChangeProperty(IntPtr d, IntPtr w, IntPtr prop, IntPtr tipo, int formato, int modo, ref IntPtr datos, int n);
-        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr d);
-
-        /// <summary>
-        /// Lo que haría el gestor de ventanas (xvfb-run no trae uno): marca la ventana como la
-        /// activa en _NET_ACTIVE_WINDOW. FormVenta solo atiende sus atajos siendo Form.ActiveForm.
-        /// </summary>
-        static void Activar(Form f)
-        {
-            IntPtr d = XOpenDisplay(IntPtr.Zero), w = f.Handle;
-            XChangeProperty(d, XDefaultRootWindow(d), XInternAtom(d, "_NET_ACTIVE_WINDOW", false), (IntPtr)33 /* XA_WINDOW */, 32, 0, ref w, 1);
-            XCloseDisplay(d);
-            for (int i = 0; i < 200 && Form.ActiveForm != f; i++) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.Same(f, Form.ActiveForm);
-        }
-
-        static void Esperar() { for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); } }
-
-        /// <summary>Atiende la pantalla hasta que <paramref name="listo"/> se cumpla (o pasen diez segundos).</summary>
-        static bool Hasta(Func<bool> listo)
-        {
-            for (int i = 0; i < 500 && !listo(); i++) { Application.DoEvents(); Thread.Sleep(20); }
-            return listo();
-        }
-
-        static object Llamar(Control c, string metodo, params object[] args)
-        {
-            return c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-                .First(m => m.Name == metodo && m.GetParameters().Length == args.Length).Invoke(c, args);
-        }
-
-        static Control Enfocado(Form f) { return Pantalla.Todos(f).FirstOrDefault(c => c.Focused) ?? f; }
-
-        /// <summary>Una tecla como la reparte WinForms: primero los atajos (ProcessCmdKey), luego el KeyDown.</summary>
-        static void Tecla(Form f, Keys k)
-        {
-            Control c = Enfocado(f);
-            Message m = Message.Create(c.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero);
-            if ((bool)Llamar(c, "ProcessCmdKey", m, k)) return;
-            if (!(bool)Llamar(c, "IsInputKey", k) && (bool)Llamar(c, "ProcessDialogKey", k)) return;
-            var e = new KeyEventArgs(k);
-            if (f.KeyPreview) Llamar(f, "OnKeyDown", e);
-            if (!e.Handled) Llamar(c, "OnKeyDown", e);
-        }
-
-        static T Campo<T>(object o, string nombre)
-        {
-            return (T)o.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-        }
-
-        static void Campo(object o, string nombre, object valor)
-        {
-            o.GetType().GetField(nombre, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, valor);
         }
 
         /// <summary>El aviso de arriba de la caja (el de la USB y el del buzón): su texto, o null si no se ve.</summary>
         static string Aviso(FormVenta f)
         {
-            return Campo<Panel>(f, "_avisoUsb").Visible ? Campo<Label>(f, "_avisoTexto").Text : null;
+            return Pantalla.Campo<Panel>(f, "_avisoUsb").Visible ? Pantalla.Campo<Label>(f, "_avisoTexto").Text : null;
         }
 
         /// <summary>El diálogo de elegir carpeta (el de Mono): se va a la carpeta en su árbol y acepta.</summary>
@@ -165,42 +78,29 @@ namespace VentaFacil.Tests
             };
         }
 
-        static byte[] Trabajo(Action imprimir)
-        {
-            var antes = new HashSet<string>(Directory.GetFiles(Salida));
-            imprimir();
-            for (int i = 0; i < 100; i++)
-            {
-                string nuevo = Directory.GetFiles(Salida).FirstOrDefault(x => !antes.Contains(x) && x.EndsWith(".prn"));
-                if (nuevo != null) return File.ReadAllBytes(nuevo);
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("La impresora no recibió el trabajo.");
-        }
-
         // ------------------------------------------------------------ F2 Turno
 
         [Fact]
         public void F2RecibirEnvioConOtroArchivoLoAplicaYDejaElAcuseEnLaUsb()
         {
-            string usb = Carpeta("tienda-usb");
+            string usb = Datos.Carpeta("tienda-usb");
             Enlazar(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");
             Caja(internet: false);
-            EnLaCaja(f =>
+            Pantalla.EnLaCaja(f =>
             {
-                Tecla(f, Keys.F2);
-                Pantalla.Responder(() => Tecla(f, Keys.Control | Keys.F6), d =>
+                Pantalla.Tecla(f, Keys.F2);
+                Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F6), d =>
                 {
                     Assert.Equal("Recibir envío de la oficina", d.Text);
-                    Label resumen = Campo<Label>(d, "_resumen");
-                    Assert.True(Hasta(() => resumen.Text != ""));
+                    Label resumen = Pantalla.Campo<Label>(d, "_resumen");
+                    Assert.True(Pantalla.Hasta(() => resumen.Text != ""));
                     Assert.Equal("No encontré envíos en ninguna USB. Conéctela y presione «Buscar en USB», o elija «Otro archivo».", resumen.Text);
                     Pantalla.Responder(() => Pantalla.Oprimir(d, "Otro archivo"), Pantalla.Archivo(envio));
-                    Assert.StartsWith("Envío 1  ·  ", Campo<Label>(d, "_datos").Text);
-                    Assert.Contains(Campo<DataGridView>(d, "_grid").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["c"].Value == "B1");
+                    Assert.StartsWith("Envío 1  ·  ", Pantalla.Campo<Label>(d, "_datos").Text);
+                    Assert.Contains(Pantalla.Campo<DataGridView>(d, "_grid").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["c"].Value == "B1");
                     Pantalla.Oprimir(d, "Aplicar");
                 });
                 Assert.StartsWith("Es el primer envío de la oficina", _avisos[0]);
@@ -219,7 +119,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void ElReporteALaOficinaSeGuardaEnLaCarpetaQueSeElige()
         {
-            string usb = Carpeta("tienda-reporte");
+            string usb = Datos.Carpeta("tienda-reporte");
             Enlazar(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
@@ -233,13 +133,13 @@ namespace VentaFacil.Tests
             string destino = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "USB");
             if (Directory.Exists(destino)) Directory.Delete(destino, true);
             Directory.CreateDirectory(destino);
-            EnLaCaja(f =>
+            Pantalla.EnLaCaja(f =>
             {
-                Tecla(f, Keys.F4);
-                Tecla(f, Keys.Control | Keys.F7);
-                Assert.IsType<Forms.Admin.SeccionEnviosTienda>(Campo<ModuloVista>(f, "_modulo").Actual);
+                Pantalla.Tecla(f, Keys.F4);
+                Pantalla.Tecla(f, Keys.Control | Keys.F7);
+                Assert.IsType<Forms.Admin.SeccionEnviosTienda>(Pantalla.Campo<ModuloVista>(f, "_modulo").Actual);
                 Pantalla.Responder(() => Pantalla.Oprimir(f, "Guardar reporte"), ACarpeta(destino));
-                Tecla(f, Keys.F1); // y de vuelta a la caja
+                Pantalla.Tecla(f, Keys.F1); // y de vuelta a la caja
             });
             string acuse = Directory.GetFiles(destino, "*.vfacuse").Single();
             Assert.Equal("Reporte guardado:\n" + acuse + "\n\nLleve la USB a la oficina.", _avisos.Single());
@@ -259,18 +159,18 @@ namespace VentaFacil.Tests
             Datos.Nueva();
             Config c = Caja();
             File.WriteAllText(Environment.GetEnvironmentVariable("VF_BASCULA_PESO"), "1.250");
-            EnLaCaja(f =>
+            Pantalla.EnLaCaja(f =>
             {
-                Tecla(f, Keys.F6);
-                Tecla(f, Keys.Control | Keys.F2);
-                Control equipos = Campo<ModuloVista>(f, "_modulo").Actual;
+                Pantalla.Tecla(f, Keys.F6);
+                Pantalla.Tecla(f, Keys.Control | Keys.F2);
+                Control equipos = Pantalla.Campo<ModuloVista>(f, "_modulo").Actual;
                 Assert.IsType<Forms.Admin.SeccionConfig>(equipos);
 
-                string prueba = System.Text.Encoding.GetEncoding(850).GetString(Trabajo(() => Pantalla.Oprimir(f, "Imprimir prueba")));
+                string prueba = System.Text.Encoding.GetEncoding(850).GetString(Datos.Trabajo(() => Pantalla.Oprimir(f, "Imprimir prueba")));
                 Assert.StartsWith("\x1B@", prueba);
                 Assert.Contains("TICKET DE PRUEBA", prueba);
                 Assert.Contains("Impresora: POS80", prueba);
-                Assert.Equal(Cajon.Pulso(c), Trabajo(() => Pantalla.Oprimir(f, "Probar cajón")));
+                Assert.Equal(Cajon.Pulso(c), Datos.Trabajo(() => Pantalla.Oprimir(f, "Probar cajón")));
 
                 TabControl pestanas = Pantalla.Todos(equipos).OfType<TabControl>().Single();
                 pestanas.SelectedTab = pestanas.TabPages.Cast<TabPage>().Single(p => p.Text == "Báscula");
@@ -282,8 +182,6 @@ namespace VentaFacil.Tests
         }
 
         // ------------------------------------------------------------ fuera de los menús
-
-        static int Buscando { get { return (int)typeof(VigiaUsb).GetField("_buscando", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); } }
 
         /// <summary>El aviso de Windows de que se conectó (0x8000) o se sacó (0x8004) una unidad (DEV_BROADCAST_HDR de tipo volumen).</summary>
         static void Unidad(FormVenta f, int evento)
@@ -306,32 +204,32 @@ namespace VentaFacil.Tests
         [Fact]
         public void ElAvisoDeLaUsbAbreSuEnvioYSeVaAlSacarla()
         {
-            string usb = Carpeta("tienda-vigia");
+            string usb = Datos.Carpeta("tienda-vigia");
             Enlazar(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");
             Caja(internet: false);
-            EnLaCaja(f =>
+            Pantalla.EnLaCaja(f =>
             {
-                Assert.True(Hasta(() => Buscando == 0)); // la del arranque
+                Assert.True(Pantalla.Hasta(() => Pantalla.Buscando == 0)); // la del arranque
                 Unidad(f, 0x8000);
-                Assert.Equal(1, Buscando);
-                Assert.True(Hasta(() => Buscando == 0));
+                Assert.Equal(1, Pantalla.Buscando);
+                Assert.True(Pantalla.Hasta(() => Pantalla.Buscando == 0));
                 Assert.Null(Aviso(f));
 
-                Llamar(f, "AvisarUsb", new HallazgoUsb { Ruta = envio, Texto = "La USB trae el envío 1 de la oficina (3 cambios)" });
+                Pantalla.Llamar(f, "AvisarUsb", new HallazgoUsb { Ruta = envio, Texto = "La USB trae el envío 1 de la oficina (3 cambios)" });
                 Assert.Equal("La USB trae el envío 1 de la oficina (3 cambios)", Aviso(f));
                 Pantalla.Responder(() => Pantalla.Oprimir(f, "Ver envío"), d =>
                 {
                     Assert.Equal("Recibir envío de la oficina", d.Text);
-                    Assert.True(Hasta(() => Campo<Label>(d, "_datos").Text != ""));
-                    Assert.StartsWith("Envío 1  ·  ", Campo<Label>(d, "_datos").Text);
+                    Assert.True(Pantalla.Hasta(() => Pantalla.Campo<Label>(d, "_datos").Text != ""));
+                    Assert.StartsWith("Envío 1  ·  ", Pantalla.Campo<Label>(d, "_datos").Text);
                     Pantalla.Oprimir(d, "Cerrar");
                 });
                 Assert.Null(Aviso(f));
 
-                Llamar(f, "AvisarUsb", new HallazgoUsb { Ruta = envio, Texto = "La USB trae el envío 1 de la oficina (3 cambios)" });
+                Pantalla.Llamar(f, "AvisarUsb", new HallazgoUsb { Ruta = envio, Texto = "La USB trae el envío 1 de la oficina (3 cambios)" });
                 Unidad(f, 0x8004);
                 Assert.NotNull(Aviso(f)); // sigue ahí: el archivo también
                 File.Delete(envio);
@@ -343,27 +241,27 @@ namespace VentaFacil.Tests
         /// <summary>El reloj del buzón (IniciarBuzon) llega a su hora y revisa; se espera lo que pone en pantalla.</summary>
         static void RevisaElBuzon(FormVenta f, Func<bool> hasta)
         {
-            Campo<System.Windows.Forms.Timer>(f, "_buzonReloj").Interval = 10;
-            Assert.True(Hasta(hasta));
+            Pantalla.Campo<System.Windows.Forms.Timer>(f, "_buzonReloj").Interval = 10;
+            Assert.True(Pantalla.Hasta(hasta));
         }
 
         [Fact]
         public void ElBuzonTraeElEnvioALaTiendaYElAcuseALaOficina()
         {
-            Enlazar(Carpeta("tienda-buzon"));
+            Enlazar(Datos.Carpeta("tienda-buzon"));
             bool enviado;
             Buzon.MandarEnvio("Administrador", out enviado);
             Assert.True(enviado);
 
             Datos.Maquina("tienda");
             Caja();
-            EnLaCaja(f =>
+            Pantalla.EnLaCaja(f =>
             {
                 RevisaElBuzon(f, () => Aviso(f) != null);
                 Assert.StartsWith("Llegó por internet el envío 1 de la oficina (", Aviso(f));
                 Pantalla.Responder(() => Pantalla.Oprimir(f, "Ver envío"), d =>
                 {
-                    Assert.True(Hasta(() => Campo<Button>(d, "_aplicar").Enabled));
+                    Assert.True(Pantalla.Hasta(() => Pantalla.Campo<Button>(d, "_aplicar").Enabled));
                     Pantalla.Oprimir(d, "Aplicar");
                 });
                 Assert.EndsWith("La oficina ya tiene el aviso por internet, con las ventas y existencias.", _avisos.Last());
@@ -372,7 +270,7 @@ namespace VentaFacil.Tests
 
             Datos.Maquina("oficina");
             Caja();
-            EnLaCaja(f =>
+            Pantalla.EnLaCaja(f =>
             {
                 RevisaElBuzon(f, () => _avisos.Contains("La tienda mandó su reporte por internet"));
                 Assert.Equal("APLICADO", Envios.Hechos().Single().Estado);
