@@ -85,18 +85,9 @@ namespace VentaFacil.Tests
         /// <summary>La tienda (A1, A2) crea el enlace, la oficina lo toma y cambia el precio de A1.</summary>
         static void Enlazar(string usb)
         {
-            Datos.Nueva();
-            Datos.Maquina("tienda");
-            Datos.Producto("A1", "ARROZ 1KG", 20m);
-            Datos.Producto("A2", "AZÚCAR 1KG", 30m);
-            string enlace = Path.Combine(usb, "enlace.vfenlace");
-            Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU");
-            Datos.Maquina("oficina");
-            Envios.ConvertirEnOficina(enlace, "secreto123");
+            Datos.Enlazar(usb);
             SeccionMercancia.Olvidar();
-            Producto a1 = ProductoRepo.PorCodigo("A1");
-            a1.Precio = 22.5m;
-            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
+            Datos.NuevoPrecioA1();
         }
 
         // ------------------------------------------------------------------ arranque

@@ -626,15 +626,9 @@ namespace VentaFacil.Tests
         {
             // La tienda y su oficina enlazadas (como en EnviosTests); la oficina sube un precio y da de alta un producto.
             string usb = Datos.Carpeta("catalogo-envios");
-            Datos.Nueva();
-            Datos.Maquina("tienda");
-            Datos.Producto("A1", "ARROZ 1KG", 20m);
-            string enlace = Path.Combine(usb, "enlace.vfenlace");
-            Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU");
-            Datos.Maquina("oficina");
-            Envios.ConvertirEnOficina(enlace, "secreto123");
+            Datos.Enlazar(usb);
             Datos.Producto("B1", "CAFÉ 250 G", 55.5m, existencia: 10);
-            Con(ProductoRepo.PorCodigo("A1"), p => p.Precio = 22.5m);
+            Datos.NuevoPrecioA1();
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");

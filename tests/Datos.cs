@@ -75,6 +75,51 @@ namespace VentaFacil.Tests
             });
         }
 
+        /// <summary>
+        /// Una oficina y su tienda: la tienda (A1 y A2) crea el archivo de enlace en
+        /// <paramref name="usb"/> y la oficina, recién instalada, lo toma. Queda abierta la oficina.
+        /// </summary>
+        public static void Enlazar(string usb)
+        {
+            Nueva();
+            Maquina("tienda");
+            Producto("A1", "ARROZ 1KG", 20m);
+            Producto("A2", "AZÚCAR 1KG", 30m);
+            string enlace = Path.Combine(usb, "enlace.vfenlace");
+            Assert.Equal(2, Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU"));
+            Assert.True(Envios.EsTienda);
+            Maquina("oficina");
+            Assert.Equal(2, Envios.ConvertirEnOficina(enlace, "secreto123"));
+            Assert.True(Envios.EsOficina);
+        }
+
+        /// <summary>Enlazar, y la oficina hace los cambios del primer envío.</summary>
+        public static void EnlazarConCambios(string usb) { Enlazar(usb); CambiosDeLaOficina(); }
+
+        /// <summary>En la oficina: A1 cambia de precio a 22.50.</summary>
+        public static void NuevoPrecioA1()
+        {
+            Producto a1 = ProductoRepo.PorCodigo("A1");
+            a1.Precio = 22.5m;
+            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
+        }
+
+        /// <summary>Lo que el primer envío lleva: la oficina da de alta B1 (con 10) y sube A1.</summary>
+        public static void CambiosDeLaOficina()
+        {
+            Producto("B1", "CAFÉ 250 G · MOLIDO", 55.5m, existencia: 10);
+            NuevoPrecioA1();
+        }
+
+        /// <summary>En la tienda, después de aplicar ese envío.</summary>
+        public static void Recibido()
+        {
+            Assert.Equal(22.5m, ProductoRepo.PorCodigo("A1").Precio);
+            Producto b1 = ProductoRepo.PorCodigo("B1");
+            Assert.Equal("CAFÉ 250 G · MOLIDO", b1.Descripcion);
+            Assert.Equal(10m, b1.Existencia);
+        }
+
         public static Producto Producto(string codigo, string nombre, decimal precio, bool granel = false, decimal existencia = 10)
         {
             var p = new Producto { Codigo = codigo, Descripcion = nombre, Precio = precio, Costo = precio / 2, Granel = granel, Existencia = existencia };

@@ -11,39 +11,13 @@ namespace VentaFacil.Tests
     /// (una carpeta) y por el buzón (stubs/buzon, que tests/correr arranca).</summary>
     public class EnviosTests
     {
-        /// <summary>La tienda crea el enlace; la oficina, recién instalada, lo toma y cambia el catálogo.</summary>
-        static void Enlazar(string usb)
-        {
-            Datos.Nueva();
-            Datos.Maquina("tienda");
-            Datos.Producto("A1", "ARROZ 1KG", 20m);
-            Datos.Producto("A2", "AZÚCAR 1KG", 30m);
-            string enlace = Path.Combine(usb, "enlace.vfenlace");
-            Assert.Equal(2, Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU"));
-            Assert.True(Envios.EsTienda);
 
-            Datos.Maquina("oficina");
-            Assert.Equal(2, Envios.ConvertirEnOficina(enlace, "secreto123"));
-            Assert.True(Envios.EsOficina);
-            Datos.Producto("B1", "CAFÉ 250 G · MOLIDO", 55.5m, existencia: 10);
-            Producto a1 = ProductoRepo.PorCodigo("A1");
-            a1.Precio = 22.5m;
-            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
-        }
-
-        static void Recibido()
-        {
-            Assert.Equal(22.5m, ProductoRepo.PorCodigo("A1").Precio);
-            Producto b1 = ProductoRepo.PorCodigo("B1");
-            Assert.Equal("CAFÉ 250 G · MOLIDO", b1.Descripcion);
-            Assert.Equal(10m, b1.Existencia);
-        }
 
         [Fact]
         public void EnvioYAcuseEnUnaUsb()
         {
             string usb = Datos.Carpeta("usb");
-            Enlazar(usb);
+            Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");
@@ -51,7 +25,7 @@ namespace VentaFacil.Tests
             Assert.Equal(1, n.Num);
             ResultadoEnvio r = Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
             Assert.Equal(0, r.Problemas);
-            Recibido();
+            Datos.Recibido();
             string acuse = Envios.EscribirAcuse(usb);
 
             Datos.Maquina("oficina");
@@ -63,7 +37,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void EnvioPorElBuzonYSuAcuseConLasVentasDeLaTienda()
         {
-            Enlazar(Datos.Carpeta("enlace"));
+            Datos.EnlazarConCambios(Datos.Carpeta("enlace"));
             Assert.True(Buzon.Activo);
             Assert.True(Buzon.Probar());
             bool enviado;
@@ -74,7 +48,7 @@ namespace VentaFacil.Tests
             string envio = Buzon.Bajar().Single(x => Envios.Novedad(x) != null);
             Assert.True(Buzon.EsDelBuzon(envio));
             Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
-            Recibido();
+            Datos.Recibido();
             Turno t = TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0);
             Producto b1 = ProductoRepo.PorCodigo("B1");
             VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = Config.Actual.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",

@@ -25,29 +25,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ las dos computadoras
 
-        /// <summary>La tienda crea el enlace; la oficina, recién instalada, lo toma y cambia el catálogo.</summary>
-        static void Enlazar(string usb)
-        {
-            Datos.Nueva();
-            Datos.Maquina("tienda");
-            Datos.Producto("A1", "ARROZ 1KG", 20m);
-            Datos.Producto("A2", "AZÚCAR 1KG", 30m);
-            string enlace = Path.Combine(usb, "enlace.vfenlace");
-            Envios.CrearEnlace(enlace, "secreto123", "ABARROTES ÑU");
 
-            Datos.Maquina("oficina");
-            Envios.ConvertirEnOficina(enlace, "secreto123");
-            Datos.Producto("B1", "CAFÉ 250 G · MOLIDO", 55.5m, existencia: 10);
-            Producto a1 = ProductoRepo.PorCodigo("A1");
-            a1.Precio = 22.5m;
-            ProductoRepo.Guardar(a1, Sesion.Usuario.Id);
-        }
-
-        static void Recibido()
-        {
-            Assert.Equal(22.5m, ProductoRepo.PorCodigo("A1").Precio);
-            Assert.Equal(10m, ProductoRepo.PorCodigo("B1").Existencia);
-        }
 
         // ------------------------------------------------------------ la caja y sus teclas
 
@@ -84,7 +62,7 @@ namespace VentaFacil.Tests
         public void F2RecibirEnvioConOtroArchivoLoAplicaYDejaElAcuseEnLaUsb()
         {
             string usb = Datos.Carpeta("tienda-usb");
-            Enlazar(usb);
+            Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");
@@ -106,7 +84,7 @@ namespace VentaFacil.Tests
                 Assert.StartsWith("Es el primer envío de la oficina", _avisos[0]);
                 Assert.StartsWith("Envío 1 aplicado:", _avisos[1]);
                 Assert.EndsWith("Se dejó el acuse en la USB, con las ventas y existencias. Regrésela a la oficina.", _avisos[1]);
-                Recibido();
+                Datos.Recibido();
             });
             string acuse = Directory.GetFiles(usb, "*.vfacuse").Single();
 
@@ -120,7 +98,7 @@ namespace VentaFacil.Tests
         public void ElReporteALaOficinaSeGuardaEnLaCarpetaQueSeElige()
         {
             string usb = Datos.Carpeta("tienda-reporte");
-            Enlazar(usb);
+            Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");
@@ -205,7 +183,7 @@ namespace VentaFacil.Tests
         public void ElAvisoDeLaUsbAbreSuEnvioYSeVaAlSacarla()
         {
             string usb = Datos.Carpeta("tienda-vigia");
-            Enlazar(usb);
+            Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
 
             Datos.Maquina("tienda");
@@ -248,7 +226,7 @@ namespace VentaFacil.Tests
         [Fact]
         public void ElBuzonTraeElEnvioALaTiendaYElAcuseALaOficina()
         {
-            Enlazar(Datos.Carpeta("tienda-buzon"));
+            Datos.EnlazarConCambios(Datos.Carpeta("tienda-buzon"));
             bool enviado;
             Buzon.MandarEnvio("Administrador", out enviado);
             Assert.True(enviado);
@@ -265,7 +243,7 @@ namespace VentaFacil.Tests
                     Pantalla.Oprimir(d, "Aplicar");
                 });
                 Assert.EndsWith("La oficina ya tiene el aviso por internet, con las ventas y existencias.", _avisos.Last());
-                Recibido();
+                Datos.Recibido();
             });
 
             Datos.Maquina("oficina");
