@@ -105,6 +105,7 @@ namespace VentaFacil.Tests
             PrimeraVez.MarcarVista(version);
         }
 
+        // JOBS.md 6
         [Fact]
         public void ElAvisoDeActualizadoSaleUnaVezPorVersionYSoloAlAdministrador()
         {
@@ -133,6 +134,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 7
         [Fact]
         public void ElAsistenteDeLaPrimeraVezGuardaCuentaNegocioCajeraYRespaldos()
         {
@@ -181,6 +183,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 21
         [Fact]
         public void LaImpresoraPOS80SeDetectaYQuedaGuardadaAlAceptar()
         {
@@ -201,6 +204,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------------ F4 Almacén de la oficina
 
+        // JOBS.md 49
         [Fact]
         public void LaMercanciaQueLlegaSeCapturaSeCargaDeUnCsvYQuedaParaElEnvio()
         {
@@ -233,6 +237,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 52
         [Fact]
         public void ElHistorialDeEnviosVuelveAEnviarYGuardaEnUsb()
         {
@@ -293,6 +298,7 @@ namespace VentaFacil.Tests
             return m;
         }
 
+        // JOBS.md 53
         [Fact]
         public void ElReporteDeVentasPorDiaMuestraElDiaYSeImprime()
         {
@@ -309,6 +315,38 @@ namespace VentaFacil.Tests
             });
         }
 
+        static string[] Columna(DataTable t, string columna)
+        {
+            return t.Rows.Cast<DataRow>().Select(r => Convert.ToString(r[columna], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        // JOBS.md 53: las ocho vistas por fechas; el ticket cancelado no cuenta como venta.
+        [Fact]
+        public void LasOchoVistasPorFechasDejanFueraElTicketCancelado()
+        {
+            Turno t = Vendido();
+            VentaRepo.Cancelar(VentaRepo.UltimoTicket(t.Caja), t.Id, Sesion.Usuario.Id);
+            TurnoRepo.Movimiento(t.Id, Sesion.Usuario.Id, "ENTRADA", 50m, "cambio");
+            var vistas = new List<DataTable>();
+            string tickets = null;
+            for (int i = 1; i <= 8; i++)
+                Modulo(Resultados(), i, f =>
+                {
+                    vistas.Add((DataTable)Pantalla.Todos(f).OfType<DataGridView>().Single().DataSource);
+                    if (i == 2) tickets = Pantalla.Todos(f).OfType<Label>().First(l => l.Text.Contains("renglones")).Text;
+                });
+            Assert.Equal(new[] { "1", "31" }, Columna(vistas[0], "Tickets").Concat(Columna(vistas[0], "Total")));
+            Assert.Equal(new[] { "CANCELADA", "PAGADA" }, Columna(vistas[1], "Estado"));
+            Assert.Equal("2 renglones   ·   Total: $31.00", tickets);
+            Assert.Equal(new[] { "77" }, Columna(vistas[2], "Codigo"));
+            Assert.Equal(new[] { "31" }, Columna(vistas[3], "Total"));
+            Assert.Equal(new[] { "31" }, Columna(vistas[4], "Total"));
+            Assert.Equal(new[] { "31" }, Columna(vistas[5], "Importe"));
+            Assert.Equal(new[] { t.Id.ToString() }, Columna(vistas[6], "Turno"));
+            Assert.Equal(new[] { "50" }, Columna(vistas[7], "Monto"));
+        }
+
+        // JOBS.md 54
         [Fact]
         public void ElDetalleDeUnTicketLoReimprimeYLoCancela()
         {
@@ -338,6 +376,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 55
         [Fact]
         public void ElDetalleDeUnCorteZSeReimprimeIgualQueEnPantalla()
         {
@@ -376,12 +415,14 @@ namespace VentaFacil.Tests
             Vender(t, a2, 3);
             TurnoRepo.Cerrar(t.Id, Sesion.Usuario.Id, 90m);
             a2.Precio = 32m;
+            a2.Costo = 20m;
             ProductoRepo.Guardar(a2, Sesion.Usuario.Id);
             string acuse = Envios.EscribirAcuse(usb);
             Datos.Maquina("oficina");
             Envios.LeerAcuse(acuse);
         }
 
+        // JOBS.md 56
         [Fact]
         public void LaOficinaVeLasVentasLoMasVendidoYLosCortesDeLaTienda()
         {
@@ -398,6 +439,7 @@ namespace VentaFacil.Tests
             Assert.Equal(0m, Db.Dec(cortes.Rows[0]["Diferencia"]));
         }
 
+        // JOBS.md 57
         [Fact]
         public void LaOficinaVeLasExistenciasDeLaTienda()
         {
@@ -408,8 +450,9 @@ namespace VentaFacil.Tests
             Assert.Equal(7m, porCodigo["A2"]);
         }
 
+        // JOBS.md 58: lo de la tienda se toma (el precio) o lo de la oficina se manda (el costo).
         [Fact]
-        public void UnPrecioDistintoEnLaTiendaSeCorrigeConLoDeLaTienda()
+        public void UnaDiferenciaConLaTiendaSeCorrigeConLoDeLaTiendaOConLoDeLaOficina()
         {
             TiendaReporto();
             var avisos = Pantalla.Avisos(true);
@@ -418,23 +461,30 @@ namespace VentaFacil.Tests
                 Hospedar(new SeccionTiendaDiferencias(), f =>
                 {
                     DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
-                    Func<DataGridViewRow> precioA2 = () => g.Rows.Cast<DataGridViewRow>()
-                        .SingleOrDefault(r => ((DiferenciaTienda)r.Tag).Codigo == "A2" && ((DiferenciaTienda)r.Tag).Campo == "precio");
-                    DataGridViewRow fila = precioA2();
+                    Func<string, DataGridViewRow> deA2 = campo => g.Rows.Cast<DataGridViewRow>()
+                        .SingleOrDefault(r => ((DiferenciaTienda)r.Tag).Codigo == "A2" && ((DiferenciaTienda)r.Tag).Campo == campo);
+                    DataGridViewRow fila = deA2("precio");
                     Assert.Equal(new object[] { "$30.00", "$32.00" }, new[] { fila.Cells["o"].Value, fila.Cells["s"].Value });
                     g.ClearSelection();
                     fila.Selected = true;
                     Pantalla.Oprimir(f, "Usar lo de la tienda");
-                    Assert.Null(precioA2());
+                    Assert.Null(deA2("precio"));
+                    g.ClearSelection();
+                    deA2("costo").Selected = true;
+                    Pantalla.Oprimir(f, "Mandar lo de la oficina");
+                    Assert.Null(deA2("costo"));
                 });
-                Assert.StartsWith("La oficina se quedará con lo de la tienda", avisos.Single());
+                Assert.StartsWith("La oficina se quedará con lo de la tienda", avisos[0]);
+                Assert.StartsWith("El próximo envío llevará lo de la oficina", avisos[1]);
                 Assert.Equal(32m, ProductoRepo.PorCodigo("A2").Precio);
+                Assert.Equal("costo", Db.Scalar("SELECT campo FROM cambios ORDER BY seq DESC LIMIT 1"));
             }
             finally { FormMensaje.Interceptar = null; }
         }
 
         // ------------------------------------------------------------------ F6 Ajustes
 
+        // JOBS.md 59
         [Fact]
         public void LosDatosDelNegocioYLaFormaDeTrabajarSeGuardan()
         {
@@ -471,6 +521,7 @@ namespace VentaFacil.Tests
             return (bool)typeof(FormVenta).GetMethod("PuedeEntrar", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { modulo });
         }
 
+        // JOBS.md 61
         [Fact]
         public void UnaCajeraNuevaNoEntraAAjustesYElAdministradorCambiaSuContrasena()
         {
@@ -490,11 +541,21 @@ namespace VentaFacil.Tests
                     });
                     DataGridViewRow fila = Pantalla.Todos(f).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["usuario"].Value == "ana");
                     Assert.Equal("Cajero", fila.Cells["rol"].Value);
+                    // El único administrador activo no se desactiva.
+                    DataGridView g = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                    g.CurrentCell = g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["usuario"].Value == "admin").Cells["usuario"];
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Modificar"), u =>
+                    {
+                        Casilla(u, "Activo").Checked = false;
+                        Pantalla.Oprimir(u, "Guardar");
+                        Assert.True(u.Visible);
+                        Pantalla.Oprimir(u, "Cancelar");
+                    });
                     Pantalla.Responder(() => Pantalla.Oprimir(f, "Mi contraseña"), Escribir("admin"), Escribir("Nueva.2026"), Escribir("Nueva.2026"));
                 });
-                Assert.Equal("Contraseña cambiada", avisos.Single());
+                Assert.Equal(new[] { "Este es el único administrador activo.\nNo se puede desactivar ni cambiar a otro perfil.", "Contraseña cambiada" }, avisos);
+                Assert.True(UsuarioRepo.Validar("admin", "Nueva.2026").Activo);
                 Assert.Null(UsuarioRepo.Validar("admin", "admin"));
-                Assert.NotNull(UsuarioRepo.Validar("admin", "Nueva.2026"));
 
                 Sesion.Usuario = UsuarioRepo.Validar("ana", "1234");
                 Assert.True(PuedeEntrar(1));
@@ -513,6 +574,7 @@ namespace VentaFacil.Tests
             }
         }
 
+        // JOBS.md 62
         [Fact]
         public void RespaldarAhoraYAUnaUsbDejaCopiasBuenas()
         {
@@ -543,6 +605,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 63
         [Fact]
         public void RestaurarUnRespaldoDevuelveSusDatosYPideCerrarElPrograma()
         {
@@ -579,6 +642,7 @@ namespace VentaFacil.Tests
             Modulo(m, 1, accion);
         }
 
+        // JOBS.md 64
         [Fact]
         public void ElEnlaceSeCreaEnLaCajaLaOficinaLoTomaPruebaElBuzonYLoQuita()
         {

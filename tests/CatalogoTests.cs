@@ -105,6 +105,7 @@ namespace VentaFacil.Tests
 
         // ---------------- F3 Catálogo ----------------
 
+        // JOBS.md 28
         [Fact]
         public void ProductosSeVenYSeBuscanPorNombreYCodigoDeBarras()
         {
@@ -134,6 +135,7 @@ namespace VentaFacil.Tests
             }
         }
 
+        // JOBS.md 29
         [Fact]
         public void ProductoNuevoConSuFichaQuedaElegidoYConSuExistenciaInicial()
         {
@@ -174,6 +176,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 30
         [Fact]
         public void ModificarCambiaNombreYPrecioPeroNoLaExistencia()
         {
@@ -207,6 +210,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 31
         [Fact]
         public void EliminarBorraElProductoSinVentasYDesactivaElQueLasTiene()
         {
@@ -238,6 +242,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 33
         [Fact]
         public void ImportarCsvCreaYActualizaProductosConSuExistencia()
         {
@@ -275,6 +280,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 34
         [Fact]
         public void ExportarCsvDejaLosActivosEnLasColumnasDeLaImportacion()
         {
@@ -298,10 +304,19 @@ namespace VentaFacil.Tests
                     "1,FRIJOL NEGRO,,32.5,16.25,10,2.5,1,",
                     "2,\"GALLETAS MARÍAS, 170G\",,18,9,24,0,0,7501000111",
                 }, File.ReadAllLines(csv, Encoding.UTF8));
+
+                // La importación lo lee de vuelta tal cual, en otra computadora.
+                Datos.Nueva();
+                ImportarCsv.Resultado r = ImportarCsv.Importar(csv, Sesion.Usuario.Id);
+                Assert.Equal(new[] { 2, 0, 0 }, new[] { r.Nuevos, r.Actualizados, r.Errores.Count });
+                Producto frijol = ProductoRepo.PorCodigo("1"), galletas = ProductoRepo.PorCodigo("7501000111");
+                Assert.Equal(new object[] { true, 2.5m, 32.5m }, new object[] { frijol.Granel, frijol.Minimo, frijol.Precio });
+                Assert.Equal(new object[] { "GALLETAS MARÍAS, 170G", 24m, 9m }, new object[] { galletas.Descripcion, galletas.Existencia, galletas.Costo });
             }
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 35
         [Fact]
         public void ListaDeCostosDeLaSemilleraSeVeAntesYSeAplicaAlCatalogo()
         {
@@ -353,6 +368,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 39
         [Fact]
         public void ListaDeExcelDeOtroSistemaConSuPerfilDeColumnas()
         {
@@ -400,6 +416,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 40
         [Fact]
         public void GruposSeCreanRenombranYSeBorranSoloSiNoTienenProductos()
         {
@@ -437,6 +454,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 41
         [Fact]
         public void CodigoDeBarrasEscaneadoSeGuardaYPasaAlSiguientePendiente()
         {
@@ -462,16 +480,23 @@ namespace VentaFacil.Tests
                     Tecla(escaner, Keys.Return);
                     Assert.StartsWith("Ese código ya es el CÓDIGO CORTO de «SAL 1KG»", avisos.Single());
                     Assert.Equal("Pendiente", g.CurrentRow.Cells["estado"].Value);
+
+                    // El código de barras de otro producto se le quita a ese y pasa a este.
+                    escaner.Text = "7501234567890";
+                    Tecla(escaner, Keys.Return);
+                    Assert.StartsWith("El código 7501234567890 ya es de:\n\n   «ARROZ 1KG»", avisos.Last());
+                    Assert.Equal(new[] { "Pendiente", "Listo" }, Columna(g, "estado").Take(2));
                     Etiqueta(f, "Con código: 1   ·   Pendientes: 2   ·   Sin código: 0");
                 }
-                Assert.Equal("ARROZ 1KG", ProductoRepo.PorCodigo("7501234567890").Descripcion);
-                Assert.Equal("", ProductoRepo.PorCodigo("2").Codigo2);
+                Assert.Equal("FRIJOL NEGRO", ProductoRepo.PorCodigo("7501234567890").Descripcion);
+                Assert.Equal("", ProductoRepo.PorCodigo("1").Codigo2);
             }
             finally { FormMensaje.Interceptar = null; }
         }
 
         // ---------------- F4 Almacén ----------------
 
+        // JOBS.md 42
         [Fact]
         public void EntradaDeMercanciaSumaExistenciaYCambiaElCosto()
         {
@@ -512,6 +537,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 44
         [Fact]
         public void AjusteDeUnProductoQuedaEnSuKardex()
         {
@@ -539,6 +565,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 45
         [Fact]
         public void FaltantesSonLosQueLleganAlMinimo()
         {
@@ -566,6 +593,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 46
         [Fact]
         public void KardexDelProductoElegidoDeLoMasNuevoALoMasViejo()
         {
@@ -595,6 +623,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 47
         [Fact]
         public void ValorDelInventarioPorGrupoACostoYAPrecio()
         {
@@ -621,6 +650,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 48
         [Fact]
         public void EnviosRecibidosEnLaTiendaYDeshacerElUltimo()
         {

@@ -28,6 +28,7 @@ namespace VentaFacil.Tests
             return ImportarProductosZ.Aplicar(r, new OpcionesAplicarZ(), Sesion.Usuario.Id);
         }
 
+        // JOBS.md 37
         [Fact]
         public void ImportaLosProductosDeLaBaseDeEldatro()
         {
@@ -48,6 +49,7 @@ namespace VentaFacil.Tests
             Assert.True(File.Exists(res.Respaldo));
         }
 
+        // JOBS.md 37
         [Fact]
         public void UnaClaveEquivocadaSeExplica()
         {
@@ -56,6 +58,7 @@ namespace VentaFacil.Tests
             Assert.Contains("contraseña", EldatroSql.Explicar(ex));
         }
 
+        // JOBS.md 38
         [Fact]
         public void ImportaDesdeUnRespaldoBkYBorraLaBaseTemporal()
         {
@@ -79,6 +82,7 @@ namespace VentaFacil.Tests
             Assert.DoesNotContain(tmp, EldatroBk.Huerfanas(master));
         }
 
+        // JOBS.md 38
         [Fact]
         public void UnRespaldoQueNoExisteDaElError3201()
         {

@@ -13,6 +13,7 @@ namespace VentaFacil.Tests
     {
 
 
+        // JOBS.md 50 y 51
         [Fact]
         public void EnvioYAcuseEnUnaUsb()
         {
@@ -34,6 +35,32 @@ namespace VentaFacil.Tests
             Assert.Equal("APLICADO", Envios.Hechos().Single().Estado);
         }
 
+        // JOBS.md 26: la tienda no aplica dos veces el mismo envío, ni uno alterado o cortado.
+        [Fact]
+        public void UnEnvioYaAplicadoNoCambiaNadaYUnoAlteradoOCortadoNoSeUsa()
+        {
+            string usb = Datos.Carpeta("usb-reglas");
+            Datos.EnlazarConCambios(usb);
+            string envio = Envios.Crear(usb, "Administrador");
+
+            Datos.Maquina("tienda");
+            Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
+            ProductoRepo.MoverExistencia(ProductoRepo.PorCodigo("B1").Id, -3, "AJUSTE", "merma", Sesion.Usuario.Id);
+            Assert.True(Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador").YaAplicado);
+            Assert.Equal(7m, ProductoRepo.PorCodigo("B1").Existencia);
+
+            byte[] bytes = File.ReadAllBytes(envio);
+            string alterado = Path.Combine(usb, "alterado.vfenvio"), cortado = Path.Combine(usb, "cortado.vfenvio");
+            bytes[bytes.Length / 2] ^= 1;
+            File.WriteAllBytes(alterado, bytes);
+            File.WriteAllBytes(cortado, bytes.Take(bytes.Length / 2).ToArray());
+            Assert.Equal("El archivo fue modificado o está dañado. No se usó.",
+                Assert.Throws<EnvioInvalidoException>(() => Envios.Aplicar(alterado, Sesion.Usuario.Id, "Administrador")).Message);
+            Assert.Equal("El archivo está incompleto. Vuelva a copiarlo a la USB.",
+                Assert.Throws<EnvioInvalidoException>(() => Envios.Aplicar(cortado, Sesion.Usuario.Id, "Administrador")).Message);
+        }
+
+        // JOBS.md 50 y 51
         [Fact]
         public void EnvioPorElBuzonYSuAcuseConLasVentasDeLaTienda()
         {
@@ -64,6 +91,7 @@ namespace VentaFacil.Tests
             Assert.Equal(111m, Db.Dec(ReporteTienda.VentasPorDia(System.DateTime.Today, System.DateTime.Today).Rows[0]["total"]));
         }
 
+        // JOBS.md 39
         [Fact]
         public void PerfilDeImportacionGuardadoYLeidoDeNuevo()
         {

@@ -19,6 +19,7 @@ namespace VentaFacil.Tests
             return ProductoRepo.PorCodigo(p.Codigo);
         }
 
+        // JOBS.md 43
         [Fact]
         public void ConteoFisicoConExcelAjustaFaltantesYSobrantes()
         {
@@ -49,6 +50,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 36
         [Fact]
         public void ListaDeCostosExportadaSeLeeConLosMismosCostos()
         {
@@ -73,6 +75,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 53
         [Fact]
         public void ReporteExportadoSeLeeComoTablaConSuTotal()
         {
@@ -96,6 +99,7 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 43
         [Fact]
         public void UnArchivoQueNoEsExcelSeRechaza()
         {

@@ -29,6 +29,7 @@ namespace VentaFacil.Tests
             return -1;
         }
 
+        // JOBS.md 17
         [Fact]
         public void ElTicketDeUnaVentaEnEfectivoLlegaEnEscPosConElPulsoDelCajon()
         {
@@ -63,6 +64,7 @@ namespace VentaFacil.Tests
         // Code 128 (anchos barra/espacio): START C, 12, 34, 56, 78, verificador 47, STOP.
         static readonly string[] Simbolos12345678 = { "211232", "112232", "131123", "331121", "241112", "133121", "2331112" };
 
+        // JOBS.md 32
         [Fact]
         public void LaEtiquetaLlevaLasBarrasCode128DeSuCodigo()
         {
@@ -99,6 +101,7 @@ namespace VentaFacil.Tests
             Assert.Equal(96, filasConBarras);
         }
 
+        // JOBS.md 9 y 60
         [Fact]
         public void LaBasculaDaElPesoYAvisaCuandoNoResponde()
         {

@@ -12,6 +12,7 @@ namespace VentaFacil.Tests
 {
     public class InicioTests
     {
+        // JOBS.md 17
         [Fact]
         public void TicketDeVentaConDineroYGranel()
         {
@@ -39,6 +40,7 @@ namespace VentaFacil.Tests
             Assert.Equal(8.765m, ProductoRepo.PorCodigo("2001").Existencia);
         }
 
+        // JOBS.md 16
         [Fact]
         public void VentaEnEsperaGuardaYDevuelveSusLineas()
         {
@@ -62,6 +64,7 @@ namespace VentaFacil.Tests
             Assert.Empty(SuspendidaRepo.Todas());
         }
 
+        // JOBS.md 9
         [Fact]
         public void PesoConComaDecimal()
         {
@@ -75,6 +78,7 @@ namespace VentaFacil.Tests
             Assert.Equal(0.250m, peso);
         }
 
+        // JOBS.md 3
         [Fact]
         public void EntrarRechazaClaveMalaYAceptaAdminEnBaseNueva()
         {

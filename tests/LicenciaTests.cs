@@ -21,6 +21,7 @@ namespace VentaFacil.Tests
 
         static void Limpio() { Registro("Activacion", null); Registro("PrimerDia", null); }
 
+        // JOBS.md 1
         [Fact]
         public void PruebaDeTreintaDiasDesdeElPrimerArranque()
         {
@@ -35,6 +36,7 @@ namespace VentaFacil.Tests
             Assert.True(Pantalla.Responder(() => FormLicencia.Comprobar(), f => Pantalla.Oprimir(f, "Continuar con la prueba")));
         }
 
+        // JOBS.md 1
         [Fact]
         public void PasadaLaPruebaElInicioSoloOfreceActivarOSalir()
         {
@@ -51,6 +53,7 @@ namespace VentaFacil.Tests
             Assert.False(sigue);
         }
 
+        // JOBS.md 1
         [Fact]
         public void UnaActivacionDeOtraComputadoraNoVale()
         {
@@ -61,6 +64,7 @@ namespace VentaFacil.Tests
             Assert.Contains("no corresponde a esta computadora", info.Motivo);
         }
 
+        // JOBS.md 1
         [Fact]
         public void ActivarRechazaUnaClaveInventadaYUnaVacia()
         {
@@ -71,6 +75,7 @@ namespace VentaFacil.Tests
             Assert.Equal(EstadoLicencia.Prueba, Licencia.Evaluar().Estado);
         }
 
+        // JOBS.md 1
         [Fact]
         public void ElCodigoDelEquipoYLaClaveSeEscribenComoSeDictan()
         {

@@ -12,6 +12,7 @@ namespace VentaFacil.Tests
     /// <summary>El arranque (Program.PrepararDatos) y la herramienta "Reparar VentaFácil".</summary>
     public class ReparacionTests
     {
+        // JOBS.md 5
         [Fact]
         public void ElArranqueCreaLaBaseCargaLaConfiguracionYRespaldaUnaVezAlDia()
         {
@@ -30,6 +31,7 @@ namespace VentaFacil.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), hoy));
         }
 
+        // JOBS.md 5
         [Fact]
         public void UnaBaseDanadaAlArrancarSeCambiaPorElUltimoRespaldoBueno()
         {
@@ -50,6 +52,7 @@ namespace VentaFacil.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), "danada_*.db"));
         }
 
+        // JOBS.md 69
         [Fact]
         public void ReinstalarRegistraLosArchivosDeEnvioYRevisaElPrograma()
         {

@@ -58,6 +58,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ F2 Turno
 
+        // JOBS.md 26
         [Fact]
         public void F2RecibirEnvioConOtroArchivoLoAplicaYDejaElAcuseEnLaUsb()
         {
@@ -94,6 +95,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ F4 Almacén (tienda)
 
+        // JOBS.md 27
         [Fact]
         public void ElReporteALaOficinaSeGuardaEnLaCarpetaQueSeElige()
         {
@@ -131,6 +133,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ F6 Ajustes
 
+        // JOBS.md 60
         [Fact]
         public void EquiposImprimeLaPruebaAbreElCajonYLeeLaBascula()
         {
@@ -179,6 +182,7 @@ namespace VentaFacil.Tests
         /// Windows no encuentra USB. Corre lo demás: el aviso lanza la búsqueda, el hallazgo que
         /// ella entregaría abre el envío con «Ver envío», y sacar la USB quita el aviso.
         /// </summary>
+        // JOBS.md 66
         [Fact]
         public void ElAvisoDeLaUsbAbreSuEnvioYSeVaAlSacarla()
         {
@@ -223,6 +227,7 @@ namespace VentaFacil.Tests
             Assert.True(Pantalla.Hasta(hasta));
         }
 
+        // JOBS.md 67
         [Fact]
         public void ElBuzonTraeElEnvioALaTiendaYElAcuseALaOficina()
         {

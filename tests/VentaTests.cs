@@ -80,6 +80,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ arranque y sesión
 
+        // JOBS.md 2
         [Fact]
         public void AlEntrarSeAbreElTurnoConElFondoQueSeDice()
         {
@@ -97,6 +98,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 3 y 14
         [Fact]
         public void F10CambiaDeCajeroYLoQueElCajeroNoPuedeLoAutorizaUnSupervisor()
         {
@@ -126,6 +128,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 4
         [Fact]
         public void SalirConUnaVentaEnPantallaAvisaYNoSalirLaDejaAbierta()
         {
@@ -152,6 +155,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ F1 Caja
 
+        // JOBS.md 8
         [Fact]
         public void SeVendePorCodigoYCodigoDeBarrasConMultiplicadorYPreciosPorCantidad()
         {
@@ -178,6 +182,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 9
         [Fact]
         public void GranelConLaBasculaYConLaEtiquetaDeLaBascula()
         {
@@ -203,6 +208,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 10
         [Fact]
         public void UnNombreAbreElBuscadorYSeVendeElQueSeElige()
         {
@@ -228,6 +234,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 11
         [Fact]
         public void CtrlF4DaElPrecioSinVender()
         {
@@ -248,6 +255,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 12
         [Fact]
         public void SeQuitanAlgunasPiezasOUnArticuloEntero()
         {
@@ -269,6 +277,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 13
         [Fact]
         public void CtrlSuprCancelaLaVentaSinCobrar()
         {
@@ -287,6 +296,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 17
         [Fact]
         public void CobrarEnEfectivoDaCambioYAbreElCajonYConTarjetaNo()
         {
@@ -322,6 +332,7 @@ namespace VentaFacil.Tests
             });
         }
 
+        // JOBS.md 18
         [Fact]
         public void CtrlF8CancelaUnTicketCobradoYRegresaLaMercancia()
         {
@@ -345,23 +356,130 @@ namespace VentaFacil.Tests
                 Assert.Equal("Ticket " + id + " cancelado. Devuelva $25.00", Mensaje(f));
                 Assert.Contains("CANCELACION DE TICKET", Texto(comprobante));
                 Assert.True(ConPulso(comprobante));
+                // La devolución sale del efectivo del turno en que se cancela.
+                ResumenCorte r = TurnoRepo.Resumen(Sesion.Turno.Id);
+                Assert.Equal(new[] { 1m, 25m, 0m, 0m }, new[] { r.NumCanceladas, r.Canceladas, r.VentasNetas, r.VentasEfectivo });
             });
         }
 
+        // JOBS.md 19 y 20
         [Fact]
-        public void CtrlDMandaElPulsoDelCajonALaImpresora()
+        public void CtrlPReimprimeElUltimoTicketYCtrlDMandaElPulsoDelCajon()
         {
             Config c = Caja();
+            Producto jabon = Jabon();
             Pantalla.EnLaCaja(f =>
             {
+                Pantalla.Tecla(f, Keys.Control | Keys.P);
+                Assert.Equal("Todavía no hay tickets.", Mensaje(f));
+                long id = VentaRepo.Guardar(new Venta { TurnoId = Sesion.Turno.Id, Caja = c.Caja, UsuarioId = Sesion.Usuario.Id, Lineas = new List<LineaVenta> { Datos.Linea(jabon, 1) },
+                    Articulos = 1, Subtotal = 12.5m, Total = 12.5m, FormaPago = "EFECTIVO", PagoCon = 12.5m }, Sesion.Usuario.Id);
+                string copia = Texto(Datos.Trabajo(() => Pantalla.Tecla(f, Keys.Control | Keys.P)));
+                Assert.Contains("*** REIMPRESION ***", copia);
+                Assert.Contains("JABÓN ZOTE", copia);
+                Assert.Equal("Se reimprimió el ticket " + id + ".", Mensaje(f));
+
                 byte[] trabajo = Datos.Trabajo(() => Pantalla.Tecla(f, Keys.Control | Keys.D));
                 Assert.Equal(Cajon.Pulso(c), trabajo);
                 Assert.Equal("Cajón abierto.", Mensaje(f));
             });
         }
 
+        // JOBS.md 14 y 15
+        [Fact]
+        public void DescuentoYArticuloComunEntranALaVentaYLoQueNoValeSeRechaza()
+        {
+            Caja();
+            Jabon();
+            Pantalla.EnLaCaja(f =>
+            {
+                Escanear(f, "2*77");
+                Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F6), d =>
+                {
+                    Pantalla.Caja(d, 0).Text = "150";
+                    Pantalla.Oprimir(d, "Aceptar");
+                    Assert.True(d.Visible);
+                    Pantalla.Caja(d, 0).Text = "10";
+                    Pantalla.Oprimir(d, "Aceptar");
+                });
+                Escribir(f, "3*");
+                Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F7), d =>
+                {
+                    Pantalla.Oprimir(d, "Aceptar");
+                    Assert.True(d.Visible);
+                    Pantalla.Caja(d, 0).Text = "BOLSA";
+                    Pantalla.Caja(d, 2).Text = "1.50";
+                    Pantalla.Oprimir(d, "Aceptar");
+                });
+                Assert.Equal(new[] { "Escriba un porcentaje mayor que 0 y hasta 100.", "Escriba el precio (mayor que cero)." }, _avisos);
+                Assert.Equal(new[] { "77 2 $12.50 $22.50", "VARIOS 3 $1.50 $4.50" }, Lineas(f));
+                Assert.Equal("$27.00", Total(f));
+            });
+        }
+
+        // JOBS.md 16
+        [Fact]
+        public void CtrlF5PoneLaVentaEnEsperaYLaDevuelveConSusLineas()
+        {
+            Caja();
+            Producto jabon = Jabon();
+            SuspendidaRepo.Guardar(new List<LineaVenta> { Datos.Linea(jabon, 1) }, "primera", Sesion.Usuario.Id);
+            Pantalla.EnLaCaja(f =>
+            {
+                Escanear(f, "2*77");
+                // Con una venta en pantalla no se recupera otra: se mezclarían.
+                Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F5), d => Pantalla.Oprimir(d, "Recuperar"));
+                Assert.Equal("Termine o ponga en espera la venta actual antes de recuperar otra.", _avisos.Single());
+                Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F5), d =>
+                {
+                    Pantalla.Caja(d, 0).Text = "señora Ruiz";
+                    Pantalla.Oprimir(d, "Poner en espera");
+                });
+                Assert.Empty(Lineas(f));
+                Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F5), d =>
+                {
+                    DataGridView lista = Pantalla.Todos(d).OfType<DataGridView>().Single();
+                    Assert.Equal("señora Ruiz", lista.Rows[1].Cells["nota"].Value);
+                    lista.CurrentCell = lista.Rows[1].Cells[0];
+                    Pantalla.Oprimir(d, "Recuperar");
+                });
+                Assert.Equal(new[] { "77 2 $12.50 $25.00" }, Lineas(f));
+                Assert.Equal("primera", SuspendidaRepo.Todas().Single().Nota);
+            });
+        }
+
         // ------------------------------------------------------------ F2 Turno
 
+        // JOBS.md 23
+        [Fact]
+        public void EntradasYSalidasDeEfectivoCuentanEnElCorteYSaleSuComprobante()
+        {
+            Caja();
+            Pantalla.EnLaCaja(f =>
+            {
+                Pantalla.Tecla(f, Keys.F2);
+                byte[] comprobante = null;
+                foreach (string[] m in new[] { new[] { "F2", "500" }, new[] { "F3", "120" } })
+                    comprobante = Datos.Trabajo(() => Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F2), d =>
+                    {
+                        Pantalla.Todos(d).OfType<RadioButton>().First(b => b.Text.StartsWith(m[0])).Checked = true;
+                        Pantalla.Caja(d, 0).Text = "0";
+                        Pantalla.Oprimir(d, "Aceptar");
+                        Assert.Equal("Escriba un monto mayor que cero.", _avisos.Last());
+                        Pantalla.Caja(d, 0).Text = m[1];
+                        Pantalla.Caja(d, 1).Text = "cambio del banco";
+                        Pantalla.Oprimir(d, "Aceptar");
+                    }));
+                Assert.Equal("Salida registrada: $120.00", Mensaje(f));
+                Assert.Contains("SALIDA DE EFECTIVO", Texto(comprobante));
+                Assert.True(ConPulso(comprobante));
+                ResumenCorte r = TurnoRepo.Resumen(Sesion.Turno.Id);
+                Assert.Equal(new[] { 500m, 120m, 380m }, new[] { r.Entradas, r.Salidas, r.EfectivoEsperado });
+            });
+        }
+
+
+        // JOBS.md 22, 24 y 25
         [Fact]
         public void ResumenDelTurnoCortesXYCorteZQueCierraElTurnoYAbreOtro()
         {
@@ -402,6 +520,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ F6 Ajustes
 
+        // JOBS.md 65
         [Fact]
         public void LasTeclasRapidasYAcercaDeConLosDiasDePrueba()
         {
@@ -427,6 +546,7 @@ namespace VentaFacil.Tests
 
         // ------------------------------------------------------------ fuera de los menús
 
+        // JOBS.md 68
         [Fact]
         public void UnEnvioConElQueSeAbrioElProgramaLoTomaLaCajaAlMostrarse()
         {
