@@ -564,6 +564,24 @@ namespace VentaFacil.Tests
             finally { FormMensaje.Interceptar = null; }
         }
 
+        // JOBS.md 61: el cajero de fábrica sigue «Los cajeros pueden cancelar»; el marcado a mano, no;
+        // el encargado no pasa a lo que es solo del administrador.
+        [Fact]
+        public void LosPermisosDeFabricaSiguenLaConfiguracionYLosMarcadosAManoNo()
+        {
+            var fabrica = new Usuario { Permisos = Permisos.Guardar(Permisos.DePerfil(Permisos.PerfilCajero, false), false) };
+            var aMano = new Usuario { Permisos = Permisos.Guardar(new[] { Permisos.Cancelar, Permisos.Turno }, false) };
+            var encargado = new Usuario { Permisos = Permisos.Guardar(Permisos.DePerfil(Permisos.PerfilEncargado, false), false) };
+            Assert.Equal(new[] { "", "=turno,cancelar", "*" }, new[] { fabrica.Permisos, aMano.Permisos, encargado.Permisos });
+            Assert.Equal(new[] { false, true, true, false }, new[] { Permisos.Tiene(fabrica, Permisos.Cancelar, false), Permisos.Tiene(fabrica, Permisos.Cancelar, true),
+                Permisos.Tiene(aMano, Permisos.Cancelar, false), Permisos.Tiene(aMano, Permisos.Descuentos, true) });
+            Assert.Equal(Permisos.PerfilPersonalizado, Permisos.PerfilDe(aMano, false));
+            Assert.True(Permisos.Tiene(encargado, Permisos.Ajustes, false));
+            Assert.False(Permisos.Tiene(encargado, Permisos.SoloAdmin, false));
+            encargado.Activo = false;
+            Assert.False(Permisos.Tiene(encargado, Permisos.Turno, false));
+        }
+
         static string Producto(string archivo)
         {
             using (var cn = new System.Data.SQLite.SQLiteConnection("Data Source=" + archivo + ";Version=3;"))

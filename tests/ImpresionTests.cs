@@ -59,6 +59,17 @@ namespace VentaFacil.Tests
             byte[] copia = Datos.Trabajo(() => Impresora.Imprimir(Tickets.Venta(VentaRepo.Obtener(VentaRepo.UltimoTicket(c.Caja)), c, true)));
             Assert.Contains("*** REIMPRESION ***", Encoding.GetEncoding(850).GetString(copia));
             Assert.Equal(-1, Buscar(copia, 0x1B, 0x70));
+
+            // Con dos copias, el cajón se abre con la primera nada más.
+            string salida = Environment.GetEnvironmentVariable("VF_IMPRESORA_SALIDA");
+            int antes = Directory.GetFiles(salida, "*.prn").Length;
+            c.Copias = 2;
+            Ticket dos = Tickets.Venta(v, c);
+            dos.AbrirCajon = true;
+            Impresora.Imprimir(dos, c);
+            Assert.True(Pantalla.Hasta(() => Directory.GetFiles(salida, "*.prn").Length == antes + 2));
+            var trabajos = Directory.GetFiles(salida, "*.prn").OrderBy(x => int.Parse(Path.GetFileNameWithoutExtension(x).Substring(8))).Skip(antes).ToList();
+            Assert.Equal(new[] { true, false }, trabajos.Select(x => Buscar(File.ReadAllBytes(x), 0x1B, 0x70) >= 0));
         }
 
         // Code 128 (anchos barra/espacio): START C, 12, 34, 56, 78, verificador 47, STOP.

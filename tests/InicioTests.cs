@@ -31,12 +31,15 @@ namespace VentaFacil.Tests
             };
             long id = VentaRepo.Guardar(v, Sesion.Usuario.Id);
 
-            string texto = Tickets.Venta(VentaRepo.Obtener(id), Config.Actual).ComoTexto();
+            Config c = Config.Actual.Copia();
+            c.ImporteConLetra = true;
+            string texto = Tickets.Venta(VentaRepo.Obtener(id), c).ComoTexto();
             Assert.Contains("2 x $15.50", texto);
             Assert.Contains("1.235 kg x $20.00", texto);
             Assert.Contains("$24.70", texto);
             Assert.Matches(@"TOTAL:\s+\$55\.70", texto);
             Assert.Matches(@"Su cambio:\s+\$44\.30", texto);
+            Assert.Contains("CINCUENTA Y CINCO PESOS 70/100 M.N.", texto);
             Assert.Equal(8.765m, ProductoRepo.PorCodigo("2001").Existencia);
         }
 

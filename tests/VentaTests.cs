@@ -359,6 +359,9 @@ namespace VentaFacil.Tests
                 // La devolución sale del efectivo del turno en que se cancela.
                 ResumenCorte r = TurnoRepo.Resumen(Sesion.Turno.Id);
                 Assert.Equal(new[] { 1m, 25m, 0m, 0m }, new[] { r.NumCanceladas, r.Canceladas, r.VentasNetas, r.VentasEfectivo });
+                // Otra vez no: la mercancía ya regresó.
+                Assert.Equal("El ticket no existe o ya estaba cancelado.", Assert.Throws<InvalidOperationException>(() => VentaRepo.Cancelar(id, Sesion.Turno.Id, Sesion.Usuario.Id)).Message);
+                Assert.Equal(10m, ProductoRepo.PorCodigo("77").Existencia);
             });
         }
 
@@ -515,6 +518,10 @@ namespace VentaFacil.Tests
                 Assert.Equal(250m, nuevo.Fondo);
                 Assert.Equal(nuevo.Id, Sesion.Turno.Id);
                 Assert.EndsWith("Turno " + nuevo.Id, Pantalla.Campo<PanelTitulo>(f, "_titulo").Subtitulo);
+
+                // Un ticket del turno cerrado que se cancela ahora sale del efectivo del turno nuevo.
+                VentaRepo.Cancelar(VentaRepo.UltimoTicket(c.Caja), nuevo.Id, Sesion.Usuario.Id);
+                Assert.Equal(new[] { 0m, -100m }, new[] { TurnoRepo.Resumen(t.Id).Canceladas, TurnoRepo.Resumen(nuevo.Id).VentasEfectivo });
             }, d => Numero(d, "300"));
         }
 
