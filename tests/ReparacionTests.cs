@@ -31,6 +31,17 @@ namespace VentaFacil.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(Db.Carpeta, "respaldos"), hoy));
         }
 
+        // JOBS.md 62: de los respaldos automáticos quedan los 30 más nuevos y, de los días anteriores, el último de cada día.
+        [Fact]
+        public void LosRespaldosAutomaticosGuardanLosTreintaMasNuevosYElUltimoDeCadaDia()
+        {
+            var hoy = Enumerable.Range(0, 40).Select(i => "ventafacil_20261214_" + (100000 + i) + ".db");
+            var antes = Enumerable.Range(1, 5).SelectMany(d => new[] { "ventafacil_2026120" + d + "_090000.db", "ventafacil_2026120" + d + "_180000.db" });
+            var sobran = Db.Sobrantes(hoy.Concat(antes).Select(n => Path.Combine("respaldos", n)));
+            Assert.Equal(hoy.Take(10).Concat(antes.Where(n => n.EndsWith("_090000.db"))).OrderBy(n => n),
+                sobran.Select(Path.GetFileName).OrderBy(n => n));
+        }
+
         // JOBS.md 5
         [Fact]
         public void UnaBaseDanadaAlArrancarSeCambiaPorElUltimoRespaldoBueno()
