@@ -75,13 +75,6 @@ namespace VentaFacil.Tests
         /// <summary>Lo que imprime <paramref name="imprimir"/> en la cola POS80 (stubs/impresora), como texto.</summary>
         static string Impreso(Action imprimir) { return Encoding.GetEncoding(850).GetString(Datos.Trabajo(imprimir)); }
 
-        static long Vender(Turno t, Producto p, decimal cantidad)
-        {
-            decimal total = cantidad * p.Precio;
-            return VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = t.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
-                Lineas = new List<LineaVenta> { Datos.Linea(p, cantidad) }, Articulos = cantidad, Subtotal = total, Total = total, PagoCon = total }, Sesion.Usuario.Id);
-        }
-
         /// <summary>La tienda (A1, A2) crea el enlace, la oficina lo toma y cambia el precio de A1.</summary>
         static void Enlazar(string usb)
         {
@@ -286,8 +279,8 @@ namespace VentaFacil.Tests
             c.Impresora = "POS80"; c.ModoImpresion = "ESCPOS";
             c.Guardar();
             Turno t = TurnoRepo.Abrir(c.Caja, Sesion.Usuario.Id, 100m);
-            Vender(t, Datos.Producto("77", "JABÓN ZOTE", 15.5m), 2);
-            Vender(t, Datos.Producto("A1", "ARROZ 1KG", 22m), 1);
+            Datos.Vender(t, Datos.Producto("77", "JABÓN ZOTE", 15.5m), 2);
+            Datos.Vender(t, Datos.Producto("A1", "ARROZ 1KG", 22m), 1);
             return t;
         }
 
@@ -412,7 +405,7 @@ namespace VentaFacil.Tests
             Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
             Turno t = TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0);
             Producto a2 = ProductoRepo.PorCodigo("A2");
-            Vender(t, a2, 3);
+            Datos.Vender(t, a2, 3);
             TurnoRepo.Cerrar(t.Id, Sesion.Usuario.Id, 90m);
             a2.Precio = 32m;
             a2.Costo = 20m;

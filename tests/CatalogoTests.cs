@@ -53,10 +53,7 @@ namespace VentaFacil.Tests
         static Label Etiqueta(Control c, string empieza) { return Pantalla.Todos(c).OfType<Label>().First(l => l.Text.StartsWith(empieza)); }
 
         /// <summary>Una tecla en la caja de texto, como la manda el teclado o el lector (su KeyDown).</summary>
-        static void Tecla(Control c, Keys k)
-        {
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(k) });
-        }
+        static void Tecla(Control c, Keys k) { Pantalla.Llamar(c, "OnKeyDown", new KeyEventArgs(k)); }
 
         /// <summary>Deja correr los relojes de la pantalla (la búsqueda espera a que se deje de escribir).</summary>
         static void Esperar(Func<bool> listo)
@@ -88,19 +85,9 @@ namespace VentaFacil.Tests
             return TablaArchivo.Leer(ruta);
         }
 
-        static Producto Con(Producto p, Action<Producto> cambio)
-        {
-            cambio(p);
-            ProductoRepo.Guardar(p, Sesion.Usuario.Id);
-            return ProductoRepo.Obtener(p.Id);
-        }
-
         static void Vender(Producto p, decimal cantidad)
         {
-            Turno t = TurnoRepo.Abierto(Config.Actual.Caja) ?? TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0);
-            decimal total = p.Precio * cantidad;
-            VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = Config.Actual.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
-                Lineas = new List<LineaVenta> { Datos.Linea(p, cantidad) }, Articulos = cantidad, Subtotal = total, Total = total, PagoCon = total }, Sesion.Usuario.Id);
+            Datos.Vender(TurnoRepo.Abierto(Config.Actual.Caja) ?? TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0), p, cantidad);
         }
 
         // ---------------- F3 Catálogo ----------------
@@ -111,8 +98,8 @@ namespace VentaFacil.Tests
         {
             Datos.Nueva();
             Datos.Producto("1", "FRIJOL NEGRO", 32m, granel: true);
-            Con(Datos.Producto("2", "ARROZ 1KG", 25m), p => p.Codigo2 = "7501234567890");
-            Con(Datos.Producto("3", "JABÓN ZOTE", 18m), p => p.Activo = false);
+            Datos.Con(Datos.Producto("2", "ARROZ 1KG", 25m), p => p.Codigo2 = "7501234567890");
+            Datos.Con(Datos.Producto("3", "JABÓN ZOTE", 18m), p => p.Activo = false);
             using (Form f = Ventana(new SeccionProductos()))
             {
                 DataGridView g = Tabla(f);
@@ -288,9 +275,9 @@ namespace VentaFacil.Tests
             var avisos = Avisos();
             try
             {
-                Con(Datos.Producto("1", "FRIJOL NEGRO", 32.5m, granel: true), p => p.Minimo = 2.5m);
-                Con(Datos.Producto("2", "GALLETAS MARÍAS, 170G", 18m, existencia: 24), p => p.Codigo2 = "7501000111");
-                Con(Datos.Producto("3", "JABÓN ZOTE", 18m), p => p.Activo = false);
+                Datos.Con(Datos.Producto("1", "FRIJOL NEGRO", 32.5m, granel: true), p => p.Minimo = 2.5m);
+                Datos.Con(Datos.Producto("2", "GALLETAS MARÍAS, 170G", 18m, existencia: 24), p => p.Codigo2 = "7501000111");
+                Datos.Con(Datos.Producto("3", "JABÓN ZOTE", 18m), p => p.Activo = false);
                 string csv = Datos.Ruta("exportados.csv");
                 using (Form f = Ventana(new SeccionProductos()))
                     Pantalla.Responder(() => Menu(f, "Exportar", "Archivo CSV…"), Pantalla.Archivo(csv));
@@ -425,7 +412,7 @@ namespace VentaFacil.Tests
             try
             {
                 long general = DepartamentoRepo.Todos().Single(x => x.Nombre == "General").Id;
-                Con(Datos.Producto("1", "ARROZ 1KG", 25m), p => p.DepartamentoId = general);
+                Datos.Con(Datos.Producto("1", "ARROZ 1KG", 25m), p => p.DepartamentoId = general);
                 using (Form f = Ventana(new SeccionDepartamentos()))
                 {
                     DataGridView g = Tabla(f);
@@ -573,10 +560,10 @@ namespace VentaFacil.Tests
             Avisos();
             try
             {
-                Producto arroz = Con(Datos.Producto("1", "ARROZ 1KG", 25m, existencia: 2), p => p.Minimo = 5);
-                Con(Datos.Producto("2", "FRIJOL NEGRO", 32m, existencia: 10), p => p.Minimo = 3);
-                Con(Datos.Producto("3", "SAL 1KG", 12m, existencia: 3), p => p.Minimo = 3);
-                Con(Datos.Producto("4", "BOLSA", 1m, existencia: 0), p => { p.Minimo = 5; p.UsaInventario = false; });
+                Producto arroz = Datos.Con(Datos.Producto("1", "ARROZ 1KG", 25m, existencia: 2), p => p.Minimo = 5);
+                Datos.Con(Datos.Producto("2", "FRIJOL NEGRO", 32m, existencia: 10), p => p.Minimo = 3);
+                Datos.Con(Datos.Producto("3", "SAL 1KG", 12m, existencia: 3), p => p.Minimo = 3);
+                Datos.Con(Datos.Producto("4", "BOLSA", 1m, existencia: 0), p => { p.Minimo = 5; p.UsaInventario = false; });
                 using (Form f = Ventana(SeccionInventario.Faltantes()))
                 {
                     DataGridView g = Tabla(f);
@@ -633,10 +620,10 @@ namespace VentaFacil.Tests
             {
                 long semillas;
                 using (var cn = Db.Abrir()) semillas = DepartamentoRepo.ObtenerOCrear(cn, null, "SEMILLAS");
-                Con(Datos.Producto("1", "FRIJOL NEGRO", 32m, existencia: 10), p => p.DepartamentoId = semillas);
-                Con(Datos.Producto("2", "LENTEJA", 28m, existencia: 4), p => p.DepartamentoId = semillas);
+                Datos.Con(Datos.Producto("1", "FRIJOL NEGRO", 32m, existencia: 10), p => p.DepartamentoId = semillas);
+                Datos.Con(Datos.Producto("2", "LENTEJA", 28m, existencia: 4), p => p.DepartamentoId = semillas);
                 Datos.Producto("3", "ARROZ 1KG", 25m, existencia: 6);
-                Con(Datos.Producto("4", "BOLSA", 1m, existencia: 100), p => p.UsaInventario = false);
+                Datos.Con(Datos.Producto("4", "BOLSA", 1m, existencia: 100), p => p.UsaInventario = false);
                 using (Form f = Ventana(SeccionInventario.Valor()))
                 {
                     DataGridView g = Tabla(f);

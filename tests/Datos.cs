@@ -133,6 +133,22 @@ namespace VentaFacil.Tests
                 PrecioLista = p.Precio, Precio = p.PrecioPara(cantidad), Costo = p.Costo, Granel = p.Granel };
         }
 
+        /// <summary>El producto con <paramref name="cambio"/> guardado, leído de nuevo.</summary>
+        public static Producto Con(Producto p, Action<Producto> cambio)
+        {
+            cambio(p);
+            ProductoRepo.Guardar(p, Sesion.Usuario.Id);
+            return ProductoRepo.Obtener(p.Id);
+        }
+
+        /// <summary>Una venta de <paramref name="cantidad"/> de <paramref name="p"/> en el turno, pagada justa en efectivo; su número.</summary>
+        public static long Vender(Turno t, Producto p, decimal cantidad)
+        {
+            decimal total = cantidad * p.Precio;
+            return VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = t.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
+                Lineas = new List<LineaVenta> { Linea(p, cantidad) }, Articulos = cantidad, Subtotal = total, Total = total, PagoCon = total }, Sesion.Usuario.Id);
+        }
+
         /// <summary>Una carpeta vacía con ese nombre en vf-pruebas (en la temporal): la USB, la de respaldos.</summary>
         public static string Carpeta(string nombre)
         {

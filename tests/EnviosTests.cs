@@ -77,9 +77,7 @@ namespace VentaFacil.Tests
             Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
             Datos.Recibido();
             Turno t = TurnoRepo.Abrir(Config.Actual.Caja, Sesion.Usuario.Id, 0);
-            Producto b1 = ProductoRepo.PorCodigo("B1");
-            VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = Config.Actual.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
-                Lineas = new List<LineaVenta> { Datos.Linea(b1, 2) }, Articulos = 2, Subtotal = 111m, Total = 111m, PagoCon = 111m }, Sesion.Usuario.Id);
+            Datos.Vender(t, ProductoRepo.PorCodigo("B1"), 2);
             Buzon.Pedir();
             Buzon.MandarSiHaceFalta();
 

@@ -12,12 +12,6 @@ namespace VentaFacil.Tests
 {
     public class ExcelTests
     {
-        static Producto Con(Producto p, System.Action<Producto> cambio)
-        {
-            cambio(p);
-            ProductoRepo.Guardar(p, Sesion.Usuario.Id);
-            return ProductoRepo.PorCodigo(p.Codigo);
-        }
 
         // JOBS.md 43
         [Fact]
@@ -27,9 +21,9 @@ namespace VentaFacil.Tests
             var avisos = Pantalla.Avisos(false);
             try
             {
-                Con(Datos.Producto("0012", "MAÍZ POZOLERO", 30m, granel: true, existencia: 10.5m), p => p.Proveedor = "SEMILLAS DEL NORTE");
-                Con(Datos.Producto("7501234567890", "ARROZ 1KG", 25m, existencia: 4), p => p.Proveedor = "ABARROTES SUR");
-                Con(Datos.Producto("33", "LENTEJA", 28m, existencia: 7), p => p.Proveedor = "ABARROTES SUR");
+                Datos.Con(Datos.Producto("0012", "MAÍZ POZOLERO", 30m, granel: true, existencia: 10.5m), p => p.Proveedor = "SEMILLAS DEL NORTE");
+                Datos.Con(Datos.Producto("7501234567890", "ARROZ 1KG", 25m, existencia: 4), p => p.Proveedor = "ABARROTES SUR");
+                Datos.Con(Datos.Producto("33", "LENTEJA", 28m, existencia: 7), p => p.Proveedor = "ABARROTES SUR");
                 string hoja = Datos.Ruta("conteo.xlsx");
                 Pantalla.Responder(() => ConteoFisico.Exportar(null, null), Pantalla.Archivo(hoja));
 
@@ -59,8 +53,8 @@ namespace VentaFacil.Tests
             try
             {
                 // Costo por bulto: la hoja lleva la fórmula BTO/CANT con su valor guardado.
-                Con(Datos.Producto("1", "FRIJOL PERUANO", 38m, granel: true), p => { p.Proveedor = "SEMILLERA"; p.CostoBulto = 750m; p.CantBulto = 25m; p.Costo = 30m; p.PrecioMayoreo = 34m; p.MayoreoDesde = 5m; });
-                Con(Datos.Producto("2", "CHÍA 250GRS", 22m), p => { p.Proveedor = "SEMILLERA"; p.Costo = 15.5m; });
+                Datos.Con(Datos.Producto("1", "FRIJOL PERUANO", 38m, granel: true), p => { p.Proveedor = "SEMILLERA"; p.CostoBulto = 750m; p.CantBulto = 25m; p.Costo = 30m; p.PrecioMayoreo = 34m; p.MayoreoDesde = 5m; });
+                Datos.Con(Datos.Producto("2", "CHÍA 250GRS", 22m), p => { p.Proveedor = "SEMILLERA"; p.Costo = 15.5m; });
                 string lista = Datos.Ruta("costos.xlsx");
                 Pantalla.Responder(() => ExcelSemillera.ExportarLista(null), Pantalla.Archivo(lista));
 

@@ -107,8 +107,7 @@ namespace VentaFacil.Tests
             Envios.Aplicar(envio, Sesion.Usuario.Id, "Administrador");
             Config c = Caja(internet: false);
             Turno t = TurnoRepo.Abrir(c.Caja, Sesion.Usuario.Id, 0);
-            VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = c.Caja, UsuarioId = Sesion.Usuario.Id, Cajero = "Admin",
-                Lineas = new List<LineaVenta> { Datos.Linea(ProductoRepo.PorCodigo("B1"), 2) }, Articulos = 2, Subtotal = 111m, Total = 111m, PagoCon = 111m }, Sesion.Usuario.Id);
+            Datos.Vender(t, ProductoRepo.PorCodigo("B1"), 2);
             // El árbol del diálogo de Mono parte del escritorio: la carpeta va dentro de la personal.
             string destino = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "USB");
             if (Directory.Exists(destino)) Directory.Delete(destino, true);

@@ -340,9 +340,7 @@ namespace VentaFacil.Tests
             Producto jabon = Jabon();
             Pantalla.EnLaCaja(f =>
             {
-                var v = new Venta { TurnoId = Sesion.Turno.Id, Caja = c.Caja, UsuarioId = Sesion.Usuario.Id, Lineas = new List<LineaVenta> { Datos.Linea(jabon, 2) },
-                    Articulos = 2, Subtotal = 25m, Total = 25m, FormaPago = "EFECTIVO", PagoCon = 25m };
-                long id = VentaRepo.Guardar(v, Sesion.Usuario.Id);
+                long id = Datos.Vender(Sesion.Turno, jabon, 2);
                 Assert.Equal(8m, ProductoRepo.PorCodigo("77").Existencia);
 
                 byte[] comprobante = Datos.Trabajo(() => Pantalla.Responder(() => Pantalla.Tecla(f, Keys.Control | Keys.F8), d =>
@@ -375,8 +373,7 @@ namespace VentaFacil.Tests
             {
                 Pantalla.Tecla(f, Keys.Control | Keys.P);
                 Assert.Equal("Todavía no hay tickets.", Mensaje(f));
-                long id = VentaRepo.Guardar(new Venta { TurnoId = Sesion.Turno.Id, Caja = c.Caja, UsuarioId = Sesion.Usuario.Id, Lineas = new List<LineaVenta> { Datos.Linea(jabon, 1) },
-                    Articulos = 1, Subtotal = 12.5m, Total = 12.5m, FormaPago = "EFECTIVO", PagoCon = 12.5m }, Sesion.Usuario.Id);
+                long id = Datos.Vender(Sesion.Turno, jabon, 1);
                 string copia = Texto(Datos.Trabajo(() => Pantalla.Tecla(f, Keys.Control | Keys.P)));
                 Assert.Contains("*** REIMPRESION ***", copia);
                 Assert.Contains("JABÓN ZOTE", copia);
@@ -491,8 +488,7 @@ namespace VentaFacil.Tests
             Pantalla.EnLaCaja(f =>
             {
                 Turno t = Sesion.Turno;
-                VentaRepo.Guardar(new Venta { TurnoId = t.Id, Caja = c.Caja, UsuarioId = Sesion.Usuario.Id, Lineas = new List<LineaVenta> { Datos.Linea(jabon, 8) },
-                    Articulos = 8, Subtotal = 100m, Total = 100m, FormaPago = "EFECTIVO", PagoCon = 100m }, Sesion.Usuario.Id);
+                Datos.Vender(t, jabon, 8);
 
                 Pantalla.Tecla(f, Keys.F2);
                 var tarjetas = Pantalla.Todos(f).OfType<Tarjeta>().Select(x => x.Text).ToArray();
