@@ -192,6 +192,13 @@ namespace VentaFacil.Tests
                     Assert.Equal(8m, p.Existencia);
                     Assert.Equal("$34.50", g.CurrentRow.Cells["precio"].Value);
                     Assert.Equal("FRIJOL NEGRO QUERÉTARO", g.CurrentRow.Cells["descripcion"].Value);
+                    // Los precios por cantidad de uno que se vende por pieza van en piezas.
+                    Elegir(g, "codigo", "2");
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Modificar"), d =>
+                    {
+                        Assert.Equal("pz", Pantalla.Campo<Label[]>(d, "_unidad")[1].Text);
+                        Pantalla.Oprimir(d, "Cancelar");
+                    });
                 }
             }
             finally { FormMensaje.Interceptar = null; }

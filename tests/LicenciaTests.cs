@@ -45,6 +45,8 @@ namespace VentaFacil.Tests
             InfoLicencia info = Licencia.Evaluar();
             Assert.Equal(EstadoLicencia.Vencida, info.Estado);
             Assert.Contains("prueba", info.Motivo);
+            // Un primer día posterior a hoy (el reloj atrasado) tampoco da días de prueba.
+            Registro("PrimerDia", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
             bool sigue = Pantalla.Responder(() => FormLicencia.Comprobar(), f =>
             {
                 Assert.DoesNotContain(Pantalla.Todos(f), c => c.Text == "Continuar con la prueba");

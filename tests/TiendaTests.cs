@@ -65,6 +65,7 @@ namespace VentaFacil.Tests
             string usb = Datos.Carpeta("tienda-usb");
             Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
+            string envio2 = Envios.Crear(Datos.Carpeta("tienda-usb2"), "Administrador");
 
             Datos.Maquina("tienda");
             Caja(internet: false);
@@ -77,6 +78,9 @@ namespace VentaFacil.Tests
                     Label resumen = Pantalla.Campo<Label>(d, "_resumen");
                     Assert.True(Pantalla.Hasta(() => resumen.Text != ""));
                     Assert.Equal("No encontré envíos en ninguna USB. Conéctela y presione «Buscar en USB», o elija «Otro archivo».", resumen.Text);
+                    // Con otro envío ya en la lista, se revisa y se aplica el que se eligió.
+                    Pantalla.Responder(() => Pantalla.Oprimir(d, "Otro archivo"), Pantalla.Archivo(envio2));
+                    Assert.StartsWith("Envío 2  ·  ", Pantalla.Campo<Label>(d, "_datos").Text);
                     Pantalla.Responder(() => Pantalla.Oprimir(d, "Otro archivo"), Pantalla.Archivo(envio));
                     Assert.StartsWith("Envío 1  ·  ", Pantalla.Campo<Label>(d, "_datos").Text);
                     Assert.Contains(Pantalla.Campo<DataGridView>(d, "_grid").Rows.Cast<DataGridViewRow>(), r => (string)r.Cells["c"].Value == "B1");
@@ -188,6 +192,7 @@ namespace VentaFacil.Tests
             string usb = Datos.Carpeta("tienda-vigia");
             Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
+            string envio2 = Envios.Crear(Datos.Carpeta("tienda-usb2"), "Administrador");
 
             Datos.Maquina("tienda");
             Caja(internet: false);

@@ -109,10 +109,9 @@ namespace VentaFacil.Core
                         primero = DateTime.Today.ToString("yyyy-MM-dd", Inv);
                         k.SetValue("PrimerDia", primero);
                     }
-                    // Una fecha que no se entiende no da días de prueba.
+                    // Una fecha que no se entiende, o posterior a hoy (reloj atrasado), no da días de prueba.
                     DateTime dia;
-                    if (!DateTime.TryParseExact(primero, "yyyy-MM-dd", Inv, DateTimeStyles.None, out dia)) dia = DateTime.MinValue;
-                    // Con el reloj atrasado no quedan más de 30.
+                    if (!DateTime.TryParseExact(primero, "yyyy-MM-dd", Inv, DateTimeStyles.None, out dia) || dia > DateTime.Today) dia = DateTime.MinValue;
                     int quedan = Math.Min(DiasPrueba, DiasPrueba - (DateTime.Today - dia).Days);
                     if (quedan > 0) { info.Estado = EstadoLicencia.Prueba; info.DiasRestantes = quedan; }
                     else info.Motivo = "Terminó el período de prueba de " + DiasPrueba + " días. Para seguir usando VentaFácil, active la licencia con la clave que le dé su proveedor.";

@@ -111,7 +111,7 @@ namespace VentaFacil.Forms.Admin
                 {
                     _desde[i] = Num(470, fila, 80);
                     gp.Controls.Add(_desde[i]);
-                    _unidad[i] = Ui.Etiqueta("kg", 556, fila + 4, Tema.Normal);
+                    _unidad[i] = Ui.Etiqueta("pz", 556, fila + 4, Tema.Normal);
                     gp.Controls.Add(_unidad[i]);
                 }
             }

@@ -190,7 +190,9 @@ namespace VentaFacil.Forms.Admin
         private void Abrir(string f)
         {
             // A chosen file goes to the top of the list, and selecting it triggers Revisar through
-            // SelectedIndexChanged.
+            // SelectedIndexChanged; clearing the selection first makes the change fire even when
+            // the insert leaves the index at 0 (Mono).
+            _archivos.SelectedIndex = -1;
             _archivos.Items.Insert(0, new Archivo { Ruta = f });
             _archivos.SelectedIndex = 0;
         }
