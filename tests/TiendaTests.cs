@@ -192,7 +192,6 @@ namespace VentaFacil.Tests
             string usb = Datos.Carpeta("tienda-vigia");
             Datos.EnlazarConCambios(usb);
             string envio = Envios.Crear(usb, "Administrador");
-            string envio2 = Envios.Crear(Datos.Carpeta("tienda-usb2"), "Administrador");
 
             Datos.Maquina("tienda");
             Caja(internet: false);
