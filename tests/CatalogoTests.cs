@@ -172,7 +172,8 @@ namespace VentaFacil.Tests
             try
             {
                 Datos.Producto("1", "FRIJOL NEGRO", 32m, granel: true, existencia: 8);
-                Datos.Producto("2", "ARROZ 1KG", 25m);
+                // Vendido sin tenerlo: la existencia quedó negativa.
+                Datos.Producto("2", "ARROZ 1KG", 25m, existencia: -3);
                 using (Form f = Ventana(new SeccionProductos()))
                 {
                     DataGridView g = Tabla(f);
@@ -197,8 +198,11 @@ namespace VentaFacil.Tests
                     Pantalla.Responder(() => Pantalla.Oprimir(f, "Modificar"), d =>
                     {
                         Assert.Equal("pz", Pantalla.Campo<Label[]>(d, "_unidad")[1].Text);
-                        Pantalla.Oprimir(d, "Cancelar");
+                        Pantalla.Caja(d, 6).Text = "26";
+                        Pantalla.Oprimir(d, "Guardar");
+                        Assert.Equal(DialogResult.OK, d.DialogResult);
                     });
+                    Assert.Equal(new[] { 26m, -3m }, new[] { ProductoRepo.PorCodigo("2").Precio, ProductoRepo.PorCodigo("2").Existencia });
                 }
             }
             finally { FormMensaje.Interceptar = null; }
@@ -258,7 +262,12 @@ namespace VentaFacil.Tests
                     Assert.StartsWith("Importación terminada.\n\nNuevos: 1\nActualizados: 1\nCon error: 1", avisos[1]);
                     Assert.Contains("Renglón 4: sin descripción", avisos[1]);
                     Assert.Equal(new[] { "CAFÉ 250G  (pz)", "Frijol negro" }, Columna(Tabla(f), "descripcion"));
+                    // Un encabezado solo con otros nombres de las columnas.
+                    File.WriteAllText(csv, "Clave;Nombre;Precio de venta\r\n79;ARROZ 1KG;25\r\n");
+                    Pantalla.Responder(() => Menu(f, "Importar", "Archivo CSV…"), Pantalla.Archivo(csv));
+                    Assert.StartsWith("Importación terminada.\n\nNuevos: 1\nActualizados: 0\nCon error: 0", avisos[3]);
                 }
+                Assert.Equal(25m, ProductoRepo.PorCodigo("79").Precio);
                 Producto cafe = ProductoRepo.PorCodigo("77");
                 Assert.Equal(new[] { 55.5m, 40m, 12m }, new[] { cafe.Precio, cafe.Costo, cafe.Existencia });
                 Assert.Equal("ABARROTES", cafe.Departamento);
@@ -434,6 +443,10 @@ namespace VentaFacil.Tests
                         Pantalla.Oprimir(d, "Aceptar");
                     });
                     Assert.Equal(new[] { "General", "SEMILLAS Y CEREALES" }, Columna(g, "nombre"));
+                    // Un nombre que ya tiene otro grupo se rechaza y el renglón sigue con el suyo.
+                    Elegir(g, "nombre", "SEMILLAS Y CEREALES");
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Renombrar"), d => { Pantalla.Caja(d, 0).Text = "General"; Pantalla.Oprimir(d, "Aceptar"); });
+                    Assert.Equal(new[] { "General", "SEMILLAS Y CEREALES" }, g.Rows.Cast<DataGridViewRow>().Select(r => ((Departamento)r.Tag).Nombre));
 
                     foreach (string grupo in new[] { "General", "SEMILLAS Y CEREALES" })
                     {

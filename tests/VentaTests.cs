@@ -198,6 +198,12 @@ namespace VentaFacil.Tests
                 Pantalla.Responder(() => Escanear(f, "2001"), d =>
                 {
                     Assert.Equal("0.750", Pantalla.Caja(d, 0).Text);
+                    // F2 pide el importe en $; F3 vuelve a leer la báscula, que da kilos.
+                    Pantalla.Tecla(d, Keys.F2);
+                    Pantalla.Caja(d, 0).Text = "15";
+                    Pantalla.Tecla(d, Keys.F3);
+                    Assert.Equal("0.750", Pantalla.Caja(d, 0).Text);
+                    Assert.Equal(new[] { "Peso (kg):", "Importe: $15.00" }, Pantalla.Todos(d).OfType<Label>().Select(l => l.Text).Where(t => t.StartsWith("Peso") || t.StartsWith("Importe")));
                     Pantalla.Oprimir(d, "Aceptar");
                 });
                 // Etiqueta impresa por la báscula: 2, PLU 002001, importe 012.50 y verificador.

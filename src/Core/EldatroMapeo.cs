@@ -85,7 +85,7 @@ namespace VentaFacil.Core
             // Con datos, elige la MÁS INFORMADA en POSITIVOS, no solo la que tiene más filas:
             // una columna puede venir llena de ceros mientras otra trae los datos buenos.
             int mejorPositivos = Positivos(t, mejor);
-            foreach (string c in encontradas.Skip(1).Take(2))
+            foreach (string c in encontradas.Skip(1))
             {
                 int p = Positivos(t, c);
                 if (p > mejorPositivos) { mejorPositivos = p; mejor = c; }
@@ -132,7 +132,7 @@ namespace VentaFacil.Core
                 if (ConDatos.Contains(kv.Key) && encontradas.Count > 1)
                 {
                     int p0 = Positivos(t, mejor);
-                    foreach (string c in encontradas.Skip(1).Take(2))
+                    foreach (string c in encontradas.Skip(1))
                     {
                         int p = Positivos(t, c);
                         if (p > p0) { p0 = p; mejor = c; }

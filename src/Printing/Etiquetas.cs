@@ -165,10 +165,10 @@ namespace VentaFacil.Printing
                 foreach (Bitmap b in etiquetas) altoMax = Math.Max(altoMax, b.Height);
                 try
                 {
-                    // Page height is the tallest label converted from 203 dpi dots to hundredths
-                    // of an inch, plus 20 of slack; drivers that reject custom sizes keep their
-                    // own.
-                    pd.DefaultPageSettings.PaperSize = new PaperSize("Etiqueta", anchoCentesimas, (int)(altoMax * 100d / PuntosPorPulgada) + 20);
+                    // Page height is the tallest label at the scale it is drawn with below (the
+                    // paper width over the label width), plus 20 of slack; drivers that reject
+                    // custom sizes keep their own.
+                    pd.DefaultPageSettings.PaperSize = new PaperSize("Etiqueta", anchoCentesimas, (int)(altoMax * (double)anchoCentesimas / AnchoPx(c)) + 20);
                 }
                 catch { }
 

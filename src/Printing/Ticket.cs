@@ -117,7 +117,6 @@ namespace VentaFacil.Printing {
                         float anchoPaginaPt = e.PageSettings.PrintableArea.Width > 0 ? Math.Min(e.PageSettings.PrintableArea.Width, anchoCentesimas) : anchoCentesimas;
                         float x = Math.Max(0, e.PageSettings.PrintableArea.Left > 0 ? 0 : 4);
                         float y = 2;
-                        StringFormat centrado = new StringFormat { Alignment = StringAlignment.Center };
                         // Si el renglon completo no cabe en el area utilizable, se reduce la fuente lo necesario.
                         float anchoDisponible = anchoPaginaPt - 4;
                         float escala = 1f;
@@ -126,6 +125,7 @@ namespace VentaFacil.Printing {
                         // never wraps.
                         float anchoTexto = g.MeasureString(new string('M', Ancho), normal, int.MaxValue, StringFormat.GenericTypographic).Width;
                         if (anchoTexto > anchoDisponible) escala = anchoDisponible / anchoTexto;
+                        using (StringFormat centrado = new StringFormat { Alignment = StringAlignment.Center })
                         using (Font normalEscalada = new Font(normal.FontFamily, normal.Size * escala, FontStyle.Regular))
                         using (Font negritaEscalada = new Font(normal.FontFamily, normal.Size * escala, FontStyle.Bold))
                         using (Font grandeEscalada = new Font(normal.FontFamily, grande.Size * escala, FontStyle.Bold)) {

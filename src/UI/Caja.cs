@@ -341,7 +341,6 @@ namespace VentaFacil.UI
                 _actual.Dock = DockStyle.Fill;
                 FondoConBillete(_actual);
                 _cuerpo.Controls.Add(_actual);
-                _cuerpo.ResumeLayout();
                 // Set only after the new view is in place, so Recargar reopens the last view that
                 // opened successfully.
                 _vistaActual = indice;
@@ -353,7 +352,7 @@ namespace VentaFacil.UI
                 _actual.SelectNextControl(_actual, true, true, true, true);
             }
             catch (Exception ex) { Ui.Error(ex, "Abrir " + _items[indice].Nombre); }
-            finally { Cursor = Cursors.Default; }
+            finally { _cuerpo.ResumeLayout(); Cursor = Cursors.Default; }
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace VentaFacil.UI
         {
             // The submenu arrow follows the same rule as the text: white on the highlight, Azul on
             // the cream drop-down.
-            e.ArrowColor = (e.Item.Selected || e.Item.Pressed) ? Color.White : Tema.Azul;
+            e.ArrowColor = e.Item.Enabled && (e.Item.Selected || e.Item.Pressed) ? Color.White : Tema.Azul;
             base.OnRenderArrow(e);
         }
     }

@@ -85,7 +85,7 @@ namespace VentaFacil.UI
         {
             try
             {
-                // DWM attributes 33, 35 and 36 set corner rounding, border colour and caption text
+                // DWM attributes 33, 35 and 36 set corner rounding, caption colour and caption text
                 // colour. The value 2 requests rounded corners.
                 int redondo = 2, borde = ColorTranslator.ToWin32(AzulOscuro);
                 int negro = ColorTranslator.ToWin32(Color.White);

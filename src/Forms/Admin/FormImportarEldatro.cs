@@ -792,6 +792,7 @@ namespace VentaFacil.Forms.Admin
             // _bdTmp is set only after a successful restore, so QuitarTemporal and
             // LimpiarTemporales drop only databases that exist.
             _bdTmp = tmp;
+            DataTable antes = _origen;
             // Dejarlo seleccionado y leer la tabla de productos solos, para no tener que buscarla.
             _cargando = true;
             _base.Items.Clear();
@@ -806,9 +807,9 @@ namespace VentaFacil.Forms.Admin
             // SQL tab instead.
             if (_tabla.SelectedItem != null) LeerTabla();
             else _estadoBk.Text = "Respaldo restaurado, pero no encontré la tabla de productos: elíjala en la pestaña «Base de Eldatro» y pulse «Leer tabla».";
-            // This overwrites the messages above whenever a source table exists, including a table
-            // read earlier from another source.
-            if (_origen != null) _estadoBk.Text = "Respaldo leído. Revise a la derecha las columnas y la vista previa.\n" +
+            // This overwrites the messages above only when the backup's table was read, not when a
+            // table read earlier from another source is still the one shown.
+            if (_origen != null && _origen != antes) _estadoBk.Text = "Respaldo leído. Revise a la derecha las columnas y la vista previa.\n" +
                 "La base temporal se borra al cerrar esta ventana.";
         }
 

@@ -248,8 +248,8 @@ namespace VentaFacil.Forms.Admin
                 object o = Db.Scalar(
                     @"SELECT MAX(CAST(codigo AS INTEGER)) FROM productos
                        WHERE codigo GLOB '[0-9]*' AND LENGTH(codigo) <= 6");
-                // An empty table gives NULL, which arrives as DBNull rather than null, so
-                // Convert.ToInt64 would throw and the catch returns "".
+                // An empty table gives NULL, which Db.Scalar returns as null, so the first code
+                // suggested is "1".
                 long mayor = o == null ? 0 : Convert.ToInt64(o);
                 return (mayor + 1).ToString();
             }
@@ -273,8 +273,10 @@ namespace VentaFacil.Forms.Admin
                 if (_depto.SelectedIndex < 0 && _depto.Items.Count > 0)
                     _depto.SelectedIndex = 0;
 
-                foreach (string pr in ProductoRepo.Proveedores())
-                    _proveedor.Items.Add(pr);
+                // The suppliers are added once; a new group reloads only the groups.
+                if (_proveedor.Items.Count == 0)
+                    foreach (string pr in ProductoRepo.Proveedores())
+                        _proveedor.Items.Add(pr);
             }
             catch (Exception ex) { Ui.Error(ex, "Listas"); }
         }
@@ -383,7 +385,7 @@ namespace VentaFacil.Forms.Admin
             if (codigo == "") { Ui.Aviso("Escriba o escanee el código del producto.", "VentaFácil"); _codigo.Focus(); return; }
             if (_descripcion.Text.Trim() == "") { Ui.Aviso("Escriba el nombre del producto.", "VentaFácil"); _descripcion.Focus(); return; }
 
-            decimal precio, costo, bulto, trae, pMedio, medDesde, pMay, mayDesde, exist, minimo;
+            decimal precio, costo, bulto, trae, pMedio, medDesde, pMay, mayDesde, exist = 0, minimo;
             if (!Leer(_precio[0], "Precio menudeo", out precio, true)) return;
             if (!Leer(_costo, "Costo por kg/pz", out costo)) return;
             if (!Leer(_bulto, "Costo del bulto", out bulto)) return;
@@ -392,7 +394,8 @@ namespace VentaFacil.Forms.Admin
             if (!Leer(_desde[1], "Medio mayoreo a partir de", out medDesde)) return;
             if (!Leer(_precio[2], "Precio mayoreo", out pMay)) return;
             if (!Leer(_desde[2], "Mayoreo a partir de", out mayDesde)) return;
-            if (!Leer(_existencia, "Existencia", out exist)) return;
+            // When editing, the stock box is read-only and may hold a negative stock: it is not read.
+            if (_nuevo && !Leer(_existencia, "Existencia", out exist)) return;
             if (!Leer(_minimo, "Stock mínimo", out minimo)) return;
 
             // Both checks only ask for confirmation; answering yes saves a zero price or a loss.

@@ -25,11 +25,13 @@ namespace VentaFacil.Forms.Admin
 
         public static Resultado Importar(string archivo, long usuarioId)
         {
-            // Splitting into lines happens before quote handling, so a quoted field holding a line
-            // break is cut into two rows. Blank lines are dropped here, so row numbers in error
+            // A line that leaves a quote open goes on in the next one, so a quoted field holding a
+            // line break stays in its row. Blank lines are dropped here, so row numbers in error
             // messages count only non-blank lines.
             List<string> lineas = LeerTexto(archivo).Replace("\r\n", "\n").Replace('\r', '\n')
                 .Split('\n').Where(l => l.Trim() != "").ToList();
+            for (int k = 0; k + 1 < lineas.Count; k++)
+                while (k + 1 < lineas.Count && lineas[k].Count(ch => ch == '"') % 2 == 1) { lineas[k] += "\n" + lineas[k + 1]; lineas.RemoveAt(k + 1); }
             Resultado r = new Resultado();
             if (lineas.Count == 0) return r;
 
@@ -39,10 +41,9 @@ namespace VentaFacil.Forms.Admin
             string[] campos = new[] { "codigo", "descripcion", "departamento", "precio", "costo", "existencia", "minimo", "granel", "codigo2" };
             List<string> cabecera = Partir(lineas[0], sep).Select(Normalizar).ToList();
             int inicio = 0;
-            // The header is recognized only if one of its cells normalizes exactly to "codigo" or
-            // "descripcion". A header that uses only aliases such as "clave" or "nombre" is read
-            // as data, with positional columns.
-            if (cabecera.Contains("codigo") || cabecera.Contains("descripcion"))
+            // The header is recognized when one of its cells names the code or the description,
+            // by itself or by an alias such as "clave" or "nombre".
+            if (cabecera.Any(c => new[] { "codigo", "clave", "codigodebarras", "codbarras", "descripcion", "nombre", "producto" }.Contains(c)))
             {
                 // Traducción de encabezados habituales a los campos internos.
                 for (int i = 0; i < cabecera.Count; i++)

@@ -90,9 +90,9 @@ namespace VentaFacil.Forms.Admin
             string nombre = Ui.PedirTexto("Renombrar departamento", "Nuevo nombre:", d.Nombre);
             if (string.IsNullOrWhiteSpace(nombre)) return;
             // The name is changed on the object from the grid before saving, and Cargar rebuilds
-            // the rows from the repository either way.
+            // the rows from the repository either way, so a refused name does not stay on the row.
             try { d.Nombre = nombre; DepartamentoRepo.Guardar(d); Cargar(); }
-            catch (Exception e) { Ui.Error(e, "No se pudo renombrar (¿ya existe?)"); }
+            catch (Exception e) { Ui.Error(e, "No se pudo renombrar (¿ya existe?)"); Cargar(); }
         }
 
         private void Eliminar()

@@ -64,6 +64,7 @@ namespace VentaFacil.Forms.Pos
                 if (e.KeyCode == Keys.F3)
                 {
                     LeerBascula();
+                    lbl.Text = _porImporte ? "Importe ($):" : "Peso (kg):";
                     e.Handled = true;
                 }
             };
@@ -89,8 +90,8 @@ namespace VentaFacil.Forms.Pos
             try
             {
                 decimal peso = VentaFacil.Printing.Bascula.LeerPeso(Config.Actual);
-                // A scale reading is always a weight, so amount mode is switched off. The field
-                // label is not changed, though, and still shows whatever F2 last set.
+                // A scale reading is always a weight, so amount mode is switched off; the F3 key
+                // then puts the field label back to the weight.
                 _porImporte = false;
                 _txt.Text = Fmt.Cant(peso, true);
                 _txt.SelectAll();
