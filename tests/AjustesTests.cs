@@ -242,7 +242,8 @@ namespace VentaFacil.Tests
             Envios.Aplicar(Buzon.Bajar().Single(x => Envios.Novedad(x) != null), Sesion.Usuario.Id, "Administrador");
             Assert.True(Buzon.MandarAcuse());
             Datos.Maquina("oficina");
-            Envios.LeerAcuse(Buzon.Bajar().First(Envios.AcuseNuevo));
+            string acuse = Buzon.Bajar().First(Envios.AcuseNuevo);
+            Envios.LeerAcuse(acuse);
 
             string usb = Datos.Carpeta("ajustes-usb-historial");
             var avisos = Pantalla.Avisos(true);
@@ -258,10 +259,17 @@ namespace VentaFacil.Tests
                     Pantalla.Oprimir(f, "Volver a enviar desde este");
                     Assert.False(Se(f, "No hay nada por enviar."));
                     Pantalla.Responder(() => Pantalla.Oprimir(f, "Guardar en USB"), ElegirCarpeta(usb));
+                    // Por USB, con el acuse ya leído que se quedó en ella: no deshace lo de arriba.
+                    File.Copy(acuse, Path.Combine(usb, Path.GetFileName(acuse)));
+                    Config c = Config.Actual.Copia();
+                    c.EnviosInternet = false;
+                    c.Guardar();
+                    Pantalla.Responder(() => Pantalla.Oprimir(f, "Mandar envío"), ElegirCarpeta(usb));
                 });
                 Assert.StartsWith("Se volverá a incluir en el próximo envío todo desde el envío 1.", avisos[0]);
                 Assert.Equal("Envío 1 guardado en la USB", avisos[1]);
                 Assert.Equal(File.ReadAllBytes(archivo), File.ReadAllBytes(Path.Combine(usb, Path.GetFileName(archivo))));
+                Assert.StartsWith("Envío guardado:", avisos[2]);
                 long pendientes, yaEnviados;
                 Envios.ContarPendientes(out pendientes, out yaEnviados);
                 Assert.Equal(1, pendientes);

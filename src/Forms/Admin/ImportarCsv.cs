@@ -25,13 +25,11 @@ namespace VentaFacil.Forms.Admin
 
         public static Resultado Importar(string archivo, long usuarioId)
         {
-            // A line that leaves a quote open goes on in the next one, so a quoted field holding a
-            // line break stays in its row. Blank lines are dropped here, so row numbers in error
+            // Splitting into lines happens before quote handling, so a quoted field holding a line
+            // break is cut into two rows. Blank lines are dropped here, so row numbers in error
             // messages count only non-blank lines.
             List<string> lineas = LeerTexto(archivo).Replace("\r\n", "\n").Replace('\r', '\n')
                 .Split('\n').Where(l => l.Trim() != "").ToList();
-            for (int k = 0; k + 1 < lineas.Count; k++)
-                while (k + 1 < lineas.Count && lineas[k].Count(ch => ch == '"') % 2 == 1) { lineas[k] += "\n" + lineas[k + 1]; lineas.RemoveAt(k + 1); }
             Resultado r = new Resultado();
             if (lineas.Count == 0) return r;
 
