@@ -13,9 +13,6 @@ namespace VentaFacil.Printing
     /// </summary>
     public static class Etiquetas
     {
-        /// <summary>Puntos del cabezal por pulgada en impresoras térmicas de 203 dpi.</summary>
-        const int PuntosPorPulgada = 203;
-
         /// <summary>Ancho útil en puntos según el papel configurado: 58 mm ≈ 384, 80 mm ≈ 576.</summary>
         public static int AnchoPx(Config c) { return c.AnchoTicket > 58 ? 576 : 384; }
 

@@ -155,8 +155,9 @@ namespace VentaFacil.Forms.Admin
                 {
                     // Each acuse file is tried on its own, and only one newer than the last one read
                     // counts (as for the mailbox and VigiaUsb), so the acuse that stays on the USB
-                    // does not undo «Volver a enviar desde este». A bad one is logged and reported,
-                    // but it does not stop the other files or the creation of the envío.
+                    // does not undo «Volver a enviar desde este». A file AcuseNuevo cannot read is
+                    // skipped; one that LeerAcuse then refuses is logged and reported. Neither stops
+                    // the other files or the creation of the envío.
                     try { if (Envios.AcuseNuevo(f)) Envios.LeerAcuse(f); } catch (Exception exa) { Log.Error(exa, "Acuse al crear envío"); Ui.Aviso("El acuse de la USB no se usó:\n\n" + exa.Message, "VentaFácil"); }
                 }
                 // Counts again because the acuses just read may have cleared the pending changes.
