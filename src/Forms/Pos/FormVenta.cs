@@ -301,7 +301,7 @@ namespace VentaFacil.Forms.Pos
 
         // Cerrar un cuadro entra aquí: el módulo vuelve a mostrar lo de siempre y el encabezado
         // se repone si la sesión cambió (un usuario entró o salió)
-        private Action Y(Action a)
+        private Action ConRecarga(Action a)
         {
             return delegate
             {
@@ -319,11 +319,11 @@ namespace VentaFacil.Forms.Pos
                 {
                     ModuloVista v = new ModuloVista("Turno", "turno, dinero y cortes");
                     v.AgregarVista("Resumen", VistaTurno);
-                    v.AgregarAccion("Entradas/salidas", Y(delegate { MovimientoCaja(); }));
-                    v.AgregarAccion("Cortes X / Z", Y(delegate { Cortes(); }));
+                    v.AgregarAccion("Entradas/salidas", ConRecarga(delegate { MovimientoCaja(); }));
+                    v.AgregarAccion("Cortes X / Z", ConRecarga(delegate { Cortes(); }));
                     v.AgregarAccion("Abrir cajón", AbrirCajon);
                     v.AgregarAccion("Reimprimir ticket", ReimprimirUltimo);
-                    if (!Envios.EsOficina) v.AgregarAccion("Recibir envío", Y(delegate { RecibirEnvio(); })); // la oficina los manda, no los recibe
+                    if (!Envios.EsOficina) v.AgregarAccion("Recibir envío", ConRecarga(delegate { RecibirEnvio(); })); // la oficina los manda, no los recibe
                     if (Envios.EsTienda) v.AgregarAccion("Reporte a oficina", ReporteAOficina);                // la tienda le puede hablar a la oficina
                     v.AgregarAccion("Cambiar usuario", CambiarUsuario);
                     return v;
