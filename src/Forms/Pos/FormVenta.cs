@@ -203,7 +203,7 @@ namespace VentaFacil.Forms.Pos
             _grid.KeyDown += delegate(object s, KeyEventArgs e)
             {
                 // Esc, letras, números y Retroceso regresan el foco a la caja de captura
-                if (e.KeyCode == Keys.Escape || (e.KeyValue >= 0x30 && e.KeyValue <= 0x5A && !e.Control))
+                if (e.KeyCode == Keys.Escape || (e.KeyValue >= (int)Keys.D0 && e.KeyValue <= (int)Keys.Z && !e.Control))
                     _captura.Focus();
                 if (e.KeyCode == Keys.Delete) { e.Handled = true; QuitarArticulo(); }
             };
