@@ -43,17 +43,17 @@ namespace VentaFacil.Forms.Pos
 
             Controls.Add(Ui.Boton("F3 Corte cajero", 300, 38, 136, 42, (s, e) => CorteXCajero()));
             Controls.Add(Ui.Boton("F4 Corte de caja", 444, 38, 136, 42, (s, e) => CorteXCaja()));
-            var b = Ui.Boton("F2 Corte Z (cierre)", 588, 38, 154, 42, (s, e) => CorteZ());
-            Tema.BotonPeligro(b);
-            Controls.Add(b);
+            var btnCorteZ = Ui.Boton("F2 Corte Z (cierre)", 588, 38, 154, 42, (s, e) => CorteZ());
+            Tema.BotonPeligro(btnCorteZ);
+            Controls.Add(btnCorteZ);
 
             _vista = new TextBox { Left = 16, Top = 92, Width = 726, Height = 440, Multiline = true, ReadOnly = true,
                 ScrollBars = ScrollBars.Vertical, Font = new Font("Courier New", 10F), BackColor = Color.White,
                 BorderStyle = BorderStyle.FixedSingle };
             Controls.Add(_vista);
-            var c = Ui.Boton("Imprimir (Ctrl+P)", 466, 546, 140, 38, (s, e) => Imprimir());
-            Tema.Pastilla(c, true);
-            Controls.Add(c);
+            var btnImprimir = Ui.Boton("Imprimir (Ctrl+P)", 466, 546, 140, 38, (s, e) => Imprimir());
+            Tema.Pastilla(btnImprimir, true);
+            Controls.Add(btnImprimir);
             Controls.Add(Ui.Boton("Salir (Esc)", 614, 546, 128, 38, (s, e) => Close()));
             Controls.Add(Ui.Etiqueta("Los cortes X son informativos. El corte Z cierra el turno.", 16, 556, null, Tema.Humo));
 
