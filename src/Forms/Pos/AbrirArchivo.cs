@@ -33,10 +33,10 @@ namespace VentaFacil.Forms.Pos
         public static string De(System.Collections.Generic.IEnumerable<string> args)
         {
             // Only the first argument ending in a known extension is taken; the rest are ignored.
-            return args.FirstOrDefault(Es);
+            return args.FirstOrDefault(EsEnvioOAcuse);
         }
 
-        private static bool Es(string a)
+        private static bool EsEnvioOAcuse(string a)
         {
             // The extension is checked without regard to case, so ".VFENVIO" from some mail
             // clients also opens.
@@ -125,7 +125,7 @@ namespace VentaFacil.Forms.Pos
         public static void Llego(string ruta)
         {
             // Text that is not a .vfenvio or .vfacuse path is dropped here, whatever its source.
-            if (!Es(ruta)) { return; }
+            if (!EsEnvioOAcuse(ruta)) { return; }
             Action<string> a;
             lock (_cerrojo)
             {
