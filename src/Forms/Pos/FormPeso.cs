@@ -182,17 +182,17 @@ namespace VentaFacil.Forms.Pos
 
             int x = 16;
             int y = 342;
-            Func<string, string, Button> pago = delegate(string texto, string forma)
+            Func<string, string, Button> botonPago = delegate(string texto, string forma)
             {
                 Button b = Ui.Boton(texto, x, y, 130, 56, delegate { Cobrar(forma); }, false);
                 x += 138;
                 Controls.Add(b);
                 return b;
             };
-            Tema.Pastilla(pago.Invoke("F2 / Enter\nEfectivo", "EFECTIVO"), true);
-            pago.Invoke("F3\nTarjeta", "TARJETA");
-            pago.Invoke("F4\nTransfer.", "TRANSFERENCIA");
-            pago.Invoke("F5\nVales", "VALES");
+            Tema.Pastilla(botonPago.Invoke("F2 / Enter\nEfectivo", "EFECTIVO"), true);
+            botonPago.Invoke("F3\nTarjeta", "TARJETA");
+            botonPago.Invoke("F4\nTransfer.", "TRANSFERENCIA");
+            botonPago.Invoke("F5\nVales", "VALES");
 
             Controls.Add(Ui.Etiqueta("Esc = regresar a la venta", 16, 416, null, Tema.Humo));
 
