@@ -278,7 +278,7 @@ namespace VentaFacil.Data
                 foreach (var grupo in Pendientes(cn, tx, desde).GroupBy(c => c.Producto))
                 {
                     var f = FichaDe(cn, tx, grupo.Key);
-                    int desde2 = r.Lineas.Count;
+                    int primeraLinea = r.Lineas.Count;
                     // A product that no longer has a record takes its code from the last non-empty
                     // reference among its changes.
                     string codigo = f != null ? T(f, "codigo") : (grupo.Select(c => c.Ref).LastOrDefault(x => !String.IsNullOrEmpty(x)) ?? "");
@@ -300,10 +300,10 @@ namespace VentaFacil.Data
                         // had before. A field that ended up back at that value is not listed.
                         foreach (var cs in grupo.Where(c => BuscarCampo(c.CampoNombre) != null).GroupBy(c => c.CampoNombre))
                         {
-                            Campo c2 = BuscarCampo(cs.Key);
+                            Campo campo = BuscarCampo(cs.Key);
                             string antes = cs.First().Antes, ahora = T(f, cs.Key);
                             if (antes == ahora) continue;
-                            r.Lineas.Add(new LineaEnvio { Tipo = TipoDe(c2, ahora), Codigo = codigo, Producto = nombre, Campo = c2.Titulo, Antes = antes, Despues = ahora });
+                            r.Lineas.Add(new LineaEnvio { Tipo = TipoDe(campo, ahora), Codigo = codigo, Producto = nombre, Campo = campo.Titulo, Antes = antes, Despues = ahora });
                         }
                     }
                     // Stock entries are netted, so for example +10 and −3 show as one Entrada of
@@ -311,7 +311,7 @@ namespace VentaFacil.Data
                     decimal mov = grupo.Where(c => c.CampoNombre == "existencia").Sum(c => c.Cantidad);
                     if (mov != 0)
                         r.Lineas.Add(new LineaEnvio { Tipo = mov > 0 ? "Entrada" : "Salida", Codigo = codigo, Producto = nombre, Cantidad = mov, Nota = Refs(grupo) });
-                    Alertar(r, f, desde2);
+                    Alertar(r, f, primeraLinea);
                 }
                 AlertarBajas(r);
                 return r;
@@ -392,7 +392,7 @@ namespace VentaFacil.Data
             // other character that is not an ASCII letter or digit becomes '-'.
             string quitado = (s ?? "").Trim().Normalize(System.Text.NormalizationForm.FormD);
             foreach (char c in quitado)
-                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
                     sb.Append(c < 128 && char.IsLetterOrDigit(c) ? Char.ToUpperInvariant(c) : '-');
             string t = sb.ToString().Trim('-');
             // An empty result falls back to "TIENDA", and longer names are cut to 24 characters.
@@ -966,14 +966,14 @@ namespace VentaFacil.Data
                         if (otro != null) { _fallidos[uid] = "El código " + T(f, "codigo") + " ya es de «" + otro.Descripcion + "» en la tienda"; R.Lineas.Add(new LineaEnvio { Tipo = "Problema", Codigo = T(f, "codigo"), Producto = T(f, "descripcion"), Campo = "alta", Nota = _fallidos[uid] + ": no se agregó" }); return; }
                         // Si el código de barras ya es de otro producto activo, el nuevo se da de
                         // alta sin código de barras.
-                        string bolita = "";
+                        string nota = "";
                         string cb = T(f, "codigo2");
                         if (cb != "")
                         {
                             Producto dueno = Liberar(cb, 0);
                             if (dueno != null)
                             {
-                                bolita = "Sin código de barras: " + cb + " ya es de «" + dueno.Descripcion + "»";
+                                nota = "Sin código de barras: " + cb + " ya es de «" + dueno.Descripcion + "»";
                                 // The record is copied before codigo2 is cleared, so the envío's
                                 // own fichas are not altered.
                                 f = new Dictionary<string, object>(f); f["codigo2"] = "";
@@ -981,7 +981,7 @@ namespace VentaFacil.Data
                         }
                         Insertar(Cn, Tx, uid, f);
                         p = Buscar(uid);
-                        Linea("Nuevo", p, "alta", "", T(f, "precio"), 0, bolita);
+                        Linea("Nuevo", p, "alta", "", T(f, "precio"), 0, nota);
                         Alertar(R, f, desde);
                         return;
                     }
