@@ -124,7 +124,7 @@ namespace VentaFacil.Data
             };
             // The link file is locked only with the password. It carries the envío key, so the key
             // leaves this machine in no other way.
-            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar("VFL1", tienda, JsonMini.Escribir(d), null, null, contrasena));
+            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar(EnvioArchivo.Enlace, tienda, JsonMini.Escribir(d), null, null, contrasena));
             using (SQLiteConnection cn = Db.Abrir())
             using (SQLiteTransaction tx = cn.BeginTransaction())
             {
@@ -150,9 +150,9 @@ namespace VentaFacil.Data
         public static int ConvertirEnOficina(string ruta, string contrasena)
         {
             byte[] archivo = EnvioArchivo.Cargar(ruta);
-            if (EnvioArchivo.TiendaDe(archivo, "VFL1") == null)
+            if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Enlace) == null)
                 throw new EnvioInvalidoException("Ese no es un archivo de enlace de VentaFácil.");
-            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFL1", null, null, contrasena)) as IDictionary<string, object>;
+            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Enlace, null, null, contrasena)) as IDictionary<string, object>;
             if (d == null || T(d, "version") != "1")
                 throw new EnvioInvalidoException("El archivo de enlace es de otra versión de VentaFácil.");
             // The office must be an empty install, because everything below is wiped.
@@ -374,7 +374,7 @@ namespace VentaFacil.Data
                 // The envío is encrypted with the link key and signed with the office's private
                 // key, and it also carries the public key, which the store adopts on its first
                 // envío.
-                EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar("VFE1", tienda, JsonMini.Escribir(datos), Clave(Dato(cn, tx, "clave")), privada, null));
+                EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar(EnvioArchivo.Envio, tienda, JsonMini.Escribir(datos), Clave(Dato(cn, tx, "clave")), privada, null));
                 // The envío row is inserted only after the file is written, so if saving fails, no
                 // envío is recorded.
                 Db.Exec(cn, tx, "INSERT INTO envios(id,num,fecha,usuario,desde,hasta,archivo,resumen) VALUES(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7)",
@@ -431,9 +431,9 @@ namespace VentaFacil.Data
         {
             if (!EsOficina) throw new InvalidOperationException("Este equipo no es la oficina.");
             byte[] archivo = EnvioArchivo.Cargar(ruta);
-            if (EnvioArchivo.TiendaDe(archivo, "VFA1") != Dato("tienda_id"))
+            if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Acuse) != Dato("tienda_id"))
                 throw new EnvioInvalidoException("El acuse es de otra tienda.");
-            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFA1", Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
+            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Acuse, Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
             if (d == null || T(d, "oficinaId") != Dato("oficina_id"))
                 throw new EnvioInvalidoException("El acuse es de otra oficina.");
             using (SQLiteConnection cn = Db.Abrir())
@@ -484,8 +484,8 @@ namespace VentaFacil.Data
                 // not offered.
                 if (!EsTienda || clave == "") return null;
                 byte[] archivo = EnvioArchivo.Cargar(ruta);
-                if (EnvioArchivo.TiendaDe(archivo, "VFE1") != tienda) return null;
-                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFE1", Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
+                if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Envio) != tienda) return null;
+                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Envio, Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
                 if (d == null) return null;
                 long ultimo = Convert.ToInt64(Db.Scalar("SELECT IFNULL(MAX(seq),0) FROM recibidos"));
                 // Only changes past the highest seq already received count as new.
@@ -507,8 +507,8 @@ namespace VentaFacil.Data
             {
                 if (!EsOficina) return false;
                 byte[] archivo = EnvioArchivo.Cargar(ruta);
-                if (EnvioArchivo.TiendaDe(archivo, "VFA1") != Dato("tienda_id")) return false;
-                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFA1", Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
+                if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Acuse) != Dato("tienda_id")) return false;
+                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Acuse, Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
                 return d != null && T(d, "oficinaId") == Dato("oficina_id")
                     && String.CompareOrdinal(T(d, "fecha"), Dato("acuse_fecha")) > 0;
             }
@@ -534,12 +534,12 @@ namespace VentaFacil.Data
             if (EsOficina) throw new InvalidOperationException("Este equipo es la oficina: los envíos se aplican en la caja.");
             if (!EsTienda || clave == "") throw new InvalidOperationException("Esta caja todavía no está enlazada con su oficina (Ajustes → Envíos).");
             byte[] archivo = EnvioArchivo.Cargar(ruta);
-            string de = EnvioArchivo.TiendaDe(archivo, "VFE1");
+            string de = EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Envio);
             if (de == null) throw new EnvioInvalidoException("Ese archivo no es un envío de VentaFácil o está incompleto.");
             if (de != tienda) throw new EnvioInvalidoException("Este envío es para otra tienda. No se usó.");
             // Before the first envío no office key is known, so the file is opened without
             // checking a signature; the check is made just below against the key the file carries.
-            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFE1", Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
+            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Envio, Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
             if (d == null || T(d, "version") != "1") throw new EnvioInvalidoException("El envío es de otra versión de VentaFácil. Actualice el programa en la caja.");
             if (T(d, "tiendaId") != tienda) throw new EnvioInvalidoException("Este envío es para otra tienda. No se usó.");
             string oficina = T(d, "oficinaId");
@@ -730,7 +730,7 @@ namespace VentaFacil.Data
             // This requires a tienda_id of at least six characters; a store that was never linked
             // has none, and Substring throws.
             string ruta = Path.Combine(carpeta, "ACUSE_" + tienda.Substring(0, 6).ToUpperInvariant() + ".vfacuse");
-            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar("VFA1", tienda, JsonMini.Escribir(d), Clave(Dato("clave")), null, null));
+            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar(EnvioArchivo.Acuse, tienda, JsonMini.Escribir(d), Clave(Dato("clave")), null, null));
             return ruta;
         }
 
