@@ -40,7 +40,7 @@ namespace VentaFacil.Forms.Admin
             _resumen = new Label
             {
                 Dock = DockStyle.Top, Height = 60, Font = Tema.Mediana, ForeColor = Tema.Azul,
-                Padding = new System.Windows.Forms.Padding(8, 6, 8, 0)
+                Padding = new Padding(8, 6, 8, 0)
             };
             t1.Controls.Add(_resumen);
             tabs.TabPages.Add(t1);
@@ -82,12 +82,12 @@ namespace VentaFacil.Forms.Admin
             try
             {
                 ResultadoEnvio r = Envios.VistaPendientes();
-                long pend, cambios;
-                Envios.ContarPendientes(out pend, out cambios);
+                long pend, yaEnviados;
+                Envios.ContarPendientes(out pend, out yaEnviados);
                 EnvioUtil.Llenar(_pend, r.Lineas);
                 _resumen.Text = pend == 0
                     ? "No hay nada por enviar."
-                    : r.Resumen + (cambios > 0 ? "\n(incluye lo que ya se mandó y aún no tiene acuse; en la tienda no se aplica dos veces)" : "");
+                    : r.Resumen + (yaEnviados > 0 ? "\n(incluye lo que ya se mandó y aún no tiene acuse; en la tienda no se aplica dos veces)" : "");
                 _alertas.Visible = r.Alertas.Count > 0;
                 // The text is set even when the box is hidden. Visibility alone decides whether
                 // the alerts are seen.
@@ -139,8 +139,8 @@ namespace VentaFacil.Forms.Admin
 
         private void Crear()
         {
-            long pend, cambios;
-            Envios.ContarPendientes(out pend, out cambios);
+            long pend, yaEnviados;
+            Envios.ContarPendientes(out pend, out yaEnviados);
             // Checked before asking for a folder, so the user is not asked for a USB when there is
             // nothing to send.
             if (pend == 0) { Ui.Aviso("No hay cambios por enviar.", "VentaFácil"); return; }
@@ -151,7 +151,7 @@ namespace VentaFacil.Forms.Admin
             {
                 // Si la USB trae un acuse atrasado, se lee antes,
                 // para no mandar dos veces lo que la tienda ya recibió.
-                foreach (string f in System.IO.Directory.GetFiles(carpeta, "*.vfacuse"))
+                foreach (string f in Directory.GetFiles(carpeta, "*.vfacuse"))
                 {
                     // Each acuse file is tried on its own, and only one newer than the last one read
                     // counts (as for the mailbox and VigiaUsb), so the acuse that stays on the USB
@@ -162,7 +162,7 @@ namespace VentaFacil.Forms.Admin
                 }
                 // Counts again because the acuses just read may have cleared the pending changes.
                 // Without this, an envío could be created with nothing new in it.
-                Envios.ContarPendientes(out pend, out cambios);
+                Envios.ContarPendientes(out pend, out yaEnviados);
                 if (pend == 0) { Ui.Info("Según el acuse de la USB, la tienda ya tiene todo. No hace falta otro envío.", "VentaFácil"); Cargar(); return; }
                 ResultadoEnvio r = Envios.VistaPendientes();
                 if (r.Alertas.Count > 0)
@@ -191,8 +191,8 @@ namespace VentaFacil.Forms.Admin
                 // shown here (avisar is false); an offline mailbox simply leaves the count as it
                 // was.
                 TraerReporte(false);
-                long pend, cambios;
-                Envios.ContarPendientes(out pend, out cambios);
+                long pend, yaEnviados;
+                Envios.ContarPendientes(out pend, out yaEnviados);
                 if (pend == 0) { Ui.Info("Según el último reporte de la tienda, ya tiene todo. No hace falta otro envío.", "VentaFácil"); Cargar(); return; }
                 ResultadoEnvio r = Envios.VistaPendientes();
                 if (r.Alertas.Count > 0 && !Ui.Confirmar("Hay " + r.Alertas.Count + " avisos en este envío:\n\n" + string.Join("\n", r.Alertas.Take(8).ToArray()) + (r.Alertas.Count > 8 ? "\n…" : "") + "\n\n¿Mandar el envío de todos modos?", "VentaFácil"))
@@ -215,7 +215,7 @@ namespace VentaFacil.Forms.Admin
                         "\n\nSe volverá a intentar solo. Si urge, guárdelo en una USB.", "VentaFácil");
                     string dest = EnvioUtil.PedirCarpeta(this.FindForm(), "¿En qué USB guardo el envío " + num + "?");
                     // An existing file with the same name in the destination is overwritten.
-                    if (dest != null) { System.IO.File.Copy(guardado, System.IO.Path.Combine(dest, System.IO.Path.GetFileName(guardado)), true); Ui.Listo("Envío guardado en la USB"); }
+                    if (dest != null) { File.Copy(guardado, Path.Combine(dest, Path.GetFileName(guardado)), true); Ui.Listo("Envío guardado en la USB"); }
                 }
             }
             catch (Exception ex)
@@ -395,10 +395,10 @@ namespace VentaFacil.Forms.Admin
         private void Repintar()
         {
             var v = this.Parent;
-            while (v != null && !(v is VentaFacil.UI.ModuloVista)) v = v.Parent;
+            while (v != null && !(v is ModuloVista)) v = v.Parent;
             // BeginInvoke delays the reload until the current click handler has returned. Recargar
             // rebuilds the module, and this control with it, while the handler is still running.
-            if (v != null) this.BeginInvoke((Action)(() => ((VentaFacil.UI.ModuloVista)v).Recargar()));
+            if (v != null) this.BeginInvoke((Action)(() => ((ModuloVista)v).Recargar()));
         }
 
         private void CrearEnlace()
