@@ -131,7 +131,7 @@ namespace VentaFacil.Forms.Admin
         private readonly DataGridView _grid;
         private readonly Button _aplicar;
         private readonly Panel _cuerpo;
-        private ResultadoEnvio _r;
+        private ResultadoEnvio _resultado;
         private string _ruta;
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace VentaFacil.Forms.Admin
         /// </summary>
         private void Vacio(string texto, bool error = false)
         {
-            _r = null;
+            _resultado = null;
             _ruta = null;
             _grid.Rows.Clear();
             _datos.Text = "";
@@ -250,7 +250,7 @@ namespace VentaFacil.Forms.Admin
             {
                 Cursor = Cursors.WaitCursor;
                 ResultadoEnvio r = Envios.Revisar(ruta);
-                _r = r;
+                _resultado = r;
                 _ruta = ruta;
                 _datos.Text = "Envío " + r.Num + "  ·  " + r.Oficina + "  ·  lo hizo " + r.Usuario + " el " + r.Fecha;
                 EnvioUtil.Llenar(_grid, r.Lineas);
@@ -269,7 +269,7 @@ namespace VentaFacil.Forms.Admin
             {
                 // Invalid-shipment and InvalidOperation errors are expected and go only to the
                 // screen; other errors are also logged.
-                if (!(e is VentaFacil.Core.EnvioInvalidoException || e is InvalidOperationException)) Log.Error(e, "Revisar envío");
+                if (!(e is EnvioInvalidoException || e is InvalidOperationException)) Log.Error(e, "Revisar envío");
                 Vacio(e.Message, true);
                 // Si falta un envío anterior, igual se deja el acuse para la oficina.
                 if (e.Message.StartsWith("Falta un envío")) DejarAcuse(ruta);
@@ -296,13 +296,13 @@ namespace VentaFacil.Forms.Admin
 
         private void Aplicar()
         {
-            if (_r == null || _ruta == null) return;
+            if (_resultado == null || _ruta == null) return;
             // La clave es de un administrador (solo_admin).
-            if (_r.PrimerEnvio)
+            if (_resultado.PrimerEnvio)
             {
                 // Un administrador confirma la oficina antes de que esta caja quede atada a ella.
                 if (Ui.Autorizar("solo_admin", "Primer envío: un administrador confirma la oficina") == null) return;
-                if (!Ui.Confirmar("Es el primer envío de la oficina «" + _r.Oficina + "».\n\n" +
+                if (!Ui.Confirmar("Es el primer envío de la oficina «" + _resultado.Oficina + "».\n\n" +
                     "Desde ahora esta caja solo aceptará envíos de esa oficina.\n¿Es correcto?", "VentaFácil")) return;
             }
             else if (Config.Actual.EnviosPedirClave && Ui.Autorizar("solo_admin", "Aplicar envío: clave de un administrador") == null) return;
@@ -440,13 +440,13 @@ namespace VentaFacil.Forms.Admin
                 Cursor = Cursors.WaitCursor;
                 // Returns the items that could not be reverted, and at most 12 of them are listed
                 // in the message.
-                List<string> sin = Envios.Deshacer(e.Orden, Sesion.Usuario.Id);
+                List<string> sinCambiar = Envios.Deshacer(e.Orden, Sesion.Usuario.Id);
                 Cursor = Cursors.Default;
-                Ui.Info("Envío " + e.Num + " deshecho." + (sin.Count == 0 ? "" :
-                    "\n\nNo se pudo revertir:\n" + string.Join("\n", sin.Take(12).ToArray()) + (sin.Count > 12 ? "\n… y " + (sin.Count - 12) + " más" : "")) +
+                Ui.Info("Envío " + e.Num + " deshecho." + (sinCambiar.Count == 0 ? "" :
+                    "\n\nNo se pudo revertir:\n" + string.Join("\n", sinCambiar.Take(12).ToArray()) + (sinCambiar.Count > 12 ? "\n… y " + (sinCambiar.Count - 12) + " más" : "")) +
                     "\n\nGuarde el reporte en la USB y llévelo a la oficina para que lo sepa.", "Envío");
             }
-            catch (Exception x) { Ui.Error(x, "No se deshizo nada"); }
+            catch (Exception ex) { Ui.Error(ex, "No se deshizo nada"); }
             finally { Cursor = Cursors.Default; }
             // Runs after either success or failure so the state column reflects what was stored.
             Cargar();
