@@ -187,9 +187,9 @@ namespace VentaFacil.Data
 
                 // ToDictionary throws if two rows share a uid, on either side.
                 var prod = Db.Lista(cn, tx, "SELECT p.*, IFNULL(d.nombre,'') AS departamento FROM productos p LEFT JOIN departamentos d ON d.id=p.departamento_id ORDER BY p.descripcion", x => Envios.Ficha(x)).ToDictionary(f => Envios.T(f, "uid"));
-                var ent = Db.Lista(cn, tx, "SELECT ficha FROM tienda_productos ORDER BY descripcion", x => (IDictionary<string, object>)JsonMini.Leer(Db.S(x, "ficha"))).ToDictionary(f => Envios.T(f, "uid"));
+                var tienda = Db.Lista(cn, tx, "SELECT ficha FROM tienda_productos ORDER BY descripcion", x => (IDictionary<string, object>)JsonMini.Leer(Db.S(x, "ficha"))).ToDictionary(f => Envios.T(f, "uid"));
 
-                foreach (var kv in ent)
+                foreach (var kv in tienda)
                 {
                     Dictionary<string, object> o;
                     if (!prod.TryGetValue(kv.Key, out o))
@@ -217,7 +217,7 @@ namespace VentaFacil.Data
                 }
 
                 foreach (var kv in prod)
-                    if (!ent.ContainsKey(kv.Key) && Envios.T(kv.Value, "activo") == "1" && !porEnviar.Contains(kv.Key + "|alta"))
+                    if (!tienda.ContainsKey(kv.Key) && Envios.T(kv.Value, "activo") == "1" && !porEnviar.Contains(kv.Key + "|alta"))
                         r.Add(new DiferenciaTienda { Tipo = SoloOficina, Uid = kv.Key, Codigo = Envios.T(kv.Value, "codigo"), Producto = Envios.T(kv.Value, "descripcion"), Campo = "precio", Oficina = Envios.T(kv.Value, "precio") });
 
                 tx.Commit();
@@ -233,11 +233,11 @@ namespace VentaFacil.Data
             using (var cn = Db.Abrir())
             using (var tx = cn.BeginTransaction())
             {
-                string g = Convert.ToString(Db.Scalar(cn, tx, "SELECT ficha FROM tienda_productos WHERE uid=@p0", d.Uid));
+                string ficha = Convert.ToString(Db.Scalar(cn, tx, "SELECT ficha FROM tienda_productos WHERE uid=@p0", d.Uid));
                 // A missing row makes Scalar return null, and Convert.ToString turns that into an
                 // empty string.
-                if (g == "") return "Ya no hay datos de «" + d.Producto + "» en el reporte.";
-                var f = (IDictionary<string, object>)JsonMini.Leer(g);
+                if (ficha == "") return "Ya no hay datos de «" + d.Producto + "» en el reporte.";
+                var f = (IDictionary<string, object>)JsonMini.Leer(ficha);
                 object o = Db.Scalar(cn, tx, "SELECT id FROM productos WHERE uid=@p0", d.Uid);
                 // id is 0 when the office lacks the product. The id<>@p1 filter then checks the
                 // codes against every product.
