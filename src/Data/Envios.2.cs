@@ -124,7 +124,7 @@ namespace VentaFacil.Data
             };
             // The link file is locked only with the password. It carries the envío key, so the key
             // leaves this machine in no other way.
-            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar("VFL1", tienda, JsonMini.Escribir(d), null, null, contrasena));
+            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar(EnvioArchivo.Enlace, tienda, JsonMini.Escribir(d), null, null, contrasena));
             using (SQLiteConnection cn = Db.Abrir())
             using (SQLiteTransaction tx = cn.BeginTransaction())
             {
@@ -150,9 +150,9 @@ namespace VentaFacil.Data
         public static int ConvertirEnOficina(string ruta, string contrasena)
         {
             byte[] archivo = EnvioArchivo.Cargar(ruta);
-            if (EnvioArchivo.TiendaDe(archivo, "VFL1") == null)
+            if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Enlace) == null)
                 throw new EnvioInvalidoException("Ese no es un archivo de enlace de VentaFácil.");
-            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFL1", null, null, contrasena)) as IDictionary<string, object>;
+            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Enlace, null, null, contrasena)) as IDictionary<string, object>;
             if (d == null || T(d, "version") != "1")
                 throw new EnvioInvalidoException("El archivo de enlace es de otra versión de VentaFácil.");
             // The office must be an empty install, because everything below is wiped.
@@ -278,7 +278,7 @@ namespace VentaFacil.Data
                 foreach (var grupo in Pendientes(cn, tx, desde).GroupBy(c => c.Producto))
                 {
                     var f = FichaDe(cn, tx, grupo.Key);
-                    int desde2 = r.Lineas.Count;
+                    int primeraLinea = r.Lineas.Count;
                     // A product that no longer has a record takes its code from the last non-empty
                     // reference among its changes.
                     string codigo = f != null ? T(f, "codigo") : (grupo.Select(c => c.Ref).LastOrDefault(x => !String.IsNullOrEmpty(x)) ?? "");
@@ -300,10 +300,10 @@ namespace VentaFacil.Data
                         // had before. A field that ended up back at that value is not listed.
                         foreach (var cs in grupo.Where(c => BuscarCampo(c.CampoNombre) != null).GroupBy(c => c.CampoNombre))
                         {
-                            Campo c2 = BuscarCampo(cs.Key);
+                            Campo campo = BuscarCampo(cs.Key);
                             string antes = cs.First().Antes, ahora = T(f, cs.Key);
                             if (antes == ahora) continue;
-                            r.Lineas.Add(new LineaEnvio { Tipo = TipoDe(c2, ahora), Codigo = codigo, Producto = nombre, Campo = c2.Titulo, Antes = antes, Despues = ahora });
+                            r.Lineas.Add(new LineaEnvio { Tipo = TipoDe(campo, ahora), Codigo = codigo, Producto = nombre, Campo = campo.Titulo, Antes = antes, Despues = ahora });
                         }
                     }
                     // Stock entries are netted, so for example +10 and −3 show as one Entrada of
@@ -311,7 +311,7 @@ namespace VentaFacil.Data
                     decimal mov = grupo.Where(c => c.CampoNombre == "existencia").Sum(c => c.Cantidad);
                     if (mov != 0)
                         r.Lineas.Add(new LineaEnvio { Tipo = mov > 0 ? "Entrada" : "Salida", Codigo = codigo, Producto = nombre, Cantidad = mov, Nota = Refs(grupo) });
-                    Alertar(r, f, desde2);
+                    Alertar(r, f, primeraLinea);
                 }
                 AlertarBajas(r);
                 return r;
@@ -374,7 +374,7 @@ namespace VentaFacil.Data
                 // The envío is encrypted with the link key and signed with the office's private
                 // key, and it also carries the public key, which the store adopts on its first
                 // envío.
-                EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar("VFE1", tienda, JsonMini.Escribir(datos), Clave(Dato(cn, tx, "clave")), privada, null));
+                EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar(EnvioArchivo.Envio, tienda, JsonMini.Escribir(datos), Clave(Dato(cn, tx, "clave")), privada, null));
                 // The envío row is inserted only after the file is written, so if saving fails, no
                 // envío is recorded.
                 Db.Exec(cn, tx, "INSERT INTO envios(id,num,fecha,usuario,desde,hasta,archivo,resumen) VALUES(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7)",
@@ -392,7 +392,7 @@ namespace VentaFacil.Data
             // other character that is not an ASCII letter or digit becomes '-'.
             string quitado = (s ?? "").Trim().Normalize(System.Text.NormalizationForm.FormD);
             foreach (char c in quitado)
-                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
                     sb.Append(c < 128 && char.IsLetterOrDigit(c) ? Char.ToUpperInvariant(c) : '-');
             string t = sb.ToString().Trim('-');
             // An empty result falls back to "TIENDA", and longer names are cut to 24 characters.
@@ -431,9 +431,9 @@ namespace VentaFacil.Data
         {
             if (!EsOficina) throw new InvalidOperationException("Este equipo no es la oficina.");
             byte[] archivo = EnvioArchivo.Cargar(ruta);
-            if (EnvioArchivo.TiendaDe(archivo, "VFA1") != Dato("tienda_id"))
+            if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Acuse) != Dato("tienda_id"))
                 throw new EnvioInvalidoException("El acuse es de otra tienda.");
-            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFA1", Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
+            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Acuse, Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
             if (d == null || T(d, "oficinaId") != Dato("oficina_id"))
                 throw new EnvioInvalidoException("El acuse es de otra oficina.");
             using (SQLiteConnection cn = Db.Abrir())
@@ -484,8 +484,8 @@ namespace VentaFacil.Data
                 // not offered.
                 if (!EsTienda || clave == "") return null;
                 byte[] archivo = EnvioArchivo.Cargar(ruta);
-                if (EnvioArchivo.TiendaDe(archivo, "VFE1") != tienda) return null;
-                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFE1", Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
+                if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Envio) != tienda) return null;
+                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Envio, Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
                 if (d == null) return null;
                 long ultimo = Convert.ToInt64(Db.Scalar("SELECT IFNULL(MAX(seq),0) FROM recibidos"));
                 // Only changes past the highest seq already received count as new.
@@ -507,8 +507,8 @@ namespace VentaFacil.Data
             {
                 if (!EsOficina) return false;
                 byte[] archivo = EnvioArchivo.Cargar(ruta);
-                if (EnvioArchivo.TiendaDe(archivo, "VFA1") != Dato("tienda_id")) return false;
-                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFA1", Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
+                if (EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Acuse) != Dato("tienda_id")) return false;
+                var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Acuse, Clave(Dato("clave")), null, null)) as IDictionary<string, object>;
                 return d != null && T(d, "oficinaId") == Dato("oficina_id")
                     && String.CompareOrdinal(T(d, "fecha"), Dato("acuse_fecha")) > 0;
             }
@@ -534,12 +534,12 @@ namespace VentaFacil.Data
             if (EsOficina) throw new InvalidOperationException("Este equipo es la oficina: los envíos se aplican en la caja.");
             if (!EsTienda || clave == "") throw new InvalidOperationException("Esta caja todavía no está enlazada con su oficina (Ajustes → Envíos).");
             byte[] archivo = EnvioArchivo.Cargar(ruta);
-            string de = EnvioArchivo.TiendaDe(archivo, "VFE1");
+            string de = EnvioArchivo.TiendaDe(archivo, EnvioArchivo.Envio);
             if (de == null) throw new EnvioInvalidoException("Ese archivo no es un envío de VentaFácil o está incompleto.");
             if (de != tienda) throw new EnvioInvalidoException("Este envío es para otra tienda. No se usó.");
             // Before the first envío no office key is known, so the file is opened without
             // checking a signature; the check is made just below against the key the file carries.
-            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, "VFE1", Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
+            var d = JsonMini.Leer(EnvioArchivo.Abrir(archivo, EnvioArchivo.Envio, Clave(clave), pub == "" ? null : pub, null)) as IDictionary<string, object>;
             if (d == null || T(d, "version") != "1") throw new EnvioInvalidoException("El envío es de otra versión de VentaFácil. Actualice el programa en la caja.");
             if (T(d, "tiendaId") != tienda) throw new EnvioInvalidoException("Este envío es para otra tienda. No se usó.");
             string oficina = T(d, "oficinaId");
@@ -730,7 +730,7 @@ namespace VentaFacil.Data
             // This requires a tienda_id of at least six characters; a store that was never linked
             // has none, and Substring throws.
             string ruta = Path.Combine(carpeta, "ACUSE_" + tienda.Substring(0, 6).ToUpperInvariant() + ".vfacuse");
-            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar("VFA1", tienda, JsonMini.Escribir(d), Clave(Dato("clave")), null, null));
+            EnvioArchivo.Guardar(ruta, EnvioArchivo.Cerrar(EnvioArchivo.Acuse, tienda, JsonMini.Escribir(d), Clave(Dato("clave")), null, null));
             return ruta;
         }
 
@@ -966,14 +966,14 @@ namespace VentaFacil.Data
                         if (otro != null) { _fallidos[uid] = "El código " + T(f, "codigo") + " ya es de «" + otro.Descripcion + "» en la tienda"; R.Lineas.Add(new LineaEnvio { Tipo = "Problema", Codigo = T(f, "codigo"), Producto = T(f, "descripcion"), Campo = "alta", Nota = _fallidos[uid] + ": no se agregó" }); return; }
                         // Si el código de barras ya es de otro producto activo, el nuevo se da de
                         // alta sin código de barras.
-                        string bolita = "";
+                        string nota = "";
                         string cb = T(f, "codigo2");
                         if (cb != "")
                         {
                             Producto dueno = Liberar(cb, 0);
                             if (dueno != null)
                             {
-                                bolita = "Sin código de barras: " + cb + " ya es de «" + dueno.Descripcion + "»";
+                                nota = "Sin código de barras: " + cb + " ya es de «" + dueno.Descripcion + "»";
                                 // The record is copied before codigo2 is cleared, so the envío's
                                 // own fichas are not altered.
                                 f = new Dictionary<string, object>(f); f["codigo2"] = "";
@@ -981,7 +981,7 @@ namespace VentaFacil.Data
                         }
                         Insertar(Cn, Tx, uid, f);
                         p = Buscar(uid);
-                        Linea("Nuevo", p, "alta", "", T(f, "precio"), 0, bolita);
+                        Linea("Nuevo", p, "alta", "", T(f, "precio"), 0, nota);
                         Alertar(R, f, desde);
                         return;
                     }
