@@ -13,14 +13,14 @@ namespace VentaFacil.Core
 
     public class OpcionesZ
     {
-        public System.Collections.Generic.Dictionary<string, string> ProveedoresPorClave;
+        public Dictionary<string, string> ProveedoresPorClave;
         /// <summary>
         /// Defaults to true, so a new options object sums stock across warehouses unless this is
         /// cleared.
         /// </summary>
         public bool SumarAlmacenes = true;
         public string AlmacenElegido = "";
-        public System.Collections.Generic.ICollection<string> UnidadesGranel;
+        public ICollection<string> UnidadesGranel;
     }
 
     public class ProductoZ

@@ -70,7 +70,7 @@ namespace VentaFacil.Core
             // A single string is accepted as a one-item list, and blank entries are dropped, so an
             // empty column list means nothing to try.
             if (v is string s) { if (s.Trim() != "") r.Add(s.Trim()); }
-            else if (v is System.Collections.Generic.IEnumerable<object> e)
+            else if (v is IEnumerable<object> e)
                 foreach (var x in e) if (x is string t && t.Trim() != "") r.Add(t.Trim());
             return r;
         }
