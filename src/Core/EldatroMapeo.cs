@@ -8,7 +8,7 @@ using System.Text;
 namespace VentaFacil.Core
 {
     /// <summary>
-    /// CAPA 5 — Importador Eldatro clásico (AtoMixto), mapeo de columnas y transformación.
+    /// Importador Eldatro clásico (AtoMixto), mapeo de columnas y transformación.
     ///
     /// ⚠️ Este archivo NO depende de la interfaz ni de un disco físico. Solo trabaja con DataTable.
     /// </summary>
@@ -131,11 +131,11 @@ namespace VentaFacil.Core
                 string mejor = encontradas[0];
                 if (ConDatos.Contains(kv.Key) && encontradas.Count > 1)
                 {
-                    int p0 = Positivos(t, mejor);
+                    int mejorPositivos = Positivos(t, mejor);
                     foreach (string c in encontradas.Skip(1))
                     {
                         int p = Positivos(t, c);
-                        if (p > p0) { p0 = p; mejor = c; }
+                        if (p > mejorPositivos) { mejorPositivos = p; mejor = c; }
                     }
                 }
                 sugerencia[kv.Key] = mejor;
@@ -295,12 +295,12 @@ namespace VentaFacil.Core
                 // Medio y mayoreo solo aplican con su cantidad mínima. Si falta la cantidad, ese
                 // precio no se aplica y se avisa.
                 bool nivelSinCantidad = false;
-                decimal pM = col(CampoZ.Medio) == null ? 0m : (Numero(r[col(CampoZ.Medio)]) ?? 0m);
-                decimal cM = col(CampoZ.DesdeMedio) == null ? 0m : (Numero(r[col(CampoZ.DesdeMedio)]) ?? 0m);
-                decimal pY = col(CampoZ.Mayoreo) == null ? 0m : (Numero(r[col(CampoZ.Mayoreo)]) ?? 0m);
-                decimal cY = col(CampoZ.DesdeMayoreo) == null ? 0m : (Numero(r[col(CampoZ.DesdeMayoreo)]) ?? 0m);
-                if (pM > 0m) { if (cM > 0m) { p.Medio = pM; p.DesdeMedio = cM; } else nivelSinCantidad = true; }
-                if (pY > 0m) { if (cY > 0m) { p.Mayoreo = pY; p.DesdeMayoreo = cY; } else nivelSinCantidad = true; }
+                decimal precioMedio = col(CampoZ.Medio) == null ? 0m : (Numero(r[col(CampoZ.Medio)]) ?? 0m);
+                decimal desdeMedio = col(CampoZ.DesdeMedio) == null ? 0m : (Numero(r[col(CampoZ.DesdeMedio)]) ?? 0m);
+                decimal precioMayoreo = col(CampoZ.Mayoreo) == null ? 0m : (Numero(r[col(CampoZ.Mayoreo)]) ?? 0m);
+                decimal desdeMayoreo = col(CampoZ.DesdeMayoreo) == null ? 0m : (Numero(r[col(CampoZ.DesdeMayoreo)]) ?? 0m);
+                if (precioMedio > 0m) { if (desdeMedio > 0m) { p.Medio = precioMedio; p.DesdeMedio = desdeMedio; } else nivelSinCantidad = true; }
+                if (precioMayoreo > 0m) { if (desdeMayoreo > 0m) { p.Mayoreo = precioMayoreo; p.DesdeMayoreo = desdeMayoreo; } else nivelSinCantidad = true; }
                 if (nivelSinCantidad) res.NivelesSinCantidad++;
 
                 if (existencia.HasValue && (sumar || string.Equals(almacen, op.AlmacenElegido, StringComparison.OrdinalIgnoreCase)))
