@@ -296,9 +296,9 @@ namespace VentaFacil.Data
 
         public static string Explicar(Exception ex)
         {
-            var ex2 = ex as SqlException;
-            if (ex2 != null)
-                return ExplicarNumero(ex2.Number, ex2.Message) ?? ("SQL Server dijo: " + ex2.Message);
+            var se = ex as SqlException;
+            if (se != null)
+                return ExplicarNumero(se.Number, se.Message) ?? ("SQL Server dijo: " + se.Message);
             return ex.Message;
         }
 

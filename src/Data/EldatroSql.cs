@@ -108,8 +108,8 @@ namespace VentaFacil.Data
                 {
                     // Respaldo: otra forma de ver la misma lista, sin la cuenta de filas.
                     lista.Clear();
-                    string sql2 = "SELECT TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM INFORMATION_SCHEMA.TABLES ORDER BY TABLE_NAME";
-                    using (SqlCommand cmd = new SqlCommand(sql2, c))
+                    string sqlSinFilas = "SELECT TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM INFORMATION_SCHEMA.TABLES ORDER BY TABLE_NAME";
+                    using (SqlCommand cmd = new SqlCommand(sqlSinFilas, c))
                     {
                         cmd.CommandTimeout = 30;
                         using (SqlDataReader r = cmd.ExecuteReader())
@@ -179,8 +179,8 @@ namespace VentaFacil.Data
             SqlException se = ex as SqlException;
             if (se != null)
             {
-                string lista = ExplicarNumero(se.Number, se.Message);
-                if (lista != null) return lista;
+                string explicacion = ExplicarNumero(se.Number, se.Message);
+                if (explicacion != null) return explicacion;
                 return "SQL Server dijo: " + se.Message;
             }
             return ex.Message;
