@@ -58,7 +58,7 @@ namespace VentaFacil.Data
                         // code. Both columns are NOCASE, so letter case does not matter.
                         Producto p = Db.Lista(cn, tr, "SELECT p.*, '' AS departamento FROM productos p WHERE (p.codigo=@p0 OR (p.codigo2<>'' AND p.codigo2=@p0)) LIMIT 1",
                             Producto.De, z.Codigo).FirstOrDefault();
-                        bool dePresupuesto = false;
+                        bool otroArticulo = false;
                         if (p != null)
                         {
                             // Same code with a different normalized name is a conflict. Unless
@@ -71,7 +71,7 @@ namespace VentaFacil.Data
                                     r.Conflictos.Add(z.Codigo + ":  en VentaFácil «" + p.Descripcion + "»  ·  en Eldatro «" + z.Descripcion + "»");
                                     continue;
                                 }
-                                dePresupuesto = true;   // el código coincide pero el artículo es otro.
+                                otroArticulo = true;   // el código coincide pero el artículo es otro.
                             }
                             if (!op.ActualizarExistentes) { r.Omitidos++; continue; }
                         }
@@ -85,7 +85,7 @@ namespace VentaFacil.Data
                         }
                         bool nuevo = p == null;
                         if (nuevo) p = new Producto { Codigo = z.Codigo, Descripcion = z.Descripcion, UsaInventario = true, Activo = true };
-                        else if (dePresupuesto) p.Descripcion = z.Descripcion;   // la descripción de Eldatro.
+                        else if (otroArticulo) p.Descripcion = z.Descripcion;   // la descripción de Eldatro.
                         // The retail price is always copied. Every other field is copied only when
                         // it was mapped, so fields that were not mapped keep their current values.
                         p.Precio = z.Menudeo;
