@@ -69,15 +69,15 @@ namespace VentaFacil.Core
             }
             if (encabezado < 0) return null;
 
-            List<object> fijos = hoja.Filas[encabezado];
-            int ncols = fijos.Count;
+            List<object> filaEncabezado = hoja.Filas[encabezado];
+            int ncols = filaEncabezado.Count;
             DataTable t = new DataTable();
             var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int j = 0; j < ncols; j++)
             {
-                string nombre = fijos[j] is string
-                    ? ((string)fijos[j]).Trim()
-                    : Convert.ToString(fijos[j], CultureInfo.InvariantCulture);
+                string nombre = filaEncabezado[j] is string
+                    ? ((string)filaEncabezado[j]).Trim()
+                    : Convert.ToString(filaEncabezado[j], CultureInfo.InvariantCulture);
                 if (string.IsNullOrWhiteSpace(nombre)) nombre = "Columna " + (j + 1);
                 string u = nombre; int n = 2;
                 while (!usados.Add(u)) u = nombre + " (" + (n++) + ")";
