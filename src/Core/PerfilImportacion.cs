@@ -109,7 +109,7 @@ namespace VentaFacil.Core
             // true and UnidadesGranel null.
             if (raiz.TryGetValue("reglas", out var rv) && rv is Dictionary<string, object> rd)
             {
-                if (rd.TryGetValue("sumarAlmacenes", out var sa) && sa is bool sb) p.SumarAlmacenes = sb;
+                if (rd.TryGetValue("sumarAlmacenes", out var sa) && sa is bool sumar) p.SumarAlmacenes = sumar;
                 if (rd.TryGetValue("unidadesGranel", out var ug)) p.UnidadesGranel = Lista(ug);
             }
             return p;
@@ -218,8 +218,8 @@ namespace VentaFacil.Core
                 {
                     // When none of the profile's candidates is found, the field stays unmapped and
                     // the generic suggestion is not used.
-                    var n = EldatroMapeo.ElegirColumna(t, puestas, EldatroMapeo.EsCampoNumerico(c));
-                    if (n != null) r[c] = n;
+                    var columna = EldatroMapeo.ElegirColumna(t, puestas, EldatroMapeo.EsCampoNumerico(c));
+                    if (columna != null) r[c] = columna;
                 }
                 else if (generica.TryGetValue(c, out var g)) r[c] = g;
             }
