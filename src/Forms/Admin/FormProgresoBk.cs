@@ -25,14 +25,14 @@ namespace VentaFacil.Forms.Admin
         /// </summary>
         readonly System.Windows.Forms.Timer _reloj = new System.Windows.Forms.Timer { Interval = 1000 };
         readonly DateTime _inicio = DateTime.Now;
-        readonly System.Action<System.Action<int, string>> _trabajo;
+        readonly Action<Action<int, string>> _trabajo;
         /// <summary>
         /// volatile because the worker thread sets it and OnFormClosing reads it on the UI thread.
         /// </summary>
         volatile bool _terminado;
         Exception _error;
 
-        FormProgresoBk(string titulo, System.Action<System.Action<int, string>> trabajo)
+        FormProgresoBk(string titulo, Action<Action<int, string>> trabajo)
         {
             _trabajo = trabajo;
             AutoScaleDimensions = new SizeF(96, 96);
@@ -101,7 +101,7 @@ namespace VentaFacil.Forms.Admin
                 _terminado = true;
                 // BeginInvoke throws if the handle is already gone; that is ignored on this
                 // thread.
-                try { BeginInvoke((System.Action)(() => Close())); } catch { }
+                try { BeginInvoke((Action)(() => Close())); } catch { }
             }) { IsBackground = true }.Start();
         }
 
@@ -112,7 +112,7 @@ namespace VentaFacil.Forms.Admin
             if (!IsHandleCreated || IsDisposed) return;
             try
             {
-                BeginInvoke((System.Action)(() =>
+                BeginInvoke((Action)(() =>
                 {
                     // A negative percentage means "unknown": the bar keeps its state and only the
                     // text changes, keeping the old text if the new one is blank.
@@ -145,7 +145,7 @@ namespace VentaFacil.Forms.Admin
         }
 
         /// <summary>Corre el trabajo con la ventana encima y devuelve el error si lo hubo.</summary>
-        public static Exception Ejecutar(IWin32Window dueno, string titulo, System.Action<System.Action<int, string>> trabajo)
+        public static Exception Ejecutar(IWin32Window dueno, string titulo, Action<Action<int, string>> trabajo)
         {
             // ShowDialog blocks until the work closes the window; _error is read before the form
             // is disposed.
