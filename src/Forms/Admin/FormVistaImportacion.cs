@@ -39,7 +39,7 @@ namespace VentaFacil.Forms.Admin
             {
                 // Values are passed in the same order as the twelve headers. The second "Desde "
                 // has a trailing space so its column name differs from the first.
-                int i = g.Rows.Add(d.Grupo, d.Producto, Cantidad(d.Stock), Importe(d.Bulto), Cantidad(d.Trae), Importe(d.Costo), Importe(d.Mayoreo), Cantidad(d.MayoreoDesde), Importe(d.Medio), Cantidad(d.MedioDesde), Importe(d.Menudeo), d.PorPieza ? "pieza" : "kg");
+                int i = g.Rows.Add(d.Grupo, d.Producto, F(d.Stock), D(d.Bulto), F(d.Trae), D(d.Costo), D(d.Mayoreo), F(d.MayoreoDesde), D(d.Medio), F(d.MedioDesde), D(d.Menudeo), d.PorPieza ? "pieza" : "kg");
                 // El precio de venta es el menudeo; si la fila lo trae vacío ni medio ni mayoreo, la marcamos.
                 if (!(d.Menudeo ?? d.Medio ?? d.Mayoreo).HasValue) g.Rows[i].DefaultCellStyle.ForeColor = Tema.Humo;
             }
@@ -73,8 +73,8 @@ namespace VentaFacil.Forms.Admin
         /// <summary>
         /// Empty text for a null value, so missing cells show blank rather than 0.
         /// </summary>
-        private static string Importe(decimal? v) { return v.HasValue ? Fmt.Dinero(v.Value) : ""; }
+        private static string D(decimal? v) { return v.HasValue ? Fmt.Dinero(v.Value) : ""; }
         // Cantidad cruda (3, 6.5…); vacío si no hay ninguna.
-        private static string Cantidad(decimal? v) { return v.HasValue ? Fmt.Dec(v.Value) : ""; }
+        private static string F(decimal? v) { return v.HasValue ? Fmt.Dec(v.Value) : ""; }
     }
 }
