@@ -70,7 +70,7 @@ namespace VentaFacil.Core
             // A single string is accepted as a one-item list, and blank entries are dropped, so an
             // empty column list means nothing to try.
             if (v is string s) { if (s.Trim() != "") r.Add(s.Trim()); }
-            else if (v is System.Collections.Generic.IEnumerable<object> e)
+            else if (v is IEnumerable<object> e)
                 foreach (var x in e) if (x is string t && t.Trim() != "") r.Add(t.Trim());
             return r;
         }
@@ -109,7 +109,7 @@ namespace VentaFacil.Core
             // true and UnidadesGranel null.
             if (raiz.TryGetValue("reglas", out var rv) && rv is Dictionary<string, object> rd)
             {
-                if (rd.TryGetValue("sumarAlmacenes", out var sa) && sa is bool sb) p.SumarAlmacenes = sb;
+                if (rd.TryGetValue("sumarAlmacenes", out var sa) && sa is bool sumar) p.SumarAlmacenes = sumar;
                 if (rd.TryGetValue("unidadesGranel", out var ug)) p.UnidadesGranel = Lista(ug);
             }
             return p;
@@ -218,8 +218,8 @@ namespace VentaFacil.Core
                 {
                     // When none of the profile's candidates is found, the field stays unmapped and
                     // the generic suggestion is not used.
-                    var n = EldatroMapeo.ElegirColumna(t, puestas, EldatroMapeo.EsCampoNumerico(c));
-                    if (n != null) r[c] = n;
+                    var columna = EldatroMapeo.ElegirColumna(t, puestas, EldatroMapeo.EsCampoNumerico(c));
+                    if (columna != null) r[c] = columna;
                 }
                 else if (generica.TryGetValue(c, out var g)) r[c] = g;
             }
