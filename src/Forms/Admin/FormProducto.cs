@@ -220,9 +220,9 @@ namespace VentaFacil.Forms.Admin
             _bulto.Text = D(p.CostoBulto);
             _trae.Text = D(p.CantBulto);
             _costo.Text = D(p.Costo);
-            _precio[0].Text = D(p.Precio);
-            _precio[1].Text = D(p.PrecioMedio); _desde[1].Text = D(p.MedioDesde);
-            _precio[2].Text = D(p.PrecioMayoreo); _desde[2].Text = D(p.MayoreoDesde);
+            _precio[Menudeo].Text = D(p.Precio);
+            _precio[Medio].Text = D(p.PrecioMedio); _desde[Medio].Text = D(p.MedioDesde);
+            _precio[Mayoreo].Text = D(p.PrecioMayoreo); _desde[Mayoreo].Text = D(p.MayoreoDesde);
             _granel.Checked = p.Granel;
             _inventario.Checked = p.UsaInventario;
             _activo.Checked = p.Activo;
@@ -386,14 +386,14 @@ namespace VentaFacil.Forms.Admin
             if (_descripcion.Text.Trim() == "") { Ui.Aviso("Escriba el nombre del producto.", "VentaFácil"); _descripcion.Focus(); return; }
 
             decimal precio, costo, bulto, trae, pMedio, medDesde, pMay, mayDesde, exist = 0, minimo;
-            if (!Leer(_precio[0], "Precio menudeo", out precio, true)) return;
+            if (!Leer(_precio[Menudeo], "Precio menudeo", out precio, true)) return;
             if (!Leer(_costo, "Costo por kg/pz", out costo)) return;
             if (!Leer(_bulto, "Costo del bulto", out bulto)) return;
             if (!Leer(_trae, "Trae", out trae)) return;
-            if (!Leer(_precio[1], "Precio medio mayoreo", out pMedio)) return;
-            if (!Leer(_desde[1], "Medio mayoreo a partir de", out medDesde)) return;
-            if (!Leer(_precio[2], "Precio mayoreo", out pMay)) return;
-            if (!Leer(_desde[2], "Mayoreo a partir de", out mayDesde)) return;
+            if (!Leer(_precio[Medio], "Precio medio mayoreo", out pMedio)) return;
+            if (!Leer(_desde[Medio], "Medio mayoreo a partir de", out medDesde)) return;
+            if (!Leer(_precio[Mayoreo], "Precio mayoreo", out pMay)) return;
+            if (!Leer(_desde[Mayoreo], "Mayoreo a partir de", out mayDesde)) return;
             // When editing, the stock box is read-only and may hold a negative stock: it is not read.
             if (_nuevo && !Leer(_existencia, "Existencia", out exist)) return;
             if (!Leer(_minimo, "Stock mínimo", out minimo)) return;
@@ -404,14 +404,14 @@ namespace VentaFacil.Forms.Admin
                 !Ui.Confirmar("El precio de menudeo es MENOR que el costo. ¿Guardar así?", "VentaFácil")) return;
 
             // Si hay precio de medio o mayoreo, tiene que decir desde qué cantidad aplica.
-            if (pMedio > 0 && medDesde <= 0) { Ui.Aviso("Indique a partir de cuánto aplica el medio mayoreo.", "VentaFácil"); _desde[1].Focus(); return; }
-            if (pMay > 0 && mayDesde <= 0) { Ui.Aviso("Indique a partir de cuánto aplica el mayoreo.", "VentaFácil"); _desde[2].Focus(); return; }
+            if (pMedio > 0 && medDesde <= 0) { Ui.Aviso("Indique a partir de cuánto aplica el medio mayoreo.", "VentaFácil"); _desde[Medio].Focus(); return; }
+            if (pMay > 0 && mayDesde <= 0) { Ui.Aviso("Indique a partir de cuánto aplica el mayoreo.", "VentaFácil"); _desde[Mayoreo].Focus(); return; }
             // The tiers must rise: the wholesale threshold must exceed the half-wholesale one when
             // both prices exist.
             if (pMedio > 0 && pMay > 0 && mayDesde <= medDesde)
             {
                 Ui.Aviso("El mayoreo debe empezar en una cantidad MAYOR que el medio mayoreo.", "VentaFácil");
-                _desde[2].Focus(); return;
+                _desde[Mayoreo].Focus(); return;
             }
 
             try
