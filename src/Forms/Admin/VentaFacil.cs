@@ -58,15 +58,15 @@ namespace VentaFacil.Forms.Admin
             _grid.Columns.Add(Ui.Columna("estado",   "Estado", 14));
             Controls.Add(_grid);
 
-            var compromiso = new Panel { Dock = DockStyle.Bottom, Height = 128, BackColor = Tema.AzulFondo };
-            compromiso.Controls.Add(Ui.Etiqueta("Escanee:", 12, 14, Tema.Mediana));
-            compromiso.Controls.Add(_producto);
-            compromiso.Controls.Add(_escaner);
-            compromiso.Controls.Add(_mensaje);
-            compromiso.Controls.Add(Ui.Etiqueta(
+            var escaneo = new Panel { Dock = DockStyle.Bottom, Height = 128, BackColor = Tema.AzulFondo };
+            escaneo.Controls.Add(Ui.Etiqueta("Escanee:", 12, 14, Tema.Mediana));
+            escaneo.Controls.Add(_producto);
+            escaneo.Controls.Add(_escaner);
+            escaneo.Controls.Add(_mensaje);
+            escaneo.Controls.Add(Ui.Etiqueta(
                 "Pase el lector: se guarda solo y sigue con el siguiente (↑ ↓ para moverse).", 12, 102, null, Tema.Humo));
-            compromiso.Controls.Add(_resumen);
-            Controls.Add(compromiso);
+            escaneo.Controls.Add(_resumen);
+            Controls.Add(escaneo);
 
             var filtros = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Tema.Crema };
             filtros.Controls.Add(Ui.Etiqueta("Buscar:", 12, 15, Tema.Negrita));
@@ -380,7 +380,7 @@ namespace VentaFacil.Forms.Admin
     }
 
     /// <summary>Ver cómo sale la etiqueta de un producto antes de imprimirla.</summary>
-    public class FormVistaEtiqueta : VentaFacil.UI.Dialogo
+    public class FormVistaEtiqueta : Dialogo
     {
         readonly Producto _p;
         readonly NumericUpDown _copias;
@@ -437,7 +437,7 @@ namespace VentaFacil.Forms.Admin
     /// <summary>
     /// Aviso de que la instalación nueva ya se corrió y encontró la base del usuario.
     /// </summary>
-    public class FormActualizado : VentaFacil.UI.Dialogo
+    public class FormActualizado : Dialogo
     {
         public FormActualizado(string version)
             : base("VentaFácil " + version, 660, 300)
@@ -451,7 +451,7 @@ namespace VentaFacil.Forms.Admin
             var y = aviso.Bottom + 14;
             // At most five items that are not fine are shown; the dialog height below grows by 46
             // for each one.
-            var puntos = VentaFacil.Data.PrimeraVez.Revision(false).Where(p => !p.Bien).Take(5).ToArray();
+            var puntos = PrimeraVez.Revision(false).Where(p => !p.Bien).Take(5).ToArray();
             if (puntos.Length > 0)
             {
                 Controls.Add(Ui.Etiqueta("Conviene revisar:", 20, y, Tema.Negrita, Tema.Humo));
@@ -467,7 +467,7 @@ namespace VentaFacil.Forms.Admin
             Controls.Add(conf);
             // The height is computed from the last control: y plus the 48-pixel button plus a
             // margin.
-            ClientSize = new System.Drawing.Size(660, y + 66);
+            ClientSize = new Size(660, y + 66);
             AcceptButton = entrar;
         }
     }
