@@ -176,32 +176,32 @@ namespace VentaFacil.Forms.Admin
                 DataTable t = TablaArchivo.Leer(ruta);
                 // Column names are normalized before comparing, so any of these headers is
                 // accepted regardless of how they are written. The first column that matches wins.
-                int cc = Col(t, "codigo"), ca = Col(t, "cantidad", "entra", "entrada", "piezas"), cs = Col(t, "costo");
-                if (cc < 0 || ca < 0) { Ui.Aviso("El archivo debe tener las columnas CÓDIGO y CANTIDAD.", "VentaFácil"); return; }
+                int colCodigo = Col(t, "codigo"), colCantidad = Col(t, "cantidad", "entra", "entrada", "piezas"), colCosto = Col(t, "costo");
+                if (colCodigo < 0 || colCantidad < 0) { Ui.Aviso("El archivo debe tener las columnas CÓDIGO y CANTIDAD.", "VentaFácil"); return; }
                 int n = 0; var malos = new List<string>();
                 foreach (DataRow r in t.Rows)
                 {
                     // Spreadsheet readers often return numeric codes as double. They are rounded
                     // and written without decimals or exponent, so 7501234567890.0 becomes
                     // "7501234567890" and not "7.50123456789E+12".
-                    string cod = r[cc] is double ? Math.Round((double)r[cc]).ToString("0", Fmt.Inv) : Convert.ToString(r[cc], Fmt.Inv).Trim();
+                    string cod = r[colCodigo] is double ? Math.Round((double)r[colCodigo]).ToString("0", Fmt.Inv) : Convert.ToString(r[colCodigo], Fmt.Inv).Trim();
                     // Rows with no code or no quantity are skipped without a message, so blank or
                     // trailing rows in the sheet are not reported as errors.
-                    if (cod == "" || Convert.ToString(r[ca], Fmt.Inv).Trim() == "") continue;
+                    if (cod == "" || Convert.ToString(r[colCantidad], Fmt.Inv).Trim() == "") continue;
                     Producto p = ProductoRepo.PorCodigo(cod);
                     if (p == null) { malos.Add(cod + " (no existe)"); continue; }
                     if (!p.UsaInventario) { malos.Add(cod + " (no controla existencia)"); continue; }
                     decimal cant;
                     // A zero quantity is rejected here just as in manual entry, because it would
                     // create a row that changes nothing.
-                    if (!Num(r[ca], out cant) || cant == 0m) { malos.Add(cod + " (cantidad)"); continue; }
+                    if (!Num(r[colCantidad], out cant) || cant == 0m) { malos.Add(cod + " (cantidad)"); continue; }
                     decimal? costo = null;
                     // The cost column is optional. An empty cell keeps the cost from any earlier
                     // row for the same product.
-                    if (cs >= 0 && Convert.ToString(r[cs], Fmt.Inv).Trim() != "")
+                    if (colCosto >= 0 && Convert.ToString(r[colCosto], Fmt.Inv).Trim() != "")
                     {
                         decimal c;
-                        if (!Num(r[cs], out c) || c < 0) { malos.Add(cod + " (costo)"); continue; }
+                        if (!Num(r[colCosto], out c) || c < 0) { malos.Add(cod + " (costo)"); continue; }
                         costo = c;
                     }
                     Sumar(p, cant, costo);
@@ -234,11 +234,11 @@ namespace VentaFacil.Forms.Admin
 
         // ---------------------------------------------------------------- guardar
         /// <summary>Guarda la lista para el próximo envío.</summary>
-        bool GuardarLista(List<Renglon> l)
+        bool GuardarLista(List<Renglon> renglones)
         {
             try
             {
-                Envios.RegistrarMercancia(l.Select(r => new RenglonMercancia { ProductoId = r.P.Id, Cantidad = r.Cantidad, Costo = r.Costo }).ToList(), _referencia.Text.Trim());
+                Envios.RegistrarMercancia(renglones.Select(r => new RenglonMercancia { ProductoId = r.P.Id, Cantidad = r.Cantidad, Costo = r.Costo }).ToList(), _referencia.Text.Trim());
                 return true;
             }
             catch (Exception ex) { Ui.Error(ex, "No se guardó la mercancía"); return false; }
