@@ -152,7 +152,7 @@ namespace VentaFacil.Forms.Admin
                 }
 
                 string txt = _dt.Rows.Count + " renglones";
-                foreach (string d2 in _rep.Dinero)
+                foreach (string columna in _rep.Dinero)
                 {
                     // Fondo and Declarado are per-shift amounts, so no total is shown for cuts.
                     // The summary then holds only the row count.
@@ -160,8 +160,8 @@ namespace VentaFacil.Forms.Admin
                     decimal suma = 0;
                     // Tickets marked CANCELADA are left out of the totals but still appear in the
                     // grid, in red. Tables without an Estado column add up every row.
-                    foreach (DataRow r in _dt.Rows) if (!_dt.Columns.Contains("Estado") || Convert.ToString(r["Estado"]) != "CANCELADA") suma += AdminUtil.ValorDec(r[d2]);
-                    txt += "   ·   " + d2 + ": " + Fmt.Dinero(suma);
+                    foreach (DataRow r in _dt.Rows) if (!_dt.Columns.Contains("Estado") || Convert.ToString(r["Estado"]) != "CANCELADA") suma += AdminUtil.ValorDec(r[columna]);
+                    txt += "   ·   " + columna + ": " + Fmt.Dinero(suma);
                 }
                 _resumen.Text = txt;
                 // Only tickets and cash cuts have a detail view, so the hint is blank for every
