@@ -17,7 +17,7 @@ namespace VentaFacil.Forms.Admin
         readonly CheckBox _inactivos;
         readonly DataGridView _grid;
         readonly Label _conteo;
-        readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 300 };
+        readonly Timer _timer = new Timer { Interval = 300 };
         List<Producto> _lista = new List<Producto>();
 
         public SeccionProductos()
@@ -59,10 +59,10 @@ namespace VentaFacil.Forms.Admin
             Controls.Add(_grid);
 
             // Busqueda arriba.
-            Panel barriba = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Tema.Crema };
-            barriba.Controls.Add(Ui.Etiqueta("Buscar:", 12, 15, Tema.Negrita));
+            Panel arriba = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Tema.Crema };
+            arriba.Controls.Add(Ui.Etiqueta("Buscar:", 12, 15, Tema.Negrita));
             _buscar = Ui.Caja(84, 9, 320, Tema.Mediana);
-            barriba.Controls.Add(_buscar);
+            arriba.Controls.Add(_buscar);
             _inactivos = new CheckBox
             {
                 Text = "Ver desactivados",
@@ -71,10 +71,10 @@ namespace VentaFacil.Forms.Admin
                 AutoSize = true,
                 Font = Tema.Normal
             };
-            barriba.Controls.Add(_inactivos);
+            arriba.Controls.Add(_inactivos);
             _conteo = Ui.Etiqueta("", 600, 15, null, Tema.Humo);
-            barriba.Controls.Add(_conteo);
-            Controls.Add(barriba);
+            arriba.Controls.Add(_conteo);
+            Controls.Add(arriba);
 
             // Botones abajo.
             FlowLayoutPanel bot = AdminUtil.Barra();
