@@ -28,7 +28,7 @@ namespace VentaFacil.Forms.Admin
         {
             // El ancho se calcula con lo que mide el texto REAL: "Quién recibió" con el mismo ancho
             // quedó partido en dos líneas en el Recibo.
-            int medido = System.Windows.Forms.TextRenderer.MeasureText(texto, Tema.Negrita).Width + 28;
+            int medido = TextRenderer.MeasureText(texto, Tema.Negrita).Width + 28;
             var b = new Button
             {
                 Text = texto, Width = Math.Max(ancho, medido), Height = 40,

@@ -62,9 +62,9 @@ namespace VentaFacil.Forms.Admin
                 IEnumerable<FilaConteo> filas = lista
                     .OrderBy(x => Grupo(x)).ThenBy(x => x.Orden).ThenBy(x => x.Descripcion)
                     .Select(p => new FilaConteo { Codigo = p.Codigo, Producto = p.Descripcion, Grupo = Grupo(p), EnSistema = p.Existencia });
-                Core.Xlsx.HojaSalida hoja = ConteoExcel.ArmarHoja(
+                Xlsx.HojaSalida hoja = ConteoExcel.ArmarHoja(
                     Config.Actual.NegocioNombre + " — HOJA DE CONTEO  " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), filas);
-                Core.Xlsx.Escribir(ruta, new List<Core.Xlsx.HojaSalida> { hoja });
+                Xlsx.Escribir(ruta, new List<Xlsx.HojaSalida> { hoja });
             }
             catch (Exception ex)
             {
@@ -115,8 +115,8 @@ namespace VentaFacil.Forms.Admin
                 ruta = dlg.FileName;
             }
 
-            List<Core.Xlsx.Hoja> hojas;
-            try { hojas = Core.Xlsx.Leer(ruta); }
+            List<Xlsx.Hoja> hojas;
+            try { hojas = Xlsx.Leer(ruta); }
             catch (Exception ex) { Ui.Error(ex, "No se pudo leer el Excel (¿es un archivo .xlsx?)"); return; }
 
             ConteoLeido c = ConteoExcel.Leer(hojas);
@@ -241,7 +241,7 @@ namespace VentaFacil.Forms.Admin
             if (invalidos.Count > 0) obs.Append("Cantidades no válidas en: " + string.Join(", ", invalidos.Take(5).ToArray()) + (invalidos.Count > 5 ? "…" : "") + ".");
             if (obs.Length > 0)
                 Controls.Add(new Label { Text = obs.ToString().Trim(), Left = 16, Top = 488, Width = 968, Height = 44, Font = Tema.Normal,
-                    ForeColor = Tonos.Tinta(Tono.Cuidado), BackColor = Tonos.Fondo(Tono.Cuidado), Padding = new System.Windows.Forms.Padding(10, 0, 10, 0),
+                    ForeColor = Tonos.Tinta(Tono.Cuidado), BackColor = Tonos.Fondo(Tono.Cuidado), Padding = new Padding(10, 0, 10, 0),
                     TextAlign = System.Drawing.ContentAlignment.MiddleLeft });
 
             Controls.Add(Ui.Etiqueta("Al aplicar, la existencia de cada producto queda igual a lo contado. Si hubo ventas después de contar, cuéntelo de nuevo o ajuste a mano.",
