@@ -47,8 +47,8 @@ namespace VentaFacil.Core
                 s.Filas.Add(new List<Xlsx.Celda>
                 {
                     C(f.Codigo), C(f.Producto), C(f.Grupo),
-                    C((object)f.EnSistema, Xlsx.Estilo.Decimal3),
-                    C(c.HasValue ? (object)c.Value : (object)null, Xlsx.Estilo.Decimal3)
+                    C(f.EnSistema, Xlsx.Estilo.Decimal3),
+                    C(c.HasValue ? (object)c.Value : null, Xlsx.Estilo.Decimal3)
                 });
             }
             return s;
@@ -104,7 +104,7 @@ namespace VentaFacil.Core
             for (int i = 0; i < d.Length; i++)
             {
                 char ch = d[i];
-                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) != System.Globalization.UnicodeCategory.NonSpacingMark && !char.IsWhiteSpace(ch))
+                if (CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark && !char.IsWhiteSpace(ch))
                     sb.Append(char.ToUpperInvariant(ch));
             }
             return sb.ToString();
