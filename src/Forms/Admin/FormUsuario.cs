@@ -87,18 +87,18 @@ namespace VentaFacil.Forms.Admin
 
             // Al empezar, las casillas muestran lo que el perfil ya da (o lo guardado).
             var inicial = new Usuario { Rol = "CAJERO", Permisos = _u.Permisos };
-            Marcar(_u.EsAdmin ? Permisos.DePerfil("Administrador", CPC)
-                              : Permisos.Todos.Where(p => Permisos.Tiene(inicial, p.Clave, CPC)).Select(p => p.Clave).ToList());
+            Marcar(_u.EsAdmin ? Permisos.DePerfil("Administrador", CajeroPuedeCancelar)
+                              : Permisos.Todos.Where(p => Permisos.Tiene(inicial, p.Clave, CajeroPuedeCancelar)).Select(p => p.Clave).ToList());
             // Setting the profile here runs before the change handler is attached, so it does not
             // overwrite the boxes just marked.
-            _rol.SelectedItem = Permisos.PerfilDe(_u, CPC);
+            _rol.SelectedItem = Permisos.PerfilDe(_u, CajeroPuedeCancelar);
             MostrarPerfil();
 
             _rol.SelectedIndexChanged += (s, e) =>
             {
                 if (!_llenando)
                 {
-                    List<string> casillas = Permisos.DePerfil(Perfil, CPC);
+                    List<string> casillas = Permisos.DePerfil(Perfil, CajeroPuedeCancelar);
                     // A null list means the profile has no fixed set (Personalizado), so the
                     // current boxes are kept.
                     if (casillas != null) Marcar(casillas);
@@ -116,7 +116,7 @@ namespace VentaFacil.Forms.Admin
         /// <summary>
         /// Read on every use, so the form follows the current cashier-cancel setting.
         /// </summary>
-        private static bool CPC { get { return Config.Actual.CajeroPuedeCancelar; } }
+        private static bool CajeroPuedeCancelar { get { return Config.Actual.CajeroPuedeCancelar; } }
         private string Perfil { get { return Convert.ToString(_rol.SelectedItem); } }
 
         private List<string> Marcadas()
@@ -145,7 +145,7 @@ namespace VentaFacil.Forms.Admin
             if (_llenando || Perfil == "Administrador") return;
             _llenando = true;
             // The flag stops the profile change from re-marking the boxes that the user just set.
-            try { _rol.SelectedItem = Permisos.PerfilDe(Marcadas(), CPC); }
+            try { _rol.SelectedItem = Permisos.PerfilDe(Marcadas(), CajeroPuedeCancelar); }
             finally { _llenando = false; }
             MostrarPerfil();
         }
@@ -154,10 +154,10 @@ namespace VentaFacil.Forms.Admin
         /// del módulo tiene que poder entrar a todo siempre.</summary>
         private void MostrarPerfil()
         {
-            bool a = Perfil == "Administrador";
-            foreach (KeyValuePair<string, CheckBox> k in _casillas) k.Value.Enabled = !a;
+            bool esAdmin = Perfil == "Administrador";
+            foreach (KeyValuePair<string, CheckBox> k in _casillas) k.Value.Enabled = !esAdmin;
             _nota.Text =
-                a ? "Puede todo, siempre. Es el único que entra a Usuarios, Respaldos y el enlace de Envíos." :
+                esAdmin ? "Puede todo, siempre. Es el único que entra a Usuarios, Respaldos y el enlace de Envíos." :
                 Perfil == "Encargado" ? "Todos los módulos y acciones, menos Usuarios, Respaldos y el enlace de Envíos." :
                 Perfil == "Cajero" ? "Lo básico para cobrar. Puede marcarle más casillas." :
                 "Solo lo que esté marcado.\nCobrar y su propio corte siempre puede.";
@@ -190,7 +190,7 @@ namespace VentaFacil.Forms.Admin
                 _u.Nombre = _nombre.Text.Trim();
                 _u.Rol = rol;
                 // Solo las casillas: el perfil se calcula al leer (Permisos.PerfilDe).
-                if (rol != "ADMIN") _u.Permisos = Permisos.Guardar(Marcadas(), CPC);
+                if (rol != "ADMIN") _u.Permisos = Permisos.Guardar(Marcadas(), CajeroPuedeCancelar);
                 _u.Activo = _activo.Checked;
                 // Null means the password is left unchanged.
                 UsuarioRepo.Guardar(_u, _clave.Text == "" ? null : _clave.Text);
