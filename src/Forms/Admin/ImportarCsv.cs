@@ -110,13 +110,13 @@ namespace VentaFacil.Forms.Admin
                         string depto = campoF("departamento");
                         if (depto != "" || existente == null)
                         {
-                            long did;
-                            if (!deptoCache.TryGetValue(depto, out did))
+                            long deptoId;
+                            if (!deptoCache.TryGetValue(depto, out deptoId))
                             {
-                                did = DepartamentoRepo.ObtenerOCrear(c, t, depto);
-                                deptoCache[depto] = did;
+                                deptoId = DepartamentoRepo.ObtenerOCrear(c, t, depto);
+                                deptoCache[depto] = deptoId;
                             }
-                            p.DepartamentoId = did;
+                            p.DepartamentoId = deptoId;
                         }
 
                         if (campoF("precio") != "") p.Precio = Num(campoF("precio"), "precio");
