@@ -81,12 +81,12 @@ namespace VentaFacil.Core
                         Orden = ++orden,
                     };
                     // Cada precio va seguido de la cantidad DESDE la cual rige.
-                    rn.MayoreoDesde = Cantidad(Celda(h, r, k + 5), out bool mPZ);
+                    rn.MayoreoDesde = Cantidad(Celda(h, r, k + 5), out bool mayoreoPorPieza);
                     // Both calls must run before PorPieza is set because they produce the piece
                     // flags through their out parameters.
-                    rn.MedioDesde = Cantidad(Celda(h, r, k + 7), out bool medPZ);
+                    rn.MedioDesde = Cantidad(Celda(h, r, k + 7), out bool medioPorPieza);
                     // Por PIEZA si alguna cantidad lo dice; si ninguna habla de KG, deciden el grupo y el nombre.
-                    rn.PorPieza = mPZ || medPZ
+                    rn.PorPieza = mayoreoPorPieza || medioPorPieza
                         || (!TextoKg(Celda(h, r, k + 5)) && !TextoKg(Celda(h, r, k + 7)) && PareceDePieza(rn.Producto, grupo));
 
                     // Sin costo capturado se saca del BULTO entre lo que TRAE.
