@@ -38,8 +38,8 @@ namespace VentaFacil.Data
         /// </summary>
         public static System.Collections.Generic.List<Producto> Buscar(string texto, bool incluirInactivos = false, int limite = 500)
         {
-            string[] parts = (texto ?? "").Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
-            var sb = new System.Text.StringBuilder(Base + "WHERE 1=1 ");
+            string[] parts = (texto ?? "").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var sb = new StringBuilder(Base + "WHERE 1=1 ");
             if (!incluirInactivos) sb.Append("AND p.activo=1 ");
             var prms = new System.Collections.Generic.List<object>();
             foreach (string p in parts)
@@ -80,7 +80,7 @@ namespace VentaFacil.Data
             // Rejects blank codes, codes over 40 characters and any containing whitespace, because
             // such values could not be matched reliably when scanned.
             if (codigo == "" || codigo.Length > 40 || codigo.IndexOfAny(new char[] { ' ', '\t', '\r', '\n' }) >= 0)
-                throw new System.ArgumentException("El código de barras no puede estar vacío, tener espacios ni pasar de 40 caracteres.");
+                throw new ArgumentException("El código de barras no puede estar vacío, tener espacios ni pasar de 40 caracteres.");
             // If another product already holds the code, nothing is written and that product is
             // returned so the caller can say who owns it.
             Producto quien = QuienTieneCodigo(codigo, productoId);

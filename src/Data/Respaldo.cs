@@ -220,7 +220,7 @@ namespace VentaFacil.Data
                 {
                     // The mask matches only the daily names. VentaFacil_ultimo.db and other files
                     // are never deleted here.
-                    var viejos = new System.Collections.Generic.List<string>(
+                    var viejos = new List<string>(
                         Directory.GetFiles(info.Carpeta, "VentaFacil_????-??-??.db"));
                     // With yyyy-MM-dd names, ordinal order is date order, so the oldest come
                     // first. For example, with 63 files the first 3 are deleted.
