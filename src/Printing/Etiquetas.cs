@@ -23,7 +23,7 @@ namespace VentaFacil.Printing
             if (!Code128.Soporta(codigo))
                 throw new InvalidOperationException(
                     "El código «" + codigo + "» no se puede convertir en código de barras (solo letras sin acentos, números y signos, " +
-                    "hasta " + 40 + " caracteres).");
+                    "hasta " + Code128.MaxCaracteres + " caracteres).");
 
             bool[] barras = Code128.Modulos(codigo);
             int ancho = AnchoPx(c);
@@ -81,13 +81,13 @@ namespace VentaFacil.Printing
 
                     // Centers the barcode; runs of consecutive black modules are filled as one
                     // rectangle.
-                    int x0 = (ancho - barras.Length * modulo) / 2;
+                    int xBarras = (ancho - barras.Length * modulo) / 2;
                     for (int i = 0; i < barras.Length; i++)
                     {
                         if (!barras[i]) continue;
                         int j = i;
                         while (j < barras.Length && barras[j]) j++;
-                        g.FillRectangle(Brushes.Black, x0 + i * modulo, y, (j - i) * modulo, altoBarras);
+                        g.FillRectangle(Brushes.Black, xBarras + i * modulo, y, (j - i) * modulo, altoBarras);
                         // Skips past the run that was just drawn; the loop increment moves to the
                         // first white module.
                         i = j - 1;
