@@ -26,12 +26,12 @@ namespace VentaFacil.Printing {
             t.Linea(FechaLarga(v.Fecha));
             t.Linea("Le atendió: " + v.Cajero);
             t.Separador();
-            const int minSerial = 11;
+            const int anchoImporte = 11;
             foreach (LineaVenta l in v.Lineas) {
                 string desc = l.Descripcion;
                 // A single unit with no bulk and no discount takes one line; the description is
                 // cut so an amount of up to 10 characters fits beside it.
-                if (l.Cantidad == 1m && !l.Granel && l.Descuento == 0m) { t.Par(Recortar(desc, c.Columnas - minSerial - 1), Fmt.Dinero(l.Importe)); continue; }
+                if (l.Cantidad == 1m && !l.Granel && l.Descuento == 0m) { t.Par(Recortar(desc, c.Columnas - anchoImporte - 1), Fmt.Dinero(l.Importe)); continue; }
                 t.Linea(l.Descripcion);
                 string det = "  " + Fmt.Cant(l.Cantidad, l.Granel) + (l.Granel ? " kg" : "") + " x " + Fmt.Dinero(l.Precio);
                 // The line amount is recomputed as quantity times price rounded to two decimals;
