@@ -8,13 +8,13 @@ namespace VentaFacil.Printing {
     public static class Impresora {
         public static Config Resuelta(Config c) {
             // Works on a copy so the resolved printer name never changes the shared configuration.
-            var x = c.Copia();
+            var copia = c.Copia();
             string aviso;
-            x.Impresora = Detector.Resolver(c.Impresora, out aviso);
+            copia.Impresora = Detector.Resolver(c.Impresora, out aviso);
             if (aviso != null) Log.Error(null, aviso);
-            if (string.IsNullOrEmpty(x.Impresora))
+            if (string.IsNullOrEmpty(copia.Impresora))
                 throw new InvalidOperationException("No hay ninguna impresora instalada en Windows.\nInstale la impresora (que imprima la página de prueba de Windows) y elíjala en F6 Ajustes > Equipos (o con Ctrl+I).");
-            return x;
+            return copia;
         }
         public static void Imprimir(Ticket t, Config c = null) {
             c = Resuelta(c ?? Config.Actual);
