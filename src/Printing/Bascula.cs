@@ -18,8 +18,8 @@ namespace VentaFacil.Printing {
                 // arriving is not read half-finished.
                 while ((DateTime.Now - ini).TotalMilliseconds < 1500) {
                     if (sp.BytesToRead > 0) buf += sp.ReadExisting();
-                    var m2 = Regex.Match(buf, @"(\d+[\.,]\d+)");
-                    if (m2.Success && buf.Length > m2.Index + m2.Length) return Fmt.ParseDec(m2.Groups[1].Value);
+                    var conDecimales = Regex.Match(buf, @"(\d+[\.,]\d+)");
+                    if (conDecimales.Success && buf.Length > conDecimales.Index + conDecimales.Length) return Fmt.ParseDec(conDecimales.Groups[1].Value);
                     System.Threading.Thread.Sleep(100);
                 }
                 // After 1.5 s any number is accepted, including one without decimals.
