@@ -177,11 +177,10 @@ namespace VentaFacil.Printing
         {
             // Preference order: connected ticket printer, any ticket printer, the default, then
             // any real printer; returns null only when all are virtual or the list is empty.
-            var mejor = lista.FirstOrDefault(i => i.EsTicket && !i.Desconectada && !i.EsVirtual)
+            return lista.FirstOrDefault(i => i.EsTicket && !i.Desconectada && !i.EsVirtual)
                         ?? lista.FirstOrDefault(i => i.EsTicket && !i.EsVirtual)
                         ?? lista.FirstOrDefault(i => i.Predeterminada && !i.EsVirtual)
                         ?? lista.FirstOrDefault(i => !i.EsVirtual);
-            return mejor;
         }
 
         /// <summary>
