@@ -12,15 +12,15 @@ namespace VentaFacil.Data
         /// <summary>
         /// Runs a scalar SQL query and returns it as a long. Used only for COUNT(*) queries here.
         /// </summary>
-        private static long N(string sql) { return Convert.ToInt64(Db.Scalar(sql)); }
+        private static long Contar(string sql) { return Convert.ToInt64(Db.Scalar(sql)); }
         public static bool EsInstalacionNueva()
         {
             // Every condition must hold. A single sale or product, any user beyond the first, a
             // changed factory password, or either link role means the install is not new.
             return Config.Actual.VersionVista == ""
-                && N("SELECT COUNT(*) FROM ventas") == 0
-                && N("SELECT COUNT(*) FROM productos") == 0
-                && N("SELECT COUNT(*) FROM usuarios") == 1
+                && Contar("SELECT COUNT(*) FROM ventas") == 0
+                && Contar("SELECT COUNT(*) FROM productos") == 0
+                && Contar("SELECT COUNT(*) FROM usuarios") == 1
                 && ClaveDeFabrica()
                 && !Envios.EsOficina
                 && !Envios.EsTienda;
@@ -72,10 +72,10 @@ namespace VentaFacil.Data
             }
 
             // Counts only active users whose role is not ADMIN.
-            long cajeras = N("SELECT COUNT(*) FROM usuarios WHERE activo=1 AND rol<>'ADMIN'");
+            long cajeras = Contar("SELECT COUNT(*) FROM usuarios WHERE activo=1 AND rol<>'ADMIN'");
             punto(cajeras > 0, "Usuarios además del administrador: " + cajeras, "Falta crear el usuario de la cajera");
             punto(c.ImpresoraRevisada, "Impresora: " + (c.Impresora == "" ? "la predeterminada de Windows" : c.Impresora), "Falta elegir y probar la impresora");
-            long prods = N("SELECT COUNT(*) FROM productos WHERE activo=1");
+            long prods = Contar("SELECT COUNT(*) FROM productos WHERE activo=1");
             punto(prods > 0, "Productos: " + prods, "Todavía no hay productos");
             return puntos;
         }
