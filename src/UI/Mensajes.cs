@@ -71,20 +71,20 @@ namespace VentaFacil.UI
             ClientSize = new Size(560, y + 62);
             if (pregunta)
             {
-                Button no = Ui.Boton("No", 268, y, 126, 44, (s2, e2) => DialogResult = System.Windows.Forms.DialogResult.No, true);
-                Button si = Ui.Boton("Sí", 406, y, 126, 44, (s2, e2) => DialogResult = System.Windows.Forms.DialogResult.Yes, false);
+                Button no = Ui.Boton("No", 268, y, 126, 44, (s, e) => DialogResult = DialogResult.No, true);
+                Button si = Ui.Boton("Sí", 406, y, 126, 44, (s, e) => DialogResult = DialogResult.Yes, false);
                 Controls.Add(no); Controls.Add(si);
                 // Focus starts on "No" so that an unintended Enter does not confirm.
                 Shown += (s, e) => no.Focus();
                 KeyPress += (s, e) =>
                 {
-                    if (Char.ToUpper(e.KeyChar) == 'S') DialogResult = System.Windows.Forms.DialogResult.Yes;
-                    else if (Char.ToUpper(e.KeyChar) == 'N') DialogResult = System.Windows.Forms.DialogResult.No;
+                    if (Char.ToUpper(e.KeyChar) == 'S') DialogResult = DialogResult.Yes;
+                    else if (Char.ToUpper(e.KeyChar) == 'N') DialogResult = DialogResult.No;
                 };
             }
             else
             {
-                Button ok = Ui.Boton("Entendido", 392, y, 140, 44, (s2, e2) => DialogResult = System.Windows.Forms.DialogResult.OK, true);
+                Button ok = Ui.Boton("Entendido", 392, y, 140, 44, (s, e) => DialogResult = DialogResult.OK, true);
                 Controls.Add(ok); AcceptButton = ok; CancelButton = ok;
                 Shown += (s, e) => ok.Focus();
             }
@@ -115,7 +115,7 @@ namespace VentaFacil.UI
                 {
                     DialogResult r = f.ShowDialog();
                     // Closing the window by any other means counts as No.
-                    return r == System.Windows.Forms.DialogResult.Yes || r == System.Windows.Forms.DialogResult.OK;
+                    return r == DialogResult.Yes || r == DialogResult.OK;
                 }
             }
             catch (Exception ex)
@@ -125,7 +125,7 @@ namespace VentaFacil.UI
                 // If the custom dialog fails, a system MessageBox with equivalent buttons and icon
                 // shows instead, with No as the default button for questions.
                 DialogResult r = MessageBox.Show(texto, titulo, pregunta ? MessageBoxButtons.YesNo : MessageBoxButtons.OK, ic, pregunta ? MessageBoxDefaultButton.Button2 : MessageBoxDefaultButton.Button1);
-                return r == System.Windows.Forms.DialogResult.Yes || r == System.Windows.Forms.DialogResult.OK;
+                return r == DialogResult.Yes || r == DialogResult.OK;
             }
         }
     }
@@ -197,10 +197,10 @@ namespace VentaFacil.UI
                 if (_actual != null && !_actual.IsDisposed) _actual.Close();
                 Tostada t = _actual = new Tostada(texto, tono);
                 int y = centro.Bottom - t.Height - 64;
-                int x0 = centro.Left + (centro.Width - t.Width) / 2;
+                int x = centro.Left + (centro.Width - t.Width) / 2;
                 // Without animations it starts opaque and in its final spot; with them it starts
                 // transparent 16 px lower and rises.
-                t.Opacity = Animacion.Activas ? 0 : 1; t.Location = new Point(x0, y + (Animacion.Activas ? 16 : 0));
+                t.Opacity = Animacion.Activas ? 0 : 1; t.Location = new Point(x, y + (Animacion.Activas ? 16 : 0));
                 t.Show(centro);
                 // The auto-close timer starts only once the entrance animation has finished.
                 Animacion.Ejecutar(t, "ver", 200, p => { t.Opacity = p; t.Top = y + (int)(16 * (1 - p)); }, () => t._t.Start());
