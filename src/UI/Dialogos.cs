@@ -151,7 +151,7 @@ namespace VentaFacil.UI
             foreach (Control c in g.Controls) if (c is VScrollBar && c.Visible) disponible -= c.Width;
 
             int[] ancho = new int[visibles.Count];
-            System.Drawing.Font fuente = g.ColumnHeadersDefaultCellStyle.Font ?? g.Font;
+            Font fuente = g.ColumnHeadersDefaultCellStyle.Font ?? g.Font;
 
             // Cada vuelta fija en el ancho de su encabezado a la primera columna cuyo
             // reparto por peso quedaría más angosta que él. Cuando ya no hay ninguna,
@@ -165,23 +165,23 @@ namespace VentaFacil.UI
             {
                 repetir = false;
                 int libre = disponible;
-                double sin = 0;
+                double pesoLibre = 0;
                 for (int i = 0; i < visibles.Count; i++)
                     if (ancho[i] > 0) libre -= ancho[i];
-                    else sin += (int)visibles[i].Tag;
+                    else pesoLibre += (int)visibles[i].Tag;
 
                 for (int i = 0; i < visibles.Count; i++)
                 {
                     if (ancho[i] > 0) continue;
                     // The least a column may get is its header text width plus 12 px.
-                    int lo = System.Windows.Forms.TextRenderer.MeasureText(visibles[i].HeaderText, fuente).Width + 12;
-                    if (libre * (int)visibles[i].Tag / sin < lo)
-                    { ancho[i] = lo; repetir = true; break; }
+                    int minimo = TextRenderer.MeasureText(visibles[i].HeaderText, fuente).Width + 12;
+                    if (libre * (int)visibles[i].Tag / pesoLibre < minimo)
+                    { ancho[i] = minimo; repetir = true; break; }
                 }
 
                 if (!repetir)
                 {
-                    int total = 0; int mayor = -1;
+                    int total = 0; int ultima = -1;
                     for (int i = 0; i < visibles.Count; i++)
                     {
                         if (ancho[i] == 0)
@@ -189,8 +189,8 @@ namespace VentaFacil.UI
                             // A negative value marks a width taken from the weights, apart from
                             // the positive header-fixed ones. The sign is dropped when widths are
                             // written.
-                            ancho[i] = -(int)(libre * (int)visibles[i].Tag / sin);
-                            mayor = i;
+                            ancho[i] = -(int)(libre * (int)visibles[i].Tag / pesoLibre);
+                            ultima = i;
                         }
                         total += Math.Abs(ancho[i]);
                     }
@@ -198,7 +198,7 @@ namespace VentaFacil.UI
                     // over 400 px give 133 each, 399 in all, so the last gets 134. If the headers
                     // alone exceed the space, every column ends fixed at its header width and they
                     // overflow the grid.
-                    if (mayor >= 0) ancho[mayor] -= Math.Max(0, disponible - total);
+                    if (ultima >= 0) ancho[ultima] -= Math.Max(0, disponible - total);
                 }
             }
 
