@@ -87,11 +87,11 @@ namespace VentaFacil.UI
             {
                 // DWM attributes 33, 35 and 36 set corner rounding, caption colour and caption text
                 // colour. The value 2 requests rounded corners.
-                int redondo = 2, borde = ColorTranslator.ToWin32(AzulOscuro);
-                int negro = ColorTranslator.ToWin32(Color.White);
+                int redondo = 2, barra = ColorTranslator.ToWin32(AzulOscuro);
+                int letra = ColorTranslator.ToWin32(Color.White);
                 DwmSetWindowAttribute(f.Handle, 33, ref redondo, 4);    // esquinas
-                DwmSetWindowAttribute(f.Handle, 35, ref borde, 4);
-                DwmSetWindowAttribute(f.Handle, 36, ref negro, 4);      // letra del título
+                DwmSetWindowAttribute(f.Handle, 35, ref barra, 4);
+                DwmSetWindowAttribute(f.Handle, 36, ref letra, 4);      // letra del título
             }
             catch (DllNotFoundException) { } // Windows 7 y más viejos: no hacen nada
             catch (EntryPointNotFoundException) { }
@@ -139,14 +139,14 @@ namespace VentaFacil.UI
                     TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 // The key line and the name line are centred together as one block.
                 int y = (b.Height - ts.Height - ns.Height) / 2 + abajo;
-                TextFormatFlags f2 = TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter |
+                TextFormatFlags tf = TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter |
                                      TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine |
                                      TextFormatFlags.NoPadding;
                 TextRenderer.DrawText(g, bf.Tecla, BotonF.LetraTecla,
                     new Rectangle(0, y, b.Width, ts.Height),
-                    FundidoBoton.Mezcla(letra, tono, 0.30f), f2);
+                    FundidoBoton.Mezcla(letra, tono, 0.30f), tf);
                 TextRenderer.DrawText(g, bf.Nombre, b.Font,
-                    new Rectangle(2, y + ts.Height, b.Width - 4, ns.Height), letra, f2);
+                    new Rectangle(2, y + ts.Height, b.Width - 4, ns.Height), letra, tf);
             }
             else
             {
