@@ -14,7 +14,7 @@ namespace VentaFacil.UI
     public class FundidoBoton
     {
         private readonly Button _b;
-        private float _x;                 // 0 reposo, 1 encima
+        private float _encima;            // 0 reposo, 1 encima
         private Color _antes;             // el color del que venimos, para el cambio del estilo
         private bool _abajo;
 
@@ -80,15 +80,15 @@ namespace VentaFacil.UI
 
         private void Hacia(float destino, int ms)
         {
-            // Starting from the current _x lets a reversal mid-fade continue from where it is,
+            // Starting from the current _encima lets a reversal mid-fade continue from where it is,
             // with no jump.
-            float desde = _x;
-            Animacion.Ejecutar(_b, "encima", ms, p => { _x = Animacion.Entre(desde, destino, p); Aplicar(); }, null);
+            float desde = _encima;
+            Animacion.Ejecutar(_b, "encima", ms, p => { _encima = Animacion.Entre(desde, destino, p); Aplicar(); }, null);
         }
 
         private void Aplicar()
         {
-            Color c = _abajo ? Abajo : Mezcla(Reposo, Hover, _x);
+            Color c = _abajo ? Abajo : Mezcla(Reposo, Hover, _encima);
 
             // Mientras dura el cambio de estilo, se mezcla con el color anterior.
             if (_cambio < 1f && !_antes.IsEmpty) c = Mezcla(_antes, c, _cambio);
@@ -152,11 +152,11 @@ namespace VentaFacil.UI
             if (!string.IsNullOrEmpty(Subtitulo))
             {
                 Font sub = Height >= 60 ? Tema.Mediana : Tema.Normal;
-                Size m2 = TextRenderer.MeasureText(Subtitulo, sub);
+                Size medidaSub = TextRenderer.MeasureText(Subtitulo, sub);
                 // The subtitle sits 8 px after the title with bottoms aligned, raised 4 px with
                 // Tema.Grande and 1 px otherwise.
                 TextRenderer.DrawText(e.Graphics, Subtitulo, sub,
-                    new Point(x + 8 + medida.Width, y + medida.Height - m2.Height - (fuente == Tema.Grande ? 4 : 1)),
+                    new Point(x + 8 + medida.Width, y + medida.Height - medidaSub.Height - (fuente == Tema.Grande ? 4 : 1)),
                     Color.FromArgb(220, 235, 255));
             }
         }
