@@ -181,7 +181,7 @@ namespace VentaFacil.UI
             Graphics g = e.Graphics;
             g.Clear(Tema.AzulOscuro);
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float bancho = Ancho;
+            float ancho = Ancho;
             float xactivo = _desliza ? _x : Lugar(_activo);
 
             for (int i = 0; i < _items.Count; i++)
@@ -190,21 +190,21 @@ namespace VentaFacil.UI
                 // are too faint to be worth painting.
                 if (!_items[i].Visible || _items[i].Encima <= 0.01f || i == _activo) continue;
                 using (SolidBrush c = new SolidBrush(FundidoBoton.Mezcla(Tema.AzulOscuro, Realce, _items[i].Encima)))
-                using (GraphicsPath p = Tonos.Redondo(new RectangleF(Lugar(i), 4, bancho - 2, Height - 8), 8))
+                using (GraphicsPath p = Tonos.Redondo(new RectangleF(Lugar(i), 4, ancho - 2, Height - 8), 8))
                     g.FillPath(c, p);
             }
             using (SolidBrush b = new SolidBrush(Tema.Azul))
-            using (GraphicsPath p = Tonos.Redondo(new RectangleF(xactivo, 4, bancho - 2, Height - 8), 8))
+            using (GraphicsPath p = Tonos.Redondo(new RectangleF(xactivo, 4, ancho - 2, Height - 8), 8))
                 g.FillPath(b, p);
             // White underline inset 14 px from the left, ending 16 px before the slot's right
             // edge.
             using (SolidBrush blanca = new SolidBrush(Color.White))
-                g.FillRectangle(blanca, xactivo + 14, Height - 8, bancho - 30, 3);
+                g.FillRectangle(blanca, xactivo + 14, Height - 8, ancho - 30, 3);
 
             for (int i = 0; i < _items.Count; i++)
             {
                 if (!_items[i].Visible) continue;
-                Rectangle r = new Rectangle((int)Lugar(i), 2, (int)bancho - 2, Height - 8);
+                Rectangle r = new Rectangle((int)Lugar(i), 2, (int)ancho - 2, Height - 8);
                 // Key label in a 40 px column on the left, name from 48 px with an ellipsis when
                 // it does not fit.
                 TextRenderer.DrawText(g, _items[i].Tecla, LetraTecla, new Rectangle(r.X + 10, r.Y, 40, r.Height),
