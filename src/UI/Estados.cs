@@ -13,7 +13,7 @@ namespace VentaFacil.UI
         /// The pill and icon are drawn only for non-empty text in exactly Tema.Rojo, Tema.Verde or
         /// Tema.Azul; any other color paints as a plain label.
         /// </summary>
-        private bool Con { get { return Text != "" && (ForeColor == Tema.Rojo || ForeColor == Tema.Verde || ForeColor == Tema.Azul); } }
+        private bool ConPastilla { get { return Text != "" && (ForeColor == Tema.Rojo || ForeColor == Tema.Verde || ForeColor == Tema.Azul); } }
         /// <summary>
         /// Any color other than Rojo or Verde maps to Info, so Azul is the only Info case that
         /// reaches the pill.
@@ -32,7 +32,7 @@ namespace VentaFacil.UI
         {
             // The left padding of 36 reserves room for the icon; when the pill is off, padding
             // goes back to empty.
-            Padding p = Con ? new Padding(36, 4, 10, 4) : _normal;
+            Padding p = ConPastilla ? new Padding(36, 4, 10, 4) : _normal;
             // Padding is set only when it changes, so the padding-changed relayout does not repeat
             // on every text or color change.
             if (Padding != p) Padding = p;
@@ -44,7 +44,7 @@ namespace VentaFacil.UI
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            if (!Con) { base.OnPaint(e); return; }
+            if (!ConPastilla) { base.OnPaint(e); return; }
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // The text is measured against the width left after the icon and margins (46 px),
