@@ -102,11 +102,11 @@ namespace VentaFacil.UI
             {
                 // The width is held 40 px under the smaller side of the control; below 120 the
                 // watermark is not drawn at all.
-                int ancho2 = Math.Min(ancho, Math.Min(c.ClientSize.Width, c.ClientSize.Height) - 40);
-                if (ancho2 < 120) return;
-                int alto = (int)(ancho2 * Alto);
+                int anchoBillete = Math.Min(ancho, Math.Min(c.ClientSize.Width, c.ClientSize.Height) - 40);
+                if (anchoBillete < 120) return;
+                int alto = (int)(anchoBillete * Alto);
                 // Abajo a la derecha, lejos del trabajo.
-                Dibujar(e.Graphics, new Rectangle(c.ClientSize.Width - ancho2 - 28, c.ClientSize.Height - alto - 24, ancho2 + 8, alto + 8), ancho2);
+                Dibujar(e.Graphics, new Rectangle(c.ClientSize.Width - anchoBillete - 28, c.ClientSize.Height - alto - 24, anchoBillete + 8, alto + 8), anchoBillete);
             };
         }
 
