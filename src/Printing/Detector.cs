@@ -197,17 +197,12 @@ namespace VentaFacil.Printing
                 c.ModoImpresion = "WINDOWS";
 
             // Any printer without a known width ends up with 80 mm.
-            int ancho = i.AnchoMm > 0 ? i.AnchoMm : (i.EsTicket ? 80 : 80);
+            int ancho = i.AnchoMm > 0 ? i.AnchoMm : 80;
             c.AnchoTicket = ancho <= 58 ? 58 : 80;
             // 58 mm paper gives 32 columns and a 7 pt font; 80 mm gives 42 columns and 8 pt.
             c.Columnas = c.AnchoTicket == 58 ? 32 : 42;
             c.TamanoFuente = c.AnchoTicket == 58 ? 7f : 8.0f;
             c.Cortar = i.EsTicket;
-
-            if (!i.EsTicket)
-            {
-                c.CajonModo = (c.CajonModo == "IMPRESORA") ? "IMPRESORA" : c.CajonModo;
-            }
             // Nota: para cajón por impresora se respeta lo que el usuario configure.
         }
 

@@ -32,12 +32,12 @@ namespace VentaFacil.UI
         /// <summary>
         /// Normal is bold too, the same as Negrita.
         /// </summary>
-        public static readonly Font Normal = new Font("Segoe UI", 11f, FontStyle.Bold);
-        public static readonly Font Negrita = new Font("Segoe UI", 11f, FontStyle.Bold);
-        public static readonly Font Mediana = new Font("Segoe UI", 14f, FontStyle.Bold);
-        public static readonly Font Grande = new Font("Segoe UI", 22f, FontStyle.Bold);
-        public static readonly Font Enorme = new Font("Segoe UI", 42f, FontStyle.Bold);
-        public static readonly Font Captura = new Font("Segoe UI", 20f, FontStyle.Bold);
+        public static readonly Font Normal = new Font(Fuente, 11f, FontStyle.Bold);
+        public static readonly Font Negrita = new Font(Fuente, 11f, FontStyle.Bold);
+        public static readonly Font Mediana = new Font(Fuente, 14f, FontStyle.Bold);
+        public static readonly Font Grande = new Font(Fuente, 22f, FontStyle.Bold);
+        public static readonly Font Enorme = new Font(Fuente, 42f, FontStyle.Bold);
+        public static readonly Font Captura = new Font(Fuente, 20f, FontStyle.Bold);
         public static readonly Font Mono = new Font("Consolas", 12f, FontStyle.Bold);
 
         private const string Fuente = "Segoe UI";

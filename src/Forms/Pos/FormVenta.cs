@@ -403,7 +403,7 @@ namespace VentaFacil.Forms.Pos
             {
                 new Tarjeta("Cajero", Sesion.Usuario != null ? Sesion.Usuario.Nombre : "", "Caja " + c.Caja),
                 new Tarjeta("Turno", t == null ? "—" : ("" + t.Id), t == null ? "No hay un turno abierto" : ("Abierto el " + (t == null ? "" : t.Apertura.ToString("dd/MM/yyyy")))),
-                new Tarjeta("Desde las", t == null ? "—" : t.Apertura.ToString("HH:mm"), t == null ? "" : (t == null ? "" : t.Apertura.ToString("dd/MM/yyyy"))),
+                new Tarjeta("Desde las", t == null ? "—" : t.Apertura.ToString("HH:mm"), t == null ? "" : t.Apertura.ToString("dd/MM/yyyy")),
                 new Tarjeta("Fondo inicial", t == null ? "—" : Fmt.Dinero(t.Fondo), "Efectivo al abrir")
             };
             foreach (Tarjeta ta in datos) p.Controls.Add(ta);
